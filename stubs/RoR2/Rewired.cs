@@ -1,0 +1,8 @@
+namespace Rewired
+{
+    public class Player { }
+}
+namespace Rewired
+{
+    public enum ControllerType { Keyboard, Mouse, Joystick, Custom }
+}

@@ -1,0 +1,4 @@
+namespace SurvivorMannequins
+{
+    public class SurvivorMannequinSlotController : UnityEngine.MonoBehaviour { }
+}

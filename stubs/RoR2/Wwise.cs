@@ -1,0 +1,2 @@
+public class AkAmbient : UnityEngine.MonoBehaviour { }
+public static class AkSoundEngine { }

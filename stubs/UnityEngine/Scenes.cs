@@ -1,0 +1,5 @@
+namespace UnityEngine.SceneManagement
+{
+    public static class SceneManager { }
+    public struct Scene { }
+}
