@@ -56,3 +56,7 @@ namespace EntityStates
     public class GenericCharacterDeath : EntityState { }
     public struct SerializableEntityStateType { }
 }
+namespace KinematicCharacterController
+{
+    public class KinematicCharacterMotor : UnityEngine.MonoBehaviour { }
+}

@@ -7,3 +7,7 @@ namespace UnityEngine.AddressableAssets
 {
     public static class Addressables { }
 }
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public struct AsyncOperationHandle<TObject> { }
+}
