@@ -399,6 +399,7 @@ namespace RiskHub
             harmony.Patch(HarmonyLib.AccessTools.Method(t, "AllocateIcons"), postfix: postfix);
             harmony.Patch(HarmonyLib.AccessTools.Method(t, "CalculateLayoutInputVertical"),
                 postfix: new HarmonyLib.HarmonyMethod(typeof(HubQueueGhosts), "HeightPostfix"));
+            harmony.Patch(scaleMethod, prefix: new HarmonyLib.HarmonyMethod(typeof(HubQueueGhosts), "ScalePrefix"));
         }
 
         /// <summary>Adds the ghost cells to the icon count the scale is computed for.</summary>
@@ -442,6 +443,18 @@ namespace RiskHub
                 System.Collections.IList list = iconsField.GetValue(Display) as System.Collections.IList;
                 return list != null ? list.Count : 0;
             }
+        }
+
+        /// <summary>The vanilla grid: cell size and icon scale for the real icons (ScalePrefix adds the
+        /// ghosts to the count), columns that fit the display's width, and the top-left cell's position
+        /// below the top margin.</summary>
+        private void Layout(out float cellSize, out int columns, out UnityEngine.Vector3 origin, out float iconScale)
+        {
+            iconScale = (float)scaleMethod.Invoke(Display, new object[] { RealCount });
+            cellSize = (float)prefabWidthField.GetValue(Display) * iconScale;
+            UnityEngine.Rect rect = ((UnityEngine.RectTransform)Display.transform).rect;
+            columns = UnityEngine.Mathf.Max(1, (int)(rect.width / cellSize));
+            origin = new UnityEngine.Vector3(rect.xMin, rect.yMax - (float)marginField.GetValue(Display), 0f);
         }
 
         public float TotalHeight()

@@ -127,7 +127,7 @@ public static class HubUI
       Text(image.transform, "Label", value, 8, 4, w - 16, h - 8, 24, selected ? Gold : White, TMPro.TextAlignmentOptions.Center);
     return button;
   }
-  public static HGButton Icon(Transform parent, string name, Sprite sprite, Texture texture, float x, float y, float size, System.Action clicked, bool selected = false, bool locked = false)
+  public static HGButton Icon(Transform parent, string name, Sprite sprite, Texture texture, float x, float y, float size, System.Action clicked = null, bool selected = false, bool locked = false)
   {
     // The sprite takes precedence over the texture; with neither, the button is empty. Locking
     // only greys the picture and adds the overlay, and the button stays interactable.

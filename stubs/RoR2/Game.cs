@@ -1,73 +1,417 @@
+// Stand-in for the game's run and stage: the run with its difficulty and drop tables, run reports, stages, teams, global events and the stage objects src patches.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Networking;
+
 namespace RoR2
 {
-    public class PreGameController : UnityEngine.Networking.NetworkBehaviour
+    public class Run : NetworkBehaviour
     {
-        public void StartLaunch() { }
-        public void StartRun() { }
+        public static Run instance { get; private set; }
+        public static event Action<Run> onRunStartGlobal;
+        public static event Action<Run> onRunDestroyGlobal;
+        public static event Action<Run, RunReport> onClientGameOverGlobal;
+        public static int ambientLevelCap = 99;
+        private static ulong runsStarted;
+
+        private NetworkRuleBook networkRuleBookComponent;
+        private int selectedDifficultyInternal = (int)DifficultyIndex.Normal;
+        public readonly List<GameObject> uiInstances = new List<GameObject>();
+        public float difficultyCoefficient = 1f;
+        public float compensatedDifficultyCoefficient = 1f;
+        public float fixedTime;
+        public int stageClearCount;
+        public int serverBodiesSpawned;
+        public ulong seed;
+        public Guid runGuid;
+        public Xoroshiro128Plus runRNG;
+        public Xoroshiro128Plus nextStageRng;
+        public ItemMask availableItems = new ItemMask();
+        public ItemMask expansionLockedItems = new ItemMask();
+        public EquipmentMask availableEquipment = new EquipmentMask();
+        public EquipmentMask expansionLockedEquipment = new EquipmentMask();
+        public readonly List<PickupIndex> availableTier1DropList = new List<PickupIndex>();
+        public readonly List<PickupIndex> availableTier2DropList = new List<PickupIndex>();
+        public readonly List<PickupIndex> availableTier3DropList = new List<PickupIndex>();
+        public readonly List<PickupIndex> availableEquipmentDropList = new List<PickupIndex>();
+        private bool gameOver;
+
+        public RuleBook ruleBook => networkRuleBookComponent ? networkRuleBookComponent.ruleBook : null;
+        public DifficultyIndex selectedDifficulty => (DifficultyIndex)selectedDifficultyInternal;
+
+        public int participatingPlayerCount
+        {
+            get
+            {
+                int count = 0;
+                foreach (var user in NetworkUser.readOnlyInstancesList)
+                    if (user && user.isParticipating) count++;
+                return count;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Awake()
+        {
+            networkRuleBookComponent = GetComponent<NetworkRuleBook>();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnEnable()
+        {
+            instance = this;
+            if (networkRuleBookComponent) networkRuleBookComponent.onRuleBookUpdated += OnRuleBookUpdated;
+            SceneExitController.onBeginExit += OnBeginExit;
+            Stage.onStageStartGlobal += OnStageStartGlobal;
+        }
+
+        private void OnDisable()
+        {
+            if (networkRuleBookComponent) networkRuleBookComponent.onRuleBookUpdated -= OnRuleBookUpdated;
+            SceneExitController.onBeginExit -= OnBeginExit;
+            Stage.onStageStartGlobal -= OnStageStartGlobal;
+            if (instance == this) instance = null;
+        }
+
+        private void Start()
+        {
+            seed = new Xoroshiro128Plus(++runsStarted).nextUlong;
+            runRNG = new Xoroshiro128Plus(seed);
+            nextStageRng = new Xoroshiro128Plus(runRNG.nextUlong);
+            var guid = new byte[16];
+            BitConverter.GetBytes(seed).CopyTo(guid, 0);
+            BitConverter.GetBytes(runRNG.nextUlong).CopyTo(guid, 8);
+            runGuid = new Guid(guid);
+            if (networkRuleBookComponent) OnRuleBookUpdated(networkRuleBookComponent);
+            onRunStartGlobal?.Invoke(this);
+        }
+
+        private void FixedUpdate()
+        {
+            fixedTime += Time.fixedDeltaTime;
+            RecalculateDifficultyCoefficentInternal();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnDestroy()
+        {
+            onRunDestroyGlobal?.Invoke(this);
+            ItemMask.Return(availableItems);
+            ItemMask.Return(expansionLockedItems);
+            EquipmentMask.Return(availableEquipment);
+            EquipmentMask.Return(expansionLockedEquipment);
+        }
+
+        private void OnRuleBookUpdated(NetworkRuleBook networkRuleBook)
+        {
+            var book = networkRuleBook.ruleBook;
+            var difficulty = book.FindDifficulty();
+            if (difficulty != DifficultyIndex.Invalid) selectedDifficultyInternal = (int)difficulty;
+            book.GenerateItemMask(availableItems);
+            book.GenerateEquipmentMask(availableEquipment);
+            BuildUnlockAvailability();
+            BuildDropTable();
+        }
+
+        private void OnBeginExit(SceneExitController exitController) => stageClearCount++;
+
+        private void OnStageStartGlobal(Stage stage) => RecalculateDifficultyCoefficentInternal();
+
+        // Whatever the rule book left out of the catalog counts as locked for this run.
+        private void BuildUnlockAvailability()
+        {
+            expansionLockedItems.Clear();
+            foreach (var item in ItemCatalog.allItemDefs)
+                if (item && !availableItems.Contains(item.itemIndex)) expansionLockedItems.Add(item.itemIndex);
+            expansionLockedEquipment.Clear();
+            for (int i = 0; i < EquipmentCatalog.equipmentCount; i++)
+                if (!availableEquipment.Contains((EquipmentIndex)i)) expansionLockedEquipment.Add((EquipmentIndex)i);
+        }
+
+        public void BuildDropTable()
+        {
+            availableTier1DropList.Clear();
+            availableTier2DropList.Clear();
+            availableTier3DropList.Clear();
+            availableEquipmentDropList.Clear();
+            foreach (var item in ItemCatalog.allItemDefs)
+            {
+                if (!item || !availableItems.Contains(item.itemIndex)) continue;
+                var list = item.tier == ItemTier.Tier1 ? availableTier1DropList : item.tier == ItemTier.Tier2 ? availableTier2DropList : item.tier == ItemTier.Tier3 ? availableTier3DropList : null;
+                list?.Add(PickupCatalog.FindPickupIndex(item.itemIndex));
+            }
+            for (int i = 0; i < EquipmentCatalog.equipmentCount; i++)
+                if (availableEquipment.Contains((EquipmentIndex)i)) availableEquipmentDropList.Add(PickupCatalog.FindPickupIndex((EquipmentIndex)i));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RecalculateDifficultyCoefficentInternal()
+        {
+            int players = participatingPlayerCount;
+            var difficulty = DifficultyCatalog.GetDifficultyDef(selectedDifficulty);
+            float scaling = difficulty != null ? difficulty.scalingValue : 1f;
+            float minutes = Mathf.Floor(fixedTime / 60f);
+            float perMinute = 0.0506f * scaling * Mathf.Pow(players, 0.2f);
+            float stages = Mathf.Pow(1.15f, stageClearCount);
+            difficultyCoefficient = (0.7f + 0.3f * players + perMinute * minutes) * stages;
+            compensatedDifficultyCoefficient = difficultyCoefficient;
+        }
+
+        public void OnServerCharacterBodySpawned(CharacterBody characterBody)
+        {
+            if (characterBody) serverBodiesSpawned++;
+        }
+
+        public void BeginGameOver(GameEndingDef gameEndingDef)
+        {
+            if (gameOver) return;
+            gameOver = true;
+            onClientGameOverGlobal?.Invoke(this, RunReport.Generate(this, gameEndingDef));
+        }
     }
-    public class VoteController : UnityEngine.Networking.NetworkBehaviour { }
-    public class PreGameRuleVoteController : UnityEngine.Networking.NetworkBehaviour { }
-    public class Run : UnityEngine.Networking.NetworkBehaviour { }
+
+    public class GameEndingDef : ScriptableObject
+    {
+        public bool isWin;
+    }
+
     public class RunReport
     {
-        public class PlayerInfo { }
+        public class PlayerInfo
+        {
+            public LocalUser localUser;
+            public NetworkUser networkUser;
+            public string name;
+            public BodyIndex bodyIndex = BodyIndex.None;
+        }
+
+        public Guid runGuid;
+        public readonly RuleBook ruleBook = new RuleBook();
+        public float runStopwatchValue;
+        public GameEndingDef gameEnding;
+        public PlayerInfo[] playerInfos = new PlayerInfo[0];
+
+        public PlayerInfo FindPlayerInfo(LocalUser localUser) => localUser == null ? null : Array.Find(playerInfos, info => info.localUser == localUser);
+
+        public static RunReport Generate(Run run, GameEndingDef gameEnding)
+        {
+            var report = new RunReport { runGuid = run.runGuid, runStopwatchValue = run.fixedTime, gameEnding = gameEnding };
+            if (run.ruleBook != null) report.ruleBook.Copy(run.ruleBook);
+            var players = new List<PlayerInfo>();
+            foreach (var user in NetworkUser.readOnlyInstancesList)
+            {
+                if (!user || !user.isParticipating) continue;
+                var body = user.master ? user.master.GetBody() : null;
+                players.Add(new PlayerInfo { localUser = user.localUser, networkUser = user, name = user.userName, bodyIndex = body ? body.bodyIndex : user.bodyIndexPreference });
+            }
+            report.playerInfos = players.ToArray();
+            return report;
+        }
     }
-    public class Stage : UnityEngine.Networking.NetworkBehaviour { }
-    public static class PauseManager
+
+    public class Stage : NetworkBehaviour
     {
-        public static void TogglePauseScreen() { }
+        public static Stage instance { get; private set; }
+        public static event Action<Stage> onStageStartGlobal;
+
+        private void OnEnable() => instance = this;
+
+        private void OnDisable()
+        {
+            if (instance == this) instance = null;
+        }
+
+        private void Start() => onStageStartGlobal?.Invoke(this);
     }
-    public class PauseStopController : UnityEngine.MonoBehaviour
+
+    public class SceneExitController : MonoBehaviour
     {
-        public bool canControlPause => true;
+        public static event Action<SceneExitController> onBeginExit;
+        public bool isExiting { get; private set; }
+
+        public void Begin()
+        {
+            if (isExiting) return;
+            isExiting = true;
+            onBeginExit?.Invoke(this);
+        }
     }
-    public class SplashScreenController : UnityEngine.MonoBehaviour { }
-    public class TeamManager : UnityEngine.Networking.NetworkBehaviour { }
-    public class RunArtifactManager : UnityEngine.Networking.NetworkBehaviour { }
-    public class GlobalEventManager : UnityEngine.MonoBehaviour { }
-    public static class Chat
+
+    public class TeamManager : NetworkBehaviour
     {
-        public class SimpleChatMessage : ChatMessageBase { }
+        public static TeamManager instance { get; private set; }
+        private readonly uint[] teamLevels = { 1, 1, 1, 1, 1 };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnEnable() => instance = this;
+
+        private void OnDisable()
+        {
+            if (instance == this) instance = null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
+        {
+            if (teamIndex < 0 || (int)teamIndex >= teamLevels.Length) return;
+            teamLevels[(int)teamIndex] = newLevel;
+        }
+
+        public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex < 0 || (int)teamIndex >= teamLevels.Length ? 1u : teamLevels[(int)teamIndex];
     }
-    public abstract class ChatMessageBase : UnityEngine.Networking.MessageBase { }
-}
-namespace RoR2
-{
-    public class RoR2Application : UnityEngine.MonoBehaviour { }
-    public class Console : UnityEngine.MonoBehaviour { }
-    public class IntroCutsceneController : UnityEngine.MonoBehaviour { }
-    public class SceneExitController : UnityEngine.MonoBehaviour { }
-    public class MusicController : UnityEngine.MonoBehaviour { }
-    public class MusicTrackDef : UnityEngine.ScriptableObject { }
-    public class NetworkRuleBook : UnityEngine.Networking.NetworkBehaviour { }
-    public class NetworkUIPromptController : UnityEngine.Networking.NetworkBehaviour { }
-    public static class PlatformSystems { }
-    public abstract class LobbyManager { }
-    public struct UserVote { }
-    public class TeleporterInteraction : UnityEngine.Networking.NetworkBehaviour { }
-    public class PortalDialerController : UnityEngine.Networking.NetworkBehaviour { }
-    public class ShrineDeathBehavior : UnityEngine.MonoBehaviour { }
-    public class Language { }
-    public static class Util { }
-    public class Xoroshiro128Plus { }
-    public struct LayerIndex { }
-    public static class LegacyResourcesAPI { }
-    public static class EffectManager { }
-    public class EffectData { }
-    public static class Glyphs { }
-    public static class AchievementManager { }
-    public class AchievementDef { }
-}
-namespace RoR2.Networking
-{
-    public class NetworkManagerSystem : UnityEngine.Networking.NetworkManager
+
+    public class RunArtifactManager : NetworkBehaviour
     {
-        public class BaseKickReason : UnityEngine.Networking.MessageBase { }
-        public class SimpleLocalizedKickReason : BaseKickReason { }
+        public static RunArtifactManager instance { get; private set; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnEnable() => instance = this;
+
+        private void OnDisable()
+        {
+            if (instance == this) instance = null;
+        }
     }
-    public struct HostDescription { }
-}
-namespace RoR2.Stats
-{
-    public class StatManager { }
+
+    public class GlobalEventManager : MonoBehaviour
+    {
+        public static GlobalEventManager instance { get; private set; }
+        public float safeFallSpeed = 38f;
+        public float fallDamagePerSpeed = 0.05f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnEnable() => instance = this;
+
+        private void OnDisable()
+        {
+            if (instance == this) instance = null;
+        }
+
+        // Landing faster than the safe speed costs a share of full health per unit of speed above it.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCharacterHitGroundServer(CharacterBody characterBody, Vector3 impactVelocity)
+        {
+            float speed = Mathf.Abs(impactVelocity.y);
+            var health = characterBody ? characterBody.healthComponent : null;
+            if (!health || speed <= safeFallSpeed) return;
+            float damage = Mathf.Min(1f, (speed - safeFallSpeed) * fallDamagePerSpeed) * health.fullHealth;
+            health.TakeDamage(new DamageInfo { damage = damage, damageType = DamageType.FallDamage | DamageType.NonLethal });
+        }
+    }
+
+    public class TeleporterInteraction : NetworkBehaviour
+    {
+        public readonly List<GameObject> bossMasterObjects = new List<GameObject>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnBossDirectorSpawnedMonsterServer(GameObject masterObject)
+        {
+            if (masterObject) bossMasterObjects.Add(masterObject);
+        }
+    }
+
+    public class ShrineDeathBehavior : MonoBehaviour
+    {
+        public float baseMonsterCredit = 40f;
+        public float monsterCredit;
+
+        // The shrine's director gets credit for the run's difficulty and for every player.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InitializeCombatDirector()
+        {
+            var run = Run.instance;
+            if (!run) return;
+            monsterCredit = baseMonsterCredit * run.difficultyCoefficient * run.participatingPlayerCount;
+            var director = GetComponent<CombatDirector>();
+            if (director) director.enabled = true;
+        }
+    }
+
+    public class ArtifactCompoundDef : ScriptableObject
+    {
+        public int value;
+    }
+
+    public class PortalDialerButtonController : NetworkBehaviour
+    {
+        public ArtifactCompoundDef[] digitDefs = new ArtifactCompoundDef[0];
+        public int currentDigitIndex;
+
+        public ArtifactCompoundDef currentDigitDef => currentDigitIndex < digitDefs.Length ? digitDefs[currentDigitIndex] : null;
+
+        public void CycleDigitServer()
+        {
+            if (digitDefs.Length > 0) currentDigitIndex = (currentDigitIndex + 1) % digitDefs.Length;
+        }
+    }
+
+    public class PortalDialerController : NetworkBehaviour
+    {
+        [Serializable]
+        public struct DialedAction
+        {
+            public Sha256HashAsset hashAsset;
+            public UnityEvent action;
+        }
+
+        public PortalDialerButtonController[] buttons = new PortalDialerButtonController[0];
+        public DialedAction[] actions = new DialedAction[0];
+
+        // The dialed code is the buttons' digits in button order; its SHA-256 picks the action.
+        public bool PerformActionServer()
+        {
+            var code = new byte[buttons.Length];
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                var digit = buttons[i] ? buttons[i].currentDigitDef : null;
+                code[i] = (byte)(digit ? digit.value : 0);
+            }
+            byte[] digest;
+            using (var sha = System.Security.Cryptography.SHA256.Create()) digest = sha.ComputeHash(code);
+            var hash = Sha256Hash.FromBytes(digest, 0);
+            foreach (var dialed in actions)
+            {
+                if (!dialed.hashAsset || !dialed.hashAsset.value.Equals(hash)) continue;
+                dialed.action?.Invoke();
+                return true;
+            }
+            return false;
+        }
+    }
+
+    public class MusicTrackDef : ScriptableObject
+    {
+        public bool playing { get; private set; }
+
+        public void Play() => playing = true;
+        public void Stop() => playing = false;
+    }
+
+    public class MusicController : MonoBehaviour
+    {
+        public static MusicController Instance { get; private set; }
+        private MusicTrackDef _currentTrack;
+
+        public MusicTrackDef currentTrack
+        {
+            get => _currentTrack;
+            set
+            {
+                if (_currentTrack == value) return;
+                if (_currentTrack) _currentTrack.Stop();
+                _currentTrack = value;
+                if (_currentTrack) _currentTrack.Play();
+            }
+        }
+
+        private void OnEnable() => Instance = this;
+
+        private void OnDisable()
+        {
+            if (Instance == this) Instance = null;
+        }
+    }
 }
