@@ -176,9 +176,24 @@ namespace RoR2
             TeamComponent team = body.teamComponent;
             if (team) team.teamIndex = teamIndex;
             bodyInstance = body;
+            ApplyLoadout(body);
             NetworkServer.Spawn(bodyObject);
             Run.instance.OnServerCharacterBodySpawned(body);
             return body;
+        }
+
+        // Each skill slot takes the variant the loadout names for this body.
+        void ApplyLoadout(CharacterBody body)
+        {
+            SkillLocator locator = body.skillLocator;
+            GenericSkill[] skills = locator && locator.AllSkills != null ? locator.AllSkills : body.GetComponents<GenericSkill>();
+            for (int slot = 0; slot < skills.Length; slot++)
+            {
+                GenericSkill skill = skills[slot];
+                if (!skill || !skill.skillFamily) continue;
+                uint variant = loadout.bodyLoadoutManager.GetSkillVariant(body.bodyIndex, slot);
+                if (variant < skill.skillFamily.variants.Length) skill.SetSkill(skill.skillFamily.variants[variant].skillDef);
+            }
         }
 
         public CharacterBody Respawn(Vector3 footPosition, Quaternion rotation, bool wasRevivedMidStage = false)
