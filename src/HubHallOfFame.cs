@@ -52,7 +52,7 @@ namespace RiskHub
         /// These message ids must match on every peer and must not clash with other registered
         /// handlers.
         /// </summary>
-        public const short SubmitId = 28492, SnapshotId = 28493;
+        public const short SubmitId = 28494, SnapshotId = 28493;
         Canvas board;
         Transform boardContent;
         /// <summary>

@@ -97,6 +97,7 @@ public sealed class Plugin : BaseUnityPlugin
         gameObject.AddComponent<HubSoloPause>();
         gameObject.AddComponent<HubAudio>();
         gameObject.AddComponent<HubTestItems>();
+        gameObject.AddComponent<HubHallOfFame>();
         gameObject.AddComponent<HubHudVisibility>();
         harmony.PatchAll(typeof(HubHideBuildId));
         harmony.PatchAll(typeof(HubLocalUnlocks));
@@ -228,6 +229,7 @@ public sealed class Plugin : BaseUnityPlugin
             room = gameObject.AddComponent<HubWorld>();
             HubServices.Begin();
             room.Build();
+            GetComponent<HubHallOfFame>().Attach(transform.Find("RiskHubCommandCenter"));
             StartCoroutine(ArtifactCodes.Prepare());
             panels = gameObject.AddComponent<HubPanels>();
             panels.Build(this);

@@ -39,6 +39,19 @@ namespace RiskHub {
             // null.
             return body && body.currentVehicle && body.currentVehicle.isSurvivorPod ? body : null;
         }
+
+        /// <summary>
+        /// After the rig has placed its camera, a body riding the pod moves the view to its eyes;
+        /// without PodLook the view faces the pod's forward instead of following look input.
+        /// </summary>
+        [HarmonyLib.HarmonyPatch(typeof(CameraRigController), "Update")]
+        [HarmonyLib.HarmonyPostfix]
+        static void PodView(CameraRigController __instance) {
+            CharacterBody body = NativeBody(__instance);
+            if (!body || !__instance.sceneCam) return;
+            __instance.sceneCam.transform.position = body.aimOrigin;
+            if (!Plugin.Instance.PodLook.Value) __instance.sceneCam.transform.rotation = body.currentVehicle.transform.rotation;
+        }
     }
 
 

@@ -54,6 +54,7 @@ namespace RoR2
         public Inventory inventory => master ? master.inventory : null;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public Vector3 corePosition => transform.position;
+        public Vector3 aimOrigin => transform.position + Vector3.up * radius;
         public Vector3 footPosition => transform.position + Vector3.down * radius;
 
         void OnEnable() { instancesList.Add(this); }
