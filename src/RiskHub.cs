@@ -174,10 +174,10 @@ public sealed class HubPauseMenu : MonoBehaviour
             if (Run.instance && Run.instance.stageClearCount > 0)
             {
                 var dialog = SimpleDialogBox.Create(null);
-                dialog.headerToken = new SimpleDialogBox.TokenParamsPair(isRestart ? "Neustart?" : "Zurück zum Hub?");
-                dialog.descriptionToken = new SimpleDialogBox.TokenParamsPair("Der aktuelle Run geht verloren.");
-                dialog.AddActionButton(() => HubRestart.Reset(isRestart), "Ja", true);
-                dialog.AddCancelButton("Abbrechen");
+                dialog.headerToken = new SimpleDialogBox.TokenParamsPair(HubLoc.Tr(isRestart ? "Neustart?" : "Zurück zum Hub?"));
+                dialog.descriptionToken = new SimpleDialogBox.TokenParamsPair(HubLoc.Tr("Der aktuelle Run geht verloren."));
+                dialog.AddActionButton(() => HubRestart.Reset(isRestart), HubLoc.Tr("Ja"), true);
+                dialog.AddCancelButton(HubLoc.Tr("Abbrechen"));
             }
             else HubRestart.Reset(isRestart);
         });
