@@ -1,14 +1,27 @@
-// The start: loads the plug-in like the loader does and runs the stand-in game for the given number of
-// frames (1/60 s each), printing what the plug-in logs.
+// The start: loads the plug-in like the loader does and runs the stand-in game for the given number of frames (1/60 s
+// each): splash, intro, title, where the player clicks single player, and the lobby. Prints what the plug-in logs, the
+// Debug output (exceptions inside Unity messages included) and, at the end, the state of the game.
 using System;
 using System.IO;
-using BepInEx;
 using RiskHub.Example;
+using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 
 int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
-Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "RiskHubExample", "config");
-Directory.CreateDirectory(Paths.ConfigPath);
-Loader.LoadPlugins(Loader.PluginFolder);
-EngineLoop.Step(frames);
-Console.WriteLine($"ran {frames} frames ({Time.time:0.00} s)");
+Application.logMessageReceived += (condition, stackTrace, type) =>
+    System.Console.WriteLine(type == LogType.Log ? "[Unity] " + condition : $"[Unity {type}] {condition}" + (stackTrace.Length > 0 ? "\n" + stackTrace : ""));
+Host.Start(Path.Combine(Path.GetTempPath(), "RiskHubExample", "config"), "Player");
+bool clicked = false;
+for (int frame = 0; frame < frames; frame++)
+{
+    EngineLoop.Step();
+    if (!clicked) clicked = Host.ClickSinglePlayer();
+}
+var user = LocalUserManager.readOnlyLocalUsersList[0];
+var master = user.currentNetworkUser ? user.currentNetworkUser.master : null;
+var body = user.cachedBody;
+System.Console.WriteLine($"ran {frames} frames ({Time.time:0.00} s): scene {SceneManager.GetActiveScene().name}, " +
+    (NetworkServer.active ? "host" : "no host") + (PreGameController.instance ? ", lobby open" : "") + (Run.instance ? ", run" : "") +
+    $", {user.userProfile.name}: " + (master ? master.name : "no master") + (body ? $", {body.name} at {body.footPosition}" : ", no body"));

@@ -201,7 +201,7 @@ namespace RiskHub
                 if (state)
                 {
                     TMP_Text text = state.GetComponent<TMP_Text>();
-                    string status = TrainingStatus();
+                    string status = HubLoc.Tr(TrainingStatus());
                     if (text.text != status) text.text = status;
                 }
             }
@@ -1258,7 +1258,7 @@ namespace RiskHub
         {
             HubTraining training = hub.room.Training;
             if (!training) return "TRAINING WIRD VORBEREITET";
-            if (!training.Occupied) return "TRAININGSRAUM INAKTIV ? ZUM TRAINIEREN BETRETEN";
+            if (!training.Occupied) return "TRAININGSRAUM INAKTIV · ZUM TRAINIEREN BETRETEN";
             return training.AliveCount + " / " + training.Count + " ZIELE  (MAX. " + 12 + ")  ·  " + (hub.room.TrainingImmortal ? "UNSTERBLICH" : "VERWUNDBAR") + (training.RespawnRemaining > 0f ? "  ·  RESPAWN IN " + Mathf.CeilToInt(training.RespawnRemaining) + " s" : String.Empty);
         }
 

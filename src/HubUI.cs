@@ -227,7 +227,7 @@ public static class HubUI
     // height plus 26 for padding, but never below h.
     var content = Scroll(parent, name, x, y, w, h, h);
     var label = Text(content, "Description", text, 12, 8, w - 50, 2000, size);
-    float needed = Mathf.Max(h, label.GetPreferredValues(text, w - 50, 2000).y + 26);
+    float needed = Mathf.Max(h, label.GetPreferredValues(label.text, w - 50, 2000).y + 26);
     content.sizeDelta = new Vector2(content.sizeDelta.x, needed);
     label.rectTransform.sizeDelta = new Vector2(w - 50, needed - 16);
     // Switching off truncation keeps the final line from being clipped at the recomputed height.

@@ -37,7 +37,6 @@ namespace RiskOfOptions.Containers
         private readonly Dictionary<string, OptionCollection> mods = new Dictionary<string, OptionCollection>();
 
         public OptionCollection this[string modGuid] => mods[modGuid];
-        public IEnumerable<OptionCollection> Mods => mods.Values;
 
         internal OptionCollection GetOrAdd(string modGuid, string modName)
         {

@@ -1,8 +1,9 @@
-// Stand-in for the game's application layer: loading, splash screen and intro, the console and the language tables.
+// Stand-in for the game's application layer: loading, splash screen and intro (each going on to the next scene), the console and the language tables.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace RoR2
 {
@@ -15,9 +16,10 @@ namespace RoR2
 
         private void Awake() => instance = this;
 
-        // Content is registered before the application starts; loading then builds the rule catalog.
+        // Loading registers the game's content after what was registered before the application started, then builds the rule catalog.
         private void Start()
         {
+            GameContent.Register();
             RuleCatalog.Init();
             loadFinished = true;
             onLoad?.Invoke();
@@ -45,7 +47,7 @@ namespace RoR2
         {
             if (finished) return;
             finished = true;
-            Destroy(gameObject);
+            SceneManager.LoadScene("intro");
         }
     }
 
@@ -63,7 +65,7 @@ namespace RoR2
         {
             if (finished || !shouldSkip && Time.unscaledTime - startTime < duration) return;
             finished = true;
-            Destroy(gameObject);
+            SceneManager.LoadScene("title");
         }
     }
 

@@ -1,6 +1,8 @@
-// Stand-in for the game's network manager: the wanted host (started and stopped to match), kicking clients and a client being kicked.
+// Stand-in for the game's network manager: the wanted host (started and stopped to match, with the lobby or title scene), a network user per player of each connection, kicking clients and a client being kicked.
 using System.Runtime.CompilerServices;
+using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 
 namespace RoR2.Networking
 {
@@ -62,16 +64,39 @@ namespace RoR2.Networking
             else if (desiredHost.hostType == HostDescription.HostType.None && NetworkClient.active) StopClient();
         }
 
+        // The host goes to the lobby scene; stopping goes back to the title.
         public override NetworkClient StartHost()
         {
             desiredHost.hostType = HostDescription.HostType.Self;
-            return base.StartHost();
+            var hostClient = base.StartHost();
+            SceneManager.LoadScene("lobby");
+            return hostClient;
         }
 
         public override void StopHost()
         {
             desiredHost = default;
             base.StopHost();
+            SceneManager.LoadScene("title");
+        }
+
+        // Every connection gets its players: the host's own connection one per local user, a guest's one.
+        public override void OnServerConnect(NetworkConnection conn)
+        {
+            if (client == null || conn != client.connection?.peer)
+            {
+                AddNetworkUser(conn, null, 0);
+                return;
+            }
+            for (int i = 0; i < LocalUserManager.readOnlyLocalUsersList.Count; i++) AddNetworkUser(conn, LocalUserManager.readOnlyLocalUsersList[i], (short)i);
+        }
+
+        private static void AddNetworkUser(NetworkConnection conn, LocalUser localUser, short playerControllerId)
+        {
+            var userObject = new GameObject("NetworkUser", typeof(NetworkIdentity));
+            userObject.AddComponent<NetworkUser>().localUser = localUser;
+            Object.DontDestroyOnLoad(userObject);
+            NetworkServer.AddPlayerForConnection(conn, userObject, playerControllerId);
         }
 
         public override NetworkClient StartClient()

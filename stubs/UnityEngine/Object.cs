@@ -678,10 +678,10 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
 
+        // Like Unity, Debug output goes only to Application.logMessageReceived; the host prints it.
         static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
-            System.Console.WriteLine(type == LogType.Log ? text : "[" + type + "] " + text);
             Application.Raise(message is Exception e ? e.GetType().Name + ": " + e.Message : text, (message as Exception)?.StackTrace ?? "", type);
         }
     }

@@ -1,0 +1,35 @@
+// The host's start, shared by Program and the tests: the config folder, the game started by the engine with one signed-in
+// player, then the plug-ins loaded by the loader before the first frame; and the player's click into the lobby.
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using RoR2;
+using RoR2.UI.MainMenu;
+using UnityEngine;
+
+namespace RiskHub.Example;
+
+public static class Host
+{
+    public static List<BaseUnityPlugin> Start(string configPath, string profileName, Assembly plugin = null)
+    {
+        Paths.ConfigPath = configPath;
+        Directory.CreateDirectory(configPath);
+        // The player's game language: German, the plug-in's own.
+        Language.currentLanguageName = "de";
+        // The game starts once per process; a later start (the next test) finds it running.
+        if (!RoR2Application.instance) GameFlow.Start();
+        GameFlow.SignIn(profileName);
+        return plugin != null ? Loader.LoadPlugins(plugin) : Loader.LoadPlugins(Loader.PluginFolder);
+    }
+
+    // The player clicks the title menu's single-player button; false while no title menu shows.
+    public static bool ClickSinglePlayer()
+    {
+        var menu = MainMenuController.instance;
+        if (!menu || menu.currentMenuScreen != menu.titleMenuScreen || !menu.singlePlayerButton.isActiveAndEnabled || !menu.singlePlayerButton.interactable) return false;
+        menu.singlePlayerButton.Press();
+        return true;
+    }
+}
