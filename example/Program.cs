@@ -12,6 +12,8 @@ using UnityEngine.SceneManagement;
 int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
 Application.logMessageReceived += (condition, stackTrace, type) =>
     System.Console.WriteLine(type == LogType.Log ? "[Unity] " + condition : $"[Unity {type}] {condition}" + (stackTrace.Length > 0 ? "\n" + stackTrace : ""));
+// The run's own code for the Artifact of Command (compound values in dialer button order); the game's dialer keeps only its hash.
+GameContent.ArtifactCodes["Command"] = new byte[] { 2, 4, 1, 1, 3, 2, 4, 4, 3 };
 Host.Start(Path.Combine(Path.GetTempPath(), "RiskHubExample", "config"), "Player");
 bool clicked = false;
 for (int frame = 0; frame < frames; frame++)

@@ -19,8 +19,9 @@ public sealed class HubAudio : MonoBehaviour
     private void Update()
     {
         var current = Plugin.Active ? Plugin.Instance.room : null;
-        // Cleanup runs only when the hub room changes, not every frame.
-        if (current == room)
+        // Cleanup runs only when the hub room changes, not every frame. References are compared,
+        // because a room destroyed by the teardown already equals null.
+        if (ReferenceEquals(current, room))
         {
             return;
         }

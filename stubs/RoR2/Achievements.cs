@@ -117,6 +117,7 @@ namespace RoR2.Achievements
             Watch(body ? body.inventory : null);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Watch(Inventory next)
         {
             if (inventory == next) return;

@@ -17,8 +17,10 @@ namespace RoR2
         private void Awake() => instance = this;
 
         // Loading registers the game's content after what was registered before the application started, then builds the rule catalog.
-        private void Start()
+        // Like the game's asynchronous load it ends on a later frame, after the plug-ins' own Start.
+        private System.Collections.IEnumerator Start()
         {
+            yield return null;
             GameContent.Register();
             RuleCatalog.Init();
             loadFinished = true;
@@ -103,6 +105,9 @@ namespace RoR2
             {
                 case "disconnect":
                     if (network) network.desiredHost = default;
+                    break;
+                case "connect":
+                    if (network) network.desiredHost = new Networking.HostDescription { hostType = Networking.HostDescription.HostType.IPv4 };
                     break;
                 case "host":
                     if (network) network.desiredHost = new Networking.HostDescription { hostType = argument == "1" ? Networking.HostDescription.HostType.Self : Networking.HostDescription.HostType.None };

@@ -1,4 +1,4 @@
-// Stand-in for RoR2's camera rig (follows its target or an override state provider, creates the HUD), the damage indicator and the ramp fog effect.
+// Stand-in for RoR2's camera rig (follows its target, kept in front of walls, or an override state provider, creates the HUD), the damage indicator and the ramp fog effect.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using RoR2.UI;
@@ -41,7 +41,9 @@ namespace RoR2
         NetworkUser _viewer;
         ICameraStateProvider overrideCam;
         CameraState blendFrom;
-        float blendDuration, blendTime;
+        float blendDuration, blendTime, pitch, yaw;
+        // Rewired look actions, in degrees per frame.
+        public const int LookHorizontal = 2, LookVertical = 3;
 
         public GameObject target { get; private set; }
         public LocalUser localUserViewer { get; private set; }
@@ -78,9 +80,21 @@ namespace RoR2
             CameraState desired = currentCameraState;
             if (target)
             {
-                Transform follow = target.transform;
-                desired.rotation = follow.rotation;
-                desired.position = follow.position + follow.rotation * followOffset;
+                // A body riding a vehicle is viewed from outside the vehicle; look input turns the view around what it follows.
+                CharacterBody body = target.GetComponent<CharacterBody>();
+                Transform follow = body && body.currentVehicle ? body.currentVehicle.transform : target.transform;
+                Rewired.Player input = localUserViewer?.inputPlayer;
+                if (input != null)
+                {
+                    yaw += input.GetAxis(LookHorizontal);
+                    pitch = Mathf.Clamp(pitch - input.GetAxis(LookVertical), -70f, 70f);
+                }
+                desired.rotation = follow.rotation * Quaternion.Euler(pitch, yaw, 0f);
+                desired.position = follow.position + desired.rotation * followOffset;
+                // World geometry between what it follows and the camera pulls the camera in front of it.
+                Vector3 back = desired.position - follow.position;
+                if (Physics.Raycast(new Ray(follow.position, back), out RaycastHit wall, back.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                    desired.position = follow.position + back.normalized * Mathf.Max(0f, wall.distance - .1f);
                 desired.fov = baseFov;
             }
             if (overrideCam != null) overrideCam.GetCameraState(this, ref desired);

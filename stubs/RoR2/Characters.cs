@@ -178,7 +178,9 @@ namespace RoR2
             if (team) team.teamIndex = teamIndex;
             bodyInstance = body;
             ApplyLoadout(body);
-            NetworkServer.Spawn(bodyObject);
+            // In a guest's game the host (outside this process) spawned the body, and it reaches the guest as the host's object.
+            if (NetworkServer.active) NetworkServer.Spawn(bodyObject);
+            else Networking.NetworkManagerSystem.SpawnFromHost(bodyObject, false);
             Run.instance.OnServerCharacterBodySpawned(body);
             return body;
         }
@@ -238,6 +240,25 @@ namespace RoR2
             if (user) user.masterObject = gameObject;
         }
 
+        // The local player's input steers the body: movement relative to the camera's heading, aim along the camera.
+        void FixedUpdate()
+        {
+            CharacterMaster owner = master;
+            CharacterBody body = owner ? owner.GetBody() : null;
+            InputBankTest bank = body ? body.inputBank : null;
+            if (!bank || !networkUser) return;
+            if (!CanSendBodyInput(networkUser, out _, out Rewired.Player player, out CameraRigController rig, out bool onlyAllowMovement))
+            {
+                bank.moveVector = Vector3.zero;
+                return;
+            }
+            Quaternion view = rig.currentCameraState.rotation;
+            Vector3 forward = Vector3.ProjectOnPlane(view * Vector3.forward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+            Vector3 move = right * player.GetAxis(0) + forward * player.GetAxis(1);
+            bank.moveVector = move.sqrMagnitude > 1f ? move.normalized : move;
+            if (!onlyAllowMovement) bank.aimDirection = view * Vector3.forward;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool CanSendBodyInput(NetworkUser networkUser, out LocalUser localUser, out Rewired.Player inputPlayer, out CameraRigController cameraRigController, out bool onlyAllowMovement)
         {
@@ -245,7 +266,7 @@ namespace RoR2
             inputPlayer = localUser != null ? localUser.inputPlayer : null;
             cameraRigController = networkUser ? networkUser.cameraRigController : null;
             onlyAllowMovement = false;
-            return localUser != null && inputPlayer != null && cameraRigController && !localUser.isUIFocused;
+            return localUser != null && inputPlayer != null && cameraRigController && cameraRigController.isControlAllowed && !localUser.isUIFocused;
         }
     }
 
@@ -291,8 +312,10 @@ namespace RoR2
             amount = Mathf.Max(0f, amount);
             health -= amount;
             var report = new DamageReport(damageInfo, this, amount);
+            Stats.StatManager.OnDamageDealt(report);
             if (health > 0f) return;
             health = 0f;
+            Stats.StatManager.OnCharacterDeath(report);
             DeathRewards rewards = GetComponent<DeathRewards>();
             if (rewards) rewards.OnKilledServer(report);
             CharacterDeathBehavior death = GetComponent<CharacterDeathBehavior>();
@@ -340,7 +363,9 @@ namespace RoR2
         public void OnKilledServer(DamageReport damageReport)
         {
             CharacterMaster killer = damageReport != null ? damageReport.attackerMaster : null;
-            if (killer) killer.money += goldReward;
+            if (!killer) return;
+            killer.money += goldReward;
+            if (TeamManager.instance) TeamManager.instance.GiveTeamExperience(killer.teamIndex, expReward);
         }
     }
 
@@ -492,7 +517,7 @@ namespace RoR2
         }
     }
 
-    // Moves its body by velocity each fixed step. There is no gravity: a body stays grounded unless it flies.
+    // Moves its body by velocity each fixed step; the body walks where its input bank's moveVector points, at its move speed. A walking body's feet follow the ground under them (up a step of at most 0.5, down any height); without ground below it keeps its height.
     public class CharacterMotor : MonoBehaviour
     {
         public Vector3 velocity;
@@ -509,8 +534,17 @@ namespace RoR2
 
         void FixedUpdate()
         {
+            CharacterBody body = GetComponent<CharacterBody>();
+            InputBankTest bank = body ? body.inputBank : null;
+            if (bank)
+            {
+                velocity.x = bank.moveVector.x * body.moveSpeed;
+                velocity.z = bank.moveVector.z * body.moveSpeed;
+            }
             if (velocity.sqrMagnitude <= 0f) return;
             Vector3 next = transform.position + velocity * Time.fixedDeltaTime;
+            if (body && !body.isFlying && Physics.Raycast(new Ray(next + Vector3.down * (body.radius - .5f), Vector3.down), out RaycastHit ground, Mathf.Infinity, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                next.y = ground.point.y + body.radius;
             var motor = Motor;
             if (motor) motor.SetPosition(next);
             else transform.position = next;
@@ -553,11 +587,42 @@ namespace RoR2
     public class InputBankTest : MonoBehaviour
     {
         public Vector3 aimDirection = Vector3.forward;
+        public Vector3 moveVector;
     }
 
+    // Holds one passenger body in place; a survivor pod lets its passenger out in front of it after releaseTime seconds.
     public class VehicleSeat : NetworkBehaviour
     {
         public bool isSurvivorPod;
+        public float releaseTime = 3f;
+        public CharacterBody currentPassengerBody { get; private set; }
+        float seatedTime;
+
+        public void AssignPassenger(GameObject bodyObject)
+        {
+            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
+            if (!body || currentPassengerBody) return;
+            currentPassengerBody = body;
+            body.currentVehicle = this;
+            seatedTime = 0f;
+        }
+
+        public void EjectPassenger()
+        {
+            CharacterBody body = currentPassengerBody;
+            currentPassengerBody = null;
+            if (!body) return;
+            body.currentVehicle = null;
+            body.transform.position = transform.position + transform.forward * 2f + (body.transform.position - body.footPosition);
+        }
+
+        void FixedUpdate()
+        {
+            if (!currentPassengerBody) return;
+            currentPassengerBody.transform.position = transform.position + (currentPassengerBody.transform.position - currentPassengerBody.footPosition);
+            seatedTime += Time.fixedDeltaTime;
+            if (isSurvivorPod && seatedTime >= releaseTime) EjectPassenger();
+        }
     }
 
     public interface IInteractable

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 
 namespace RoR2
 {
@@ -20,6 +21,7 @@ namespace RoR2
         private NetworkRuleBook networkRuleBookComponent;
         private int selectedDifficultyInternal = (int)DifficultyIndex.Normal;
         public readonly List<GameObject> uiInstances = new List<GameObject>();
+        public string startingScene;
         public float difficultyCoefficient = 1f;
         public float compensatedDifficultyCoefficient = 1f;
         public float fixedTime;
@@ -57,6 +59,7 @@ namespace RoR2
         private void Awake()
         {
             networkRuleBookComponent = GetComponent<NetworkRuleBook>();
+            DontDestroyOnLoad(gameObject);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -87,6 +90,23 @@ namespace RoR2
             runGuid = new Guid(guid);
             if (networkRuleBookComponent) OnRuleBookUpdated(networkRuleBookComponent);
             onRunStartGlobal?.Invoke(this);
+            if (!NetworkServer.active) return;
+            foreach (var user in NetworkUser.readOnlyInstancesList)
+                if (user && user.isParticipating) SetupUserCharacterMaster(user);
+            SceneManager.LoadScene(startingScene);
+        }
+
+        // The host gives each player a master of its own for the run, with the body the player chose.
+        private void SetupUserCharacterMaster(NetworkUser user)
+        {
+            var masterObject = Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/CommandoMaster"));
+            DontDestroyOnLoad(masterObject);
+            var master = masterObject.GetComponent<CharacterMaster>();
+            var bodyPrefab = BodyCatalog.GetBodyPrefab(user.bodyIndexPreference);
+            if (bodyPrefab) master.bodyPrefab = bodyPrefab;
+            NetworkServer.Spawn(masterObject);
+            masterObject.GetComponent<PlayerCharacterMasterController>().LinkToNetworkUserServer(user);
+            user.CopyLoadoutToMaster();
         }
 
         private void FixedUpdate()
@@ -224,7 +244,58 @@ namespace RoR2
             if (instance == this) instance = null;
         }
 
-        private void Start() => onStageStartGlobal?.Invoke(this);
+        // The host brings every player's body in.
+        private void Start()
+        {
+            onStageStartGlobal?.Invoke(this);
+            if (!NetworkServer.active) return;
+            int slot = 0;
+            foreach (var user in NetworkUser.readOnlyInstancesList)
+                if (user && user.master) RespawnCharacter(user.master, slot++);
+        }
+
+        // Players arrive side by side, each body riding a survivor pod until the pod lets it out.
+        private void RespawnCharacter(CharacterMaster master, int slot)
+        {
+            var position = transform.position + transform.rotation * new Vector3(4f * slot, 0f, 0f);
+            var body = master.SpawnBody(position, transform.rotation);
+            if (!body || !GameContent.survivorPodPrefab) return;
+            var pod = Instantiate(GameContent.survivorPodPrefab);
+            pod.transform.position = position;
+            pod.transform.rotation = transform.rotation;
+            NetworkServer.Spawn(pod);
+            pod.GetComponent<VehicleSeat>().AssignPassenger(body.gameObject);
+        }
+    }
+
+    // One camera rig per local user for the run, viewing that user's body.
+    public class RunCameraManager : MonoBehaviour
+    {
+        private readonly Dictionary<LocalUser, CameraRigController> rigs = new Dictionary<LocalUser, CameraRigController>();
+
+        private void Update()
+        {
+            foreach (var user in LocalUserManager.readOnlyLocalUsersList)
+            {
+                if (!user.currentNetworkUser) continue;
+                if (!rigs.TryGetValue(user, out var rig) || !rig)
+                {
+                    rig = Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/Main Camera")).GetComponent<CameraRigController>();
+                    rig.createHud = true;
+                    rig.viewer = user.currentNetworkUser;
+                    rigs[user] = rig;
+                }
+                user.currentNetworkUser.cameraRigController = rig;
+                var body = user.cachedBody;
+                rig.nextTarget = body ? body.gameObject : null;
+            }
+        }
+
+        private void OnDestroy()
+        {
+            foreach (var rig in rigs.Values)
+                if (rig) Destroy(rig.gameObject);
+        }
     }
 
     public class SceneExitController : MonoBehaviour
@@ -261,6 +332,15 @@ namespace RoR2
         }
 
         public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex < 0 || (int)teamIndex >= teamLevels.Length ? 1u : teamLevels[(int)teamIndex];
+
+        private readonly ulong[] teamExperience = new ulong[5];
+
+        public void GiveTeamExperience(TeamIndex teamIndex, ulong experience)
+        {
+            if (teamIndex >= 0 && (int)teamIndex < teamExperience.Length) teamExperience[(int)teamIndex] += experience;
+        }
+
+        public ulong GetTeamExperience(TeamIndex teamIndex) => teamIndex < 0 || (int)teamIndex >= teamExperience.Length ? 0ul : teamExperience[(int)teamIndex];
     }
 
     public class RunArtifactManager : NetworkBehaviour
@@ -279,8 +359,8 @@ namespace RoR2
     public class GlobalEventManager : MonoBehaviour
     {
         public static GlobalEventManager instance { get; private set; }
-        public float safeFallSpeed = 38f;
-        public float fallDamagePerSpeed = 0.05f;
+        public float safeFallSpeed;
+        public float fallDamagePerSpeed;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnEnable() => instance = this;
@@ -359,6 +439,9 @@ namespace RoR2
 
         public PortalDialerButtonController[] buttons = new PortalDialerButtonController[0];
         public DialedAction[] actions = new DialedAction[0];
+        public ArtifactDef openedArtifact { get; private set; }
+
+        public void OpenArtifactPortalServer(ArtifactDef artifactDef) => openedArtifact = artifactDef;
 
         // The dialed code is the buttons' digits in button order; its SHA-256 picks the action.
         public bool PerformActionServer()
@@ -384,10 +467,11 @@ namespace RoR2
 
     public class MusicTrackDef : ScriptableObject
     {
-        public bool playing { get; private set; }
+        uint playingId;
+        public bool playing => AkSoundEngine.IsPlaying(playingId);
 
-        public void Play() => playing = true;
-        public void Stop() => playing = false;
+        public void Play() => playingId = AkSoundEngine.PostEvent("Play_" + name, null);
+        public void Stop() => AkSoundEngine.StopPlayingID(playingId, 0);
     }
 
     public class MusicController : MonoBehaviour

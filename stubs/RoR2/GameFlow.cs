@@ -1,4 +1,4 @@
-// Stand-in for the game's own way from start to lobby: the application object, the scenes splash → intro → title → lobby and what each holds, and signing in a local user.
+// Stand-in for the game's own way from start to lobby: the application object, the scenes splash → intro → title → lobby → the run's stages and what each holds, and signing in a local user.
 using RoR2.UI;
 using RoR2.UI.MainMenu;
 using SurvivorMannequins;
@@ -43,6 +43,7 @@ namespace RoR2
                 case "intro": new GameObject("IntroCutscene").AddComponent<IntroCutsceneController>(); break;
                 case "title": BuildTitle(); break;
                 case "lobby": BuildLobby(); break;
+                default: if (Run.instance) BuildStage(); break;
             }
         }
 
@@ -61,6 +62,7 @@ namespace RoR2
             menu.onlineMultiplayerButtonTransition = Button(title, "Multiplayer", hover, () => PlatformSystems.lobbyManager.CreateLobby());
             menu.localMultiplayerButtonTransition = Button(title, "LocalMultiplayer", hover, () => menu.SetDesiredMenuScreen(menu.localMultiplayerMenuScreen));
             menu.splitscreenMultiplayerButtonTransition = Button(title, "Splitscreen", hover, () => menu.SetDesiredMenuScreen(menu.localMultiplayerMenuScreen));
+            HUD.Label(root, "SteamBuildIdLabel").gameObject.AddComponent<SteamBuildIdLabel>();
             root.SetActive(true);
         }
 
@@ -85,7 +87,16 @@ namespace RoR2
             select.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             select.AddComponent<CharacterSelectController>();
             for (int i = 1; i <= 4; i++) new GameObject("SurvivorMannequinSlot" + i).AddComponent<SurvivorMannequinSlotController>();
+            new GameObject("AmbientSound").AddComponent<AkAmbient>().eventName = "Play_lobby_ambience";
+            MusicController.Instance.currentTrack = GameContent.lobbyMusic;
             if (NetworkServer.active) NetworkServer.Spawn(Object.Instantiate(GameContent.preGameControllerPrefab));
+            else if (NetworkClient.active) Networking.NetworkManagerSystem.SpawnFromHost(Object.Instantiate(GameContent.preGameControllerPrefab), false);
+        }
+
+        // A scene loaded during a run is a stage: the host spawns its stage object.
+        static void BuildStage()
+        {
+            if (NetworkServer.active) NetworkServer.Spawn(new GameObject("Stage", typeof(NetworkIdentity)).AddComponent<Stage>().gameObject);
         }
     }
 }

@@ -41,13 +41,20 @@ namespace RoR2
                 if (controller) Destroy(controller.gameObject);
         }
 
+        // The host gives every player a rule vote controller; in a guest's game it arrives as the host's object.
         private void Update()
         {
-            if (!NetworkServer.active) return;
             foreach (var user in NetworkUser.readOnlyInstancesList)
                 if (user && !PreGameRuleVoteController.FindForUser(user)) PreGameRuleVoteController.CreateForNetworkUserServer(user);
+            if (!NetworkServer.active) return;
             RecalculateModifierAvailability();
             UpdateGameVotes();
+        }
+
+        // The launch goes on the server's fixed step.
+        private void FixedUpdate()
+        {
+            if (!NetworkServer.active) return;
             if (pregameState == PregameState.Idle && EveryoneReady()) StartLaunch();
             else if (pregameState == PregameState.Launching) StartRun();
         }
@@ -188,6 +195,26 @@ namespace RoR2
 
         internal static readonly List<PreGameRuleVoteController> instancesList = new List<PreGameRuleVoteController>();
         public static event Action onVotesUpdated;
+        public const short VotesMsgType = 60;
+
+        // A guest's votes on their way to the host: one byte a rule, 0 for no vote, else the choice's local index + 1.
+        public class VotesMessage : MessageBase
+        {
+            public NetworkInstanceId controller;
+            public byte[] votes;
+
+            public override void Serialize(NetworkWriter writer)
+            {
+                writer.Write(controller);
+                writer.WriteBytesFull(votes);
+            }
+
+            public override void Deserialize(NetworkReader reader)
+            {
+                controller = reader.ReadNetworkId();
+                votes = reader.ReadBytesAndSize() ?? new byte[0];
+            }
+        }
 
         public NetworkUser networkUser;
         private Vote[] votes = new Vote[0];
@@ -205,7 +232,8 @@ namespace RoR2
         {
             var controller = new GameObject("PreGameRuleVoteController", typeof(NetworkIdentity)).AddComponent<PreGameRuleVoteController>();
             controller.networkUser = networkUser;
-            NetworkServer.Spawn(controller.gameObject);
+            if (NetworkServer.active) NetworkServer.Spawn(controller.gameObject);
+            else Networking.NetworkManagerSystem.SpawnFromHost(controller.gameObject, false);
             return controller;
         }
 
@@ -237,10 +265,16 @@ namespace RoR2
             ClientTransmitVotesToServer();
         }
 
-        // The server takes the votes over and tells everyone that they changed.
+        // The server takes the votes over and tells everyone that they changed; a guest's client sends them to the host.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ClientTransmitVotesToServer()
         {
+            if (!NetworkServer.active)
+            {
+                var client = NetworkManager.singleton ? NetworkManager.singleton.client : null;
+                client?.Send(VotesMsgType, new VotesMessage { controller = netId, votes = Array.ConvertAll(votes, vote => (byte)(vote.choiceValue + 1)) });
+                return;
+            }
             receivedVotes = (Vote[])votes.Clone();
             onVotesUpdated?.Invoke();
         }
@@ -313,8 +347,16 @@ namespace RoR2
 
         public override bool isInLobby => inLobby;
         public override bool CanInvite() => inLobby;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OpenInviteOverlay() => inviteOverlaysOpened++;
         public override void CreateLobby() => inLobby = true;
+
+        // A person accepts an invite: he joins the lobby and his game connects to its host.
+        public void JoinLobby()
+        {
+            inLobby = true;
+            Console.instance.SubmitCmd(null, "connect", false);
+        }
         public override void LeaveLobby() => inLobby = false;
         public override int GetLobbyMemberCount() => inLobby ? Math.Max(1, NetworkUser.readOnlyInstancesList.Count) : 0;
     }
@@ -338,6 +380,7 @@ namespace RoR2
             {
                 pauseScreenInstance = new GameObject("PauseScreen");
                 pauseScreenInstance.AddComponent<RoR2.UI.PauseScreenController>();
+                pauseScreenInstance.AddComponent<PauseStopController>();
             }
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game's network manager: the wanted host (started and stopped to match, with the lobby or title scene), a network user per player of each connection, kicking clients and a client being kicked.
+// Stand-in for the game's network manager: the wanted host (hosting or joining one as a guest, started and stopped to match, with the lobby or title scene), a network user per player of each connection, kicking clients and a client being kicked.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -56,12 +56,13 @@ namespace RoR2.Networking
         public HostDescription desiredHost;
         public BaseKickReason lastKickReason { get; private set; }
 
-        // The console's "host 1" and "disconnect" only change the wanted host; here the session follows it.
+        // The console's "host 1", "connect" and "disconnect" only change the wanted host; here the session follows it.
         private void Update()
         {
             if (desiredHost.hostType == HostDescription.HostType.Self && !NetworkServer.active) StartHost();
             else if (desiredHost.hostType == HostDescription.HostType.None && NetworkServer.active) StopHost();
             else if (desiredHost.hostType == HostDescription.HostType.None && NetworkClient.active) StopClient();
+            else if (desiredHost.hostType == HostDescription.HostType.IPv4 && !NetworkClient.active) StartClient();
         }
 
         // The host goes to the lobby scene; stopping goes back to the title.
@@ -77,6 +78,14 @@ namespace RoR2.Networking
         {
             desiredHost = default;
             base.StopHost();
+        }
+
+        // Leaving a session, hosted or joined, goes back to the title.
+        public override void StopClient()
+        {
+            if (client == null) return;
+            desiredHost = default;
+            base.StopClient();
             SceneManager.LoadScene("title");
         }
 
@@ -93,11 +102,20 @@ namespace RoR2.Networking
 
         private static void AddNetworkUser(NetworkConnection conn, LocalUser localUser, short playerControllerId)
         {
+            NetworkServer.AddPlayerForConnection(conn, NewNetworkUser(localUser), playerControllerId);
+        }
+
+        private static GameObject NewNetworkUser(LocalUser localUser)
+        {
             var userObject = new GameObject("NetworkUser", typeof(NetworkIdentity));
             userObject.AddComponent<NetworkUser>().localUser = localUser;
             Object.DontDestroyOnLoad(userObject);
-            NetworkServer.AddPlayerForConnection(conn, userObject, playerControllerId);
+            return userObject;
         }
+
+        // In a guest's game (the host is outside this process): an object the host spawned, under the host's next netId.
+        internal static void SpawnFromHost(GameObject obj, bool isLocalPlayer) => ClientScene.Spawn(obj, new NetworkInstanceId(++hostNetIds), isLocalPlayer);
+        private static uint hostNetIds;
 
         public override NetworkClient StartClient()
         {
@@ -109,6 +127,10 @@ namespace RoR2.Networking
         {
             client.RegisterHandler(KickMsgType, HandleKick);
             client.RegisterHandler(Chat.BroadcastChatMsgType, Chat.HandleBroadcastChat);
+            if (NetworkServer.active) return;
+            // A guest joins the host's lobby: the host spawns a network user for each of his local users.
+            foreach (var localUser in LocalUserManager.readOnlyLocalUsersList) SpawnFromHost(NewNetworkUser(localUser), true);
+            SceneManager.LoadScene("lobby");
         }
 
         // The kicked client gets the reason, then the server drops the connection.

@@ -1,4 +1,4 @@
-// Stand-in for Rewired as RoR2 uses it: a player's action buttons (pressed and released by the host), its controllers and their element maps.
+// Stand-in for Rewired as RoR2 uses it: a player's action buttons and axes (pressed, released and held by the host), its controllers and their element maps.
 using System.Collections.Generic;
 
 namespace Rewired
@@ -64,6 +64,7 @@ namespace Rewired
         public readonly ControllerHelper controllers;
         readonly HashSet<int> held = new HashSet<int>();
         readonly Dictionary<int, int> downFrame = new Dictionary<int, int>();
+        readonly Dictionary<int, float> axes = new Dictionary<int, float>();
 
         public Player(int id, string name)
         {
@@ -87,6 +88,16 @@ namespace Rewired
         {
             held.Remove(actionId);
             downFrame.Remove(actionId);
+        }
+
+        // Axis actions: 0/1 move right/forward (-1..1, relative to the camera), 2/3 look right/up (degrees this frame).
+        public float GetAxis(int actionId) => axes.TryGetValue(actionId, out float value) ? value : 0f;
+
+        // Host input: holds an axis action at a value until it is set again.
+        public void SetAxis(int actionId, float value, Controller source = null)
+        {
+            axes[actionId] = value;
+            controllers.MarkActive(source ?? controllers.Keyboard);
         }
 
         static void Bind(Controller controller)

@@ -50,7 +50,7 @@ namespace RoR2
         public static readonly ReadOnlyCollection<string> readOnlyLog = log.AsReadOnly();
         public static event Action onChatChanged;
 
-        private class BroadcastChatMessage : MessageBase
+        public class BroadcastChatMessage : MessageBase
         {
             public ChatMessageBase chatMessage;
 

@@ -106,17 +106,29 @@ namespace RoR2
 
         public void SetSurvivorPreferenceClient(SurvivorDef survivorDef)
         {
-            if (!survivorDef || !survivorDef.bodyPrefab) return;
-            var index = BodyCatalog.FindBodyIndex(survivorDef.bodyPrefab);
-            if (index == bodyIndexPreference) return;
-            bodyIndexPreference = index;
+            if (survivorDef && survivorDef.bodyPrefab) CallCmdSetBodyPreference(BodyCatalog.FindBodyIndex(survivorDef.bodyPrefab));
+        }
+
+        // On the server: the user's body preference, announced when it changes.
+        private void CallCmdSetBodyPreference(BodyIndex newBodyIndexPreference)
+        {
+            if (newBodyIndexPreference == bodyIndexPreference) return;
+            bodyIndexPreference = newBodyIndexPreference;
             onNetworkUserBodyPreferenceChanged?.Invoke(this);
         }
 
         private void PullLoadoutFromUserProfile()
         {
             if (localUser?.userProfile == null) return;
-            localUser.userProfile.CopyLoadout(networkLoadout);
+            var loadout = new Loadout();
+            localUser.userProfile.CopyLoadout(loadout);
+            CallCmdSetLoadout(loadout);
+        }
+
+        // On the server: the user's loadout, announced to all.
+        private void CallCmdSetLoadout(Loadout loadout)
+        {
+            loadout.Copy(networkLoadout);
             onLoadoutChangedGlobal?.Invoke(this);
         }
 
@@ -165,10 +177,14 @@ namespace RoR2
             return !unlockableDef || statSheet.HasUnlockable(unlockableDef.index);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void GrantUnlockable(UnlockableDef unlockableDef)
         {
             if (unlockableDef && statSheet.AddUnlockable(unlockableDef.index)) RequestEventualSave();
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddUnlockToken(string unlockableName) => GrantUnlockable(UnlockableCatalog.GetUnlockableDef(unlockableName));
 
         public void RevokeUnlockable(UnlockableDef unlockableDef)
         {
@@ -177,6 +193,7 @@ namespace RoR2
 
         public bool HasAchievement(string achievementName) => achievementsList.Contains(achievementName);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddAchievement(string achievementName, bool isExternal)
         {
             if (HasAchievement(achievementName)) return;

@@ -3,10 +3,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RiskHub.Example;
 using RoR2;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace RiskHub.Tests;
@@ -48,6 +51,118 @@ public sealed class TestGame : IDisposable
         Assert.True(StepUntil(Host.ClickSinglePlayer), "the title menu never showed");
         Assert.True(StepUntil(() => Plugin.room && Plugin.Camera && User.cachedBody), "the hub was not built: " + string.Join(" | ", Errors));
         return this;
+    }
+
+    public Station Station(StationKind kind) => Plugin.room.Stations.Find(s => s.Kind == kind);
+
+    // The player holds the movement input toward the point (relative to the camera, as he sees it) until his feet are there.
+    public void WalkTo(Vector3 point, int frames = 1200)
+    {
+        var input = User.inputPlayer;
+        try
+        {
+            for (int i = 0; ; i++)
+            {
+                // A body being respawned is waited for.
+                var body = User.cachedBody;
+                Vector3 to = body ? Vector3.ProjectOnPlane(point - body.footPosition, Vector3.up) : Vector3.one;
+                if (to.magnitude < .05f) return;
+                Assert.True(i < frames, $"the body at {(body ? body.footPosition : "none")} did not reach {point}");
+                if (!body) { Step(); continue; }
+                Quaternion view = Plugin.Camera.currentCameraState.rotation;
+                Vector3 forward = Vector3.ProjectOnPlane(view * Vector3.forward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+                // The last step is slowed so it ends on the point.
+                Vector3 move = to / Mathf.Max(to.magnitude, body.moveSpeed * Time.fixedDeltaTime);
+                input.SetAxis(0, Vector3.Dot(move, right));
+                input.SetAxis(1, Vector3.Dot(move, forward));
+                Step();
+            }
+        }
+        finally { input.SetAxis(0, 0f); input.SetAxis(1, 0f); }
+    }
+
+    // Walks to 1.5 units in front of the station's screen, or onto the station's point where that is nearer to another station.
+    // A straight way over the launch platform, which would ready the player, goes around it along the spawn's row (z = -15).
+    public Station WalkTo(StationKind kind)
+    {
+        var station = Station(kind);
+        Vector3 front = station.Position - Vector3.ProjectOnPlane(station.Display.forward, Vector3.up).normalized * 1.5f;
+        Vector3 target = Plugin.room.Closest(front) == station ? front : station.Position, from = User.cachedBody.footPosition, lane = Plugin.Origin + HubLayout.SpawnPoint;
+        for (float t = 0f; t <= 1f; t += .01f)
+        {
+            Vector3 q = Vector3.Lerp(from, target, t) - Plugin.Origin - HubWorld.PlatformCenter;
+            if (Mathf.Abs(q.x) > 8.5f || Mathf.Abs(q.z) > 5.5f) continue;
+            WalkTo(new Vector3(from.x, 0f, lane.z));
+            WalkTo(new Vector3(target.x, 0f, lane.z));
+            break;
+        }
+        WalkTo(target);
+        return station;
+    }
+
+    // The player turns the camera with the look input until it faces the point horizontally.
+    public void AimAt(Vector3 point)
+    {
+        static float Yaw(Vector3 v) => MathF.Atan2(v.x, v.z) * 180f / MathF.PI;
+        float turn = Yaw(point - User.cachedBody.corePosition) - Yaw(Plugin.Camera.currentCameraState.rotation * Vector3.forward);
+        User.inputPlayer.SetAxis(2, (turn + 540f) % 360f - 180f);
+        Step();
+        User.inputPlayer.SetAxis(2, 0f);
+        Step();
+    }
+
+    // The player presses interact (Rewired action 5) for one frame.
+    public void Interact()
+    {
+        User.inputPlayer.Press(5);
+        Step();
+        User.inputPlayer.Release(5);
+    }
+
+    public void Escape()
+    {
+        EngineLoop.PressKey(KeyCode.Escape);
+        Step();
+        EngineLoop.ReleaseKey(KeyCode.Escape);
+    }
+
+    // Walks to the station and interacts: its panel opens.
+    public HubMonitor Open(StationKind kind)
+    {
+        WalkTo(kind);
+        Interact();
+        Assert.True(Plugin.panels.IsOpen && Plugin.panels.CurrentStation == kind, kind + " did not open");
+        return Plugin.panels.GetMonitor(kind);
+    }
+
+    // The HUD's context prompt as the player sees it (glyph, then description), or "" when hidden.
+    public string Prompt
+    {
+        get
+        {
+            var context = Plugin.Camera && Plugin.Camera.hud ? Plugin.Camera.hud.contextManager : null;
+            return context && context.contextDisplay.activeInHierarchy ? context.glyphTMP.text + " " + context.descriptionTMP.text : "";
+        }
+    }
+
+    // The player clicks the button showing this label (or named so) on a canvas that takes clicks: shown, with an enabled
+    // GraphicRaycaster and no CanvasGroup above that lets raycasts through. Fails unless exactly one such button is there.
+    public void Click(string label)
+    {
+        var found = UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b.IsActive() && b.IsInteractable() && TakesClicks(b.transform) &&
+            (b.name == label || b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label))).ToList();
+        Assert.True(found.Count == 1, $"{found.Count} clickable buttons \"{label}\"");
+        found[0].Press();
+    }
+
+    static bool TakesClicks(Transform t)
+    {
+        var canvas = t.GetComponentInParent<Canvas>();
+        canvas = canvas ? canvas.rootCanvas : null;
+        var raycaster = canvas ? canvas.GetComponent<GraphicRaycaster>() : null;
+        if (!canvas || !canvas.enabled || !raycaster || !raycaster.enabled) return false;
+        for (; t; t = t.parent) if (t.GetComponent<CanvasGroup>() is { } group && !group.blocksRaycasts) return false;
+        return true;
     }
 
     // The session ends and the player leaves the platform lobby; the loader's object with the plug-in goes, the player signs out.
