@@ -12,7 +12,8 @@ namespace RiskHub.Example;
 
 public static class Host
 {
-    public static List<BaseUnityPlugin> Start(string configPath, string profileName, Assembly plugin = null)
+    // with names other plug-ins' stand-ins (stubs/Mods) that the loader loads before the plug-in.
+    public static List<BaseUnityPlugin> Start(string configPath, string profileName, Assembly plugin = null, params string[] with)
     {
         Paths.ConfigPath = configPath;
         Directory.CreateDirectory(configPath);
@@ -21,6 +22,7 @@ public static class Host
         // The game starts once per process; a later start (the next test) finds it running.
         if (!RoR2Application.instance) GameFlow.Start();
         GameFlow.SignIn(profileName);
+        if (with.Length > 0) Loader.LoadPlugins(Loader.ModFolder, with);
         return plugin != null ? Loader.LoadPlugins(plugin) : Loader.LoadPlugins(Loader.PluginFolder);
     }
 

@@ -16,16 +16,19 @@ public static class Loader
     static GameObject manager;
 
     public static string PluginFolder => Path.Combine(AppContext.BaseDirectory, "plugins");
+    // The stand-ins of other plug-ins (stubs/Mods), loaded only by name when a run asks for them.
+    public static string ModFolder => Path.Combine(AppContext.BaseDirectory, "mods");
 
-    public static List<BaseUnityPlugin> LoadPlugins(string folder)
+    // Only the plug-ins whose BepInPlugin name is in names, when names are given.
+    public static List<BaseUnityPlugin> LoadPlugins(string folder, ICollection<string> names = null)
     {
         var loaded = new List<BaseUnityPlugin>();
         foreach (string path in Directory.GetFiles(folder, "*.dll"))
-            loaded.AddRange(LoadPlugins(Assembly.LoadFrom(path)));
+            loaded.AddRange(LoadPlugins(Assembly.LoadFrom(path), names));
         return loaded;
     }
 
-    public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
+    public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly, ICollection<string> names = null)
     {
         if (!manager)
         {
@@ -36,7 +39,7 @@ public static class Loader
         foreach (Type type in assembly.GetTypes())
         {
             var metadata = type.GetCustomAttribute<BepInPlugin>();
-            if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
+            if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type) || (names != null && !names.Contains(metadata.Name))) continue;
             var info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
             Chainloader.PluginInfos[metadata.GUID] = info;
             info.Instance = (BaseUnityPlugin)manager.AddComponent(type);

@@ -9,12 +9,18 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 
-int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
+// Arguments: the number of frames, and "--with NAME" for each other plug-in's stand-in (stubs/Mods: LobbyVotesSaveRedux,
+// QuickRestart, LookingGlass, FirstPerson, CommandQueue) to load before the plug-in.
+int frames = 600;
+var with = new System.Collections.Generic.List<string>();
+for (int i = 0; i < args.Length; i++)
+    if (args[i] == "--with") with.Add(args[++i]);
+    else frames = int.Parse(args[i]);
 Application.logMessageReceived += (condition, stackTrace, type) =>
     System.Console.WriteLine(type == LogType.Log ? "[Unity] " + condition : $"[Unity {type}] {condition}" + (stackTrace.Length > 0 ? "\n" + stackTrace : ""));
 // The run's own code for the Artifact of Command (compound values in dialer button order); the game's dialer keeps only its hash.
 GameContent.ArtifactCodes["Command"] = new byte[] { 2, 4, 1, 1, 3, 2, 4, 4, 3 };
-Host.Start(Path.Combine(Path.GetTempPath(), "RiskHubExample", "config"), "Player");
+Host.Start(Path.Combine(Path.GetTempPath(), "RiskHubExample", "config"), "Player", null, with.ToArray());
 bool clicked = false;
 for (int frame = 0; frame < frames; frame++)
 {

@@ -27,7 +27,11 @@ namespace RoR2
             onLoad?.Invoke();
         }
 
-        private void Update() => onUpdate?.Invoke();
+        private void Update()
+        {
+            PauseManager.Update();
+            onUpdate?.Invoke();
+        }
     }
 
     public class SplashScreenController : MonoBehaviour

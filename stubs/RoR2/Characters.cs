@@ -136,7 +136,7 @@ namespace RoR2
         public uint money;
         public Loadout loadout = new Loadout();
         public float lifeStopwatch;
-        bool lifeStopwatchRunning;
+        bool lifeStopwatchRunning, bodyDied;
         CharacterBody bodyInstance;
 
         public Inventory inventory => GetComponent<Inventory>();
@@ -177,6 +177,7 @@ namespace RoR2
             TeamComponent team = body.teamComponent;
             if (team) team.teamIndex = teamIndex;
             bodyInstance = body;
+            bodyDied = false;
             ApplyLoadout(body);
             // In a guest's game the host (outside this process) spawned the body, and it reaches the guest as the host's object.
             if (NetworkServer.active) NetworkServer.Spawn(bodyObject);
@@ -204,6 +205,11 @@ namespace RoR2
             DestroyBody();
             return SpawnBody(footPosition, rotation);
         }
+
+        // There are no extra lives: a master whose body died stays dead until it gets a new body.
+        public bool IsDeadAndOutOfLivesServer() => bodyDied;
+
+        public void OnBodyDeath() => bodyDied = true;
 
         public void DestroyBody()
         {
@@ -257,6 +263,9 @@ namespace RoR2
             Vector3 move = right * player.GetAxis(0) + forward * player.GetAxis(1);
             bank.moveVector = move.sqrMagnitude > 1f ? move.normalized : move;
             if (!onlyAllowMovement) bank.aimDirection = view * Vector3.forward;
+            // The interact action (5) uses what is within the body's reach.
+            Interactor interactor = body.GetComponent<Interactor>();
+            if (!onlyAllowMovement && player.GetButtonDown(5) && interactor) interactor.AttemptInteraction(interactor.FindBestInteractableObject());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -315,6 +324,7 @@ namespace RoR2
             Stats.StatManager.OnDamageDealt(report);
             if (health > 0f) return;
             health = 0f;
+            if (owner && owner.master) owner.master.OnBodyDeath();
             Stats.StatManager.OnCharacterDeath(report);
             DeathRewards rewards = GetComponent<DeathRewards>();
             if (rewards) rewards.OnKilledServer(report);
@@ -632,6 +642,21 @@ namespace RoR2
 
     public class Interactor : MonoBehaviour
     {
+        public float maxInteractionDistance = 3f;
+
+        // The nearest enabled interactable within reach, or null.
+        public GameObject FindBestInteractableObject()
+        {
+            GameObject best = null;
+            float bestDistance = maxInteractionDistance * maxInteractionDistance;
+            foreach (MonoBehaviour behaviour in FindObjectsOfType<MonoBehaviour>())
+            {
+                float distance = (behaviour.transform.position - transform.position).sqrMagnitude;
+                if (behaviour is IInteractable && behaviour.enabled && distance <= bestDistance) (best, bestDistance) = (behaviour.gameObject, distance);
+            }
+            return best;
+        }
+
         public void AttemptInteraction(GameObject interactableObject)
         {
             if (!interactableObject) return;

@@ -24,6 +24,7 @@ namespace RoR2
         public string startingScene;
         public float difficultyCoefficient = 1f;
         public float compensatedDifficultyCoefficient = 1f;
+        public float ambientLevel = 1f;
         public float fixedTime;
         public int stageClearCount;
         public int serverBodiesSpawned;
@@ -39,7 +40,7 @@ namespace RoR2
         public readonly List<PickupIndex> availableTier2DropList = new List<PickupIndex>();
         public readonly List<PickupIndex> availableTier3DropList = new List<PickupIndex>();
         public readonly List<PickupIndex> availableEquipmentDropList = new List<PickupIndex>();
-        private bool gameOver;
+        private bool gameOver, hostsStages;
 
         public RuleBook ruleBook => networkRuleBookComponent ? networkRuleBookComponent.ruleBook : null;
         public DifficultyIndex selectedDifficulty => (DifficultyIndex)selectedDifficultyInternal;
@@ -93,6 +94,7 @@ namespace RoR2
             if (!NetworkServer.active) return;
             foreach (var user in NetworkUser.readOnlyInstancesList)
                 if (user && user.isParticipating) SetupUserCharacterMaster(user);
+            hostsStages = true;
             SceneManager.LoadScene(startingScene);
         }
 
@@ -113,12 +115,28 @@ namespace RoR2
         {
             fixedTime += Time.fixedDeltaTime;
             RecalculateDifficultyCoefficentInternal();
+            if (NetworkServer.active && !gameOver && PlayersDead()) BeginGameOver(GameContent.standardLoss);
+        }
+
+        // The team has lost once every participating player's master is dead.
+        private bool PlayersDead()
+        {
+            int dead = 0;
+            foreach (var user in NetworkUser.readOnlyInstancesList)
+            {
+                if (!user || !user.isParticipating) continue;
+                if (!user.master || !user.master.IsDeadAndOutOfLivesServer()) return false;
+                dead++;
+            }
+            return dead > 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnDestroy()
         {
             onRunDestroyGlobal?.Invoke(this);
+            // A run the host ended, with or without game over, takes the session back to the lobby.
+            if (hostsStages && NetworkServer.active) SceneManager.LoadScene("lobby");
             ItemMask.Return(availableItems);
             ItemMask.Return(expansionLockedItems);
             EquipmentMask.Return(availableEquipment);
@@ -178,6 +196,9 @@ namespace RoR2
             float stages = Mathf.Pow(1.15f, stageClearCount);
             difficultyCoefficient = (0.7f + 0.3f * players + perMinute * minutes) * stages;
             compensatedDifficultyCoefficient = difficultyCoefficient;
+            // The monsters' level grows with the difficulty, up to the ambient level cap.
+            ambientLevel = Mathf.Min(1f + Mathf.Max(0f, difficultyCoefficient - 1f) / 0.33f, ambientLevelCap);
+            if (NetworkServer.active && TeamManager.instance) TeamManager.instance.SetTeamLevel(TeamIndex.Monster, (uint)ambientLevel);
         }
 
         public void OnServerCharacterBodySpawned(CharacterBody characterBody)
@@ -190,6 +211,22 @@ namespace RoR2
             if (gameOver) return;
             gameOver = true;
             onClientGameOverGlobal?.Invoke(this, RunReport.Generate(this, gameEndingDef));
+            ShowGameEndReport();
+        }
+
+        // The game over screen: its continue button ends the run on the host and takes the session back to the lobby.
+        private void ShowGameEndReport()
+        {
+            var panel = new GameObject("GameEndReportPanel", typeof(RectTransform));
+            panel.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            panel.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+            var button = UI.HUD.Child(panel, "ContinueButton").AddComponent<UI.HGButton>();
+            button.onClick.AddListener(() =>
+            {
+                if (!NetworkServer.active) return;
+                NetworkServer.Destroy(gameObject);
+                SceneManager.LoadScene("lobby");
+            });
         }
     }
 
@@ -308,6 +345,7 @@ namespace RoR2
             if (isExiting) return;
             isExiting = true;
             onBeginExit?.Invoke(this);
+            if (NetworkServer.active && Run.instance) SceneManager.LoadScene("stage" + (Run.instance.stageClearCount + 1));
         }
     }
 
@@ -324,11 +362,18 @@ namespace RoR2
             if (instance == this) instance = null;
         }
 
+        // No team levels past the natural cap; the team's bodies take a changed level.
+        public const uint naturalLevelCap = 99;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
         {
             if (teamIndex < 0 || (int)teamIndex >= teamLevels.Length) return;
-            teamLevels[(int)teamIndex] = newLevel;
+            uint level = Math.Min(newLevel, naturalLevelCap);
+            if (teamLevels[(int)teamIndex] == level) return;
+            teamLevels[(int)teamIndex] = level;
+            foreach (var member in TeamComponent.GetTeamMembers(teamIndex))
+                if (member.body) member.body.OnTeamLevelChanged();
         }
 
         public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex < 0 || (int)teamIndex >= teamLevels.Length ? 1u : teamLevels[(int)teamIndex];
@@ -382,14 +427,33 @@ namespace RoR2
         }
     }
 
-    public class TeleporterInteraction : NetworkBehaviour
+    // A player starts the teleporter event: the boss director brings in the boss, and the holdout zone starts charging.
+    public class TeleporterInteraction : NetworkBehaviour, IInteractable
     {
         public readonly List<GameObject> bossMasterObjects = new List<GameObject>();
+        public CombatDirector bossDirector;
+        public HoldoutZoneController holdoutZoneController;
 
+        void Awake()
+        {
+            if (bossDirector) bossDirector.onSpawnedServer += OnBossDirectorSpawnedMonsterServer;
+        }
+
+        public void OnInteractionBegin(Interactor activator)
+        {
+            if (!NetworkServer.active || holdoutZoneController.enabled) return;
+            holdoutZoneController.enabled = true;
+            if (bossDirector) bossDirector.Spawn(transform.position + transform.forward * 8f);
+        }
+
+        // The boss group takes the spawned monster in: its body counts as a boss.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnBossDirectorSpawnedMonsterServer(GameObject masterObject)
         {
-            if (masterObject) bossMasterObjects.Add(masterObject);
+            if (!masterObject) return;
+            bossMasterObjects.Add(masterObject);
+            var body = masterObject.GetComponent<CharacterMaster>().GetBody();
+            if (body) body.isBoss = true;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's own content, registered once while the game loads: Commando and its master, a few more survivors with their skills and skins, the camera rig, the training enemies, a few items, equipment and artifacts (with the artifact portal's dialer), the difficulties' names, the lobby, the game mode and its survivor pod.
+// Stand-in for the game's own content, registered once while the game loads: Commando and its master, a few more survivors with their skills and skins, the camera rig, the training enemies, a few items, equipment and artifacts (with the artifact portal's dialer), the difficulties' names, the lobby, the game mode, its survivor pod and command cube, the run's loss ending.
 using System.Collections.Generic;
 using RoR2.CharacterAI;
 using RoR2.PostProcessing;
@@ -13,8 +13,10 @@ namespace RoR2
     public static class GameContent
     {
         static readonly string[] TrainingBodies = { "BeetleBody", "LemurianBody", "WispBody", "GolemBody", "BeetleGuardBody", "ImpBody", "BeetleQueen2Body", "TitanBody", "VagrantBody", "ClayBossBody", "ImpBossBody", "BrotherBody" };
-        internal static GameObject preGameControllerPrefab, survivorPodPrefab;
+        internal static GameObject preGameControllerPrefab, survivorPodPrefab, commandCubePrefab, teleporterPrefab;
+        internal static Material stageSkybox, skyDomeMaterial;
         internal static MusicTrackDef lobbyMusic;
+        internal static GameEndingDef standardLoss;
         // The artifact codes a run or test chooses before the game loads: artifact name -> 9 compound values in button order. The dialer keeps only their hashes.
         public static readonly Dictionary<string, byte[]> ArtifactCodes = new Dictionary<string, byte[]>();
         static bool registered;
@@ -70,6 +72,8 @@ namespace RoR2
                 ArtifactCatalog.Register(artifact);
             }
             foreach (var (token, text) in new[] { ("DIFFICULTY_EASY_NAME", "Drizzle"), ("DIFFICULTY_NORMAL_NAME", "Rainstorm"), ("DIFFICULTY_HARD_NAME", "Monsoon") }) Token(en, token, text);
+            Token(en, "PAUSE_RESUME", "Resume");
+            Token(en, "PAUSE_QUIT_TO_MENU", "Quit to Menu");
             for (int level = 1; level <= 8; level++) Token(en, "ECLIPSE_" + level + "_NAME", "Eclipse (" + level + ")");
             PortalDialer();
 
@@ -102,6 +106,7 @@ namespace RoR2
                 (rewards.expReward, rewards.goldReward) = (20, 10);
                 if (name == "BeetleBody") Master("BeetleMaster", body, TeamIndex.Monster).AddComponent<BaseAI>();
             }
+            Stage(BodyCatalog.FindBodyPrefab("TitanBody"));
 
             var rig = EngineLoop.CreatePrefab("Main Camera");
             var rigController = rig.AddComponent<CameraRigController>();
@@ -118,6 +123,7 @@ namespace RoR2
             LegacyResourcesAPI.Register("Materials/matHuntressFlashBright", new Material(Shader.Find("Standard")) { name = "matHuntressFlashBright" });
             Addressables.Register("RoR2/DLC1/Elites/EliteVoid/matEliteVoidOverlay.mat", new Material(Shader.Find("Standard")) { name = "matEliteVoidOverlay" });
 
+            standardLoss = Def<GameEndingDef>("StandardLoss");
             var classicRunPrefab = EngineLoop.CreatePrefab("ClassicRun");
             foreach (var type in new[] { typeof(NetworkIdentity), typeof(NetworkRuleBook), typeof(Run), typeof(TeamManager), typeof(RunArtifactManager), typeof(GlobalEventManager), typeof(RunCameraManager) })
                 classicRunPrefab.AddComponent(type);
@@ -127,6 +133,10 @@ namespace RoR2
             survivorPodPrefab = EngineLoop.CreatePrefab("SurvivorPod");
             survivorPodPrefab.AddComponent<NetworkIdentity>();
             survivorPodPrefab.AddComponent<VehicleSeat>().isSurvivorPod = true;
+            // What an item drop becomes under the Artifact of Command: a picker offering a choice of items.
+            commandCubePrefab = EngineLoop.CreatePrefab("CommandCube");
+            foreach (var type in new[] { typeof(NetworkIdentity), typeof(NetworkUIPromptController), typeof(PickupPickerController) })
+                commandCubePrefab.AddComponent(type);
             preGameControllerPrefab = EngineLoop.CreatePrefab("PreGameController");
             foreach (var type in new[] { typeof(NetworkIdentity), typeof(NetworkRuleBook), typeof(VoteController), typeof(PreGameController) })
                 preGameControllerPrefab.AddComponent(type);
@@ -137,6 +147,27 @@ namespace RoR2
             // The character select's ready vote is cast once: neither withdrawn nor changed.
             var readyVote = preGameControllerPrefab.GetComponent<VoteController>();
             (readyVote.canRevokeVote, readyVote.canChangeVote) = (false, false);
+        }
+
+        // What a stage holds: its look (a procedural skybox, a sky dome, the fog colour set in GameFlow) and its teleporter, a holdout
+        // zone that charges once a player starts it and a boss director that brings in a Stone Titan (a model of 5×8×3 units).
+        static void Stage(GameObject titanBody)
+        {
+            stageSkybox = new Material(Shader.Find("Skybox/Procedural")) { name = "matSkybox1" };
+            stageSkybox.SetColor("_SkyTint", new Color(0.5f, 0.55f, 0.6f));
+            stageSkybox.SetColor("_GroundColor", new Color(0.37f, 0.35f, 0.34f));
+            skyDomeMaterial = new Material(Shader.Find("Standard")) { name = "matSkyDome", color = new Color(0.55f, 0.7f, 0.9f) };
+            var model = Child(titanBody, "mdlTitan");
+            model.AddComponent<CharacterModel>();
+            Child(model, "TitanMesh").AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "TitanMesh", bounds = new Bounds(new Vector3(0f, 4f, 0f), new Vector3(5f, 8f, 3f)) };
+            titanBody.AddComponent<ModelLocator>().modelTransform = model.transform;
+            teleporterPrefab = EngineLoop.CreatePrefab("Teleporter1");
+            teleporterPrefab.AddComponent<NetworkIdentity>();
+            var teleporter = teleporterPrefab.AddComponent<TeleporterInteraction>();
+            teleporter.holdoutZoneController = teleporterPrefab.AddComponent<HoldoutZoneController>();
+            teleporter.holdoutZoneController.enabled = false;
+            teleporter.bossDirector = teleporterPrefab.AddComponent<CombatDirector>();
+            teleporter.bossDirector.spawnMasterPrefab = Master("TitanMaster", titanBody, TeamIndex.Monster);
         }
 
         // The artifact portal's dialer: 3×3 buttons in front of its console, button i in row i/3 counted from the console and

@@ -93,10 +93,19 @@ namespace RoR2
             else if (NetworkClient.active) Networking.NetworkManagerSystem.SpawnFromHost(Object.Instantiate(GameContent.preGameControllerPrefab), false);
         }
 
-        // A scene loaded during a run is a stage: the host spawns its stage object.
+        // A scene loaded during a run is a stage: its sky and fog; the host spawns its combat director, its teleporter and its stage
+        // object, with the exit to the next stage.
         static void BuildStage()
         {
-            if (NetworkServer.active) NetworkServer.Spawn(new GameObject("Stage", typeof(NetworkIdentity)).AddComponent<Stage>().gameObject);
+            RenderSettings.skybox = GameContent.stageSkybox;
+            RenderSettings.fogColor = new Color(0.6f, 0.66f, 0.7f);
+            new GameObject("SkyboxDome").AddComponent<MeshRenderer>().sharedMaterial = GameContent.skyDomeMaterial;
+            if (!NetworkServer.active) return;
+            new GameObject("Director").AddComponent<CombatDirector>();
+            var teleporter = Object.Instantiate(GameContent.teleporterPrefab);
+            teleporter.transform.position = new Vector3(0f, 0f, 20f);
+            NetworkServer.Spawn(teleporter);
+            NetworkServer.Spawn(new GameObject("Stage", typeof(NetworkIdentity), typeof(SceneExitController)).AddComponent<Stage>().gameObject);
         }
     }
 }

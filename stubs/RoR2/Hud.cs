@@ -33,14 +33,17 @@ namespace RoR2.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         void Awake() => SetScoreboardState(false);
 
-        void OnEnable() => instancesList.Add(this);
-        void OnDisable() => instancesList.Remove(this);
+        // A HUD made during a run is one of the run's UI instances.
+        void OnEnable() { instancesList.Add(this); if (Run.instance) Run.instance.uiInstances.Add(gameObject); }
+        void OnDisable() { instancesList.Remove(this); if (Run.instance) Run.instance.uiInstances.Remove(gameObject); }
 
         void Update()
         {
             if (mainContainer && cameraRigController) mainContainer.SetActive(cameraRigController.isHudAllowed);
             var player = localUserViewer?.inputPlayer;
             if (player != null) SetScoreboardState(player.GetButton(InfoAction));
+            CharacterBody body = targetBodyObject ? targetBodyObject.GetComponent<CharacterBody>() : null;
+            if (itemInventoryDisplay) itemInventoryDisplay.SetSubscribedInventory(body ? body.inventory : null);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -56,12 +59,19 @@ namespace RoR2.UI
             root.SetActive(false);
             var canvas = root.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            root.AddComponent<GraphicRaycaster>();
+            // An overlay canvas covers the screen (1920×1080), one unit a pixel.
+            ((RectTransform)root.transform).sizeDelta = new Vector2(1920f, 1080f);
+            root.transform.position = new Vector3(960f, 540f, 0f);
             var provider = root.AddComponent<MPEventSystemProvider>();
             provider.eventSystem = rig.localUserViewer?.eventSystem;
             provider.fallBackToMainEventSystem = true;
             var hud = root.AddComponent<HUD>();
             hud.cameraRigController = rig;
             var main = Child(root, "MainContainer");
+            ((RectTransform)main.transform).anchorMin = Vector2.zero;
+            ((RectTransform)main.transform).anchorMax = Vector2.one;
+            ((RectTransform)main.transform).sizeDelta = Vector2.zero;
             hud.mainContainer = main;
             var templates = Child(root, "Templates");
             templates.SetActive(false);
@@ -173,6 +183,32 @@ namespace RoR2.UI
         float iconScale = 1f;
 
         Rect rect => ((RectTransform)transform).rect;
+        Inventory inventory;
+
+        // The bar shows the inventory's items that are not hidden, in catalog order, each with its count.
+        public void SetSubscribedInventory(Inventory newInventory)
+        {
+            if (inventory == newInventory) return;
+            if (inventory) inventory.onInventoryChanged -= UpdateDisplay;
+            inventory = newInventory;
+            if (inventory) inventory.onInventoryChanged += UpdateDisplay;
+            UpdateDisplay();
+        }
+
+        protected override void OnDestroy()
+        {
+            if (inventory) inventory.onInventoryChanged -= UpdateDisplay;
+        }
+
+        void UpdateDisplay()
+        {
+            var items = new List<ItemDef>();
+            if (inventory)
+                foreach (ItemDef item in ItemCatalog.allItemDefs)
+                    if (item && !item.hidden && inventory.GetItemCount(item.itemIndex) > 0) items.Add(item);
+            AllocateIcons(items.Count);
+            for (int i = 0; i < items.Count; i++) itemIcons[i].SetItemIndex(items[i].itemIndex, inventory.GetItemCount(items[i].itemIndex));
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AllocateIcons(int desiredItemCount)

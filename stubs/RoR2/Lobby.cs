@@ -278,6 +278,18 @@ namespace RoR2
             receivedVotes = (Vote[])votes.Clone();
             onVotesUpdated?.Invoke();
         }
+
+        // The host takes a guest's votes from his message, for the controller of his own network user.
+        internal static void OnServerVotesMessage(NetworkMessage message)
+        {
+            var received = message.ReadMessage<VotesMessage>();
+            var found = NetworkServer.FindLocalObject(received.controller);
+            var controller = found ? found.GetComponent<PreGameRuleVoteController>() : null;
+            if (!controller || !controller.networkUser || controller.networkUser.connectionToClient != message.conn) return;
+            controller.votes = Array.ConvertAll(received.votes, value => new Vote { choiceValue = value - 1 });
+            controller.receivedVotes = (Vote[])controller.votes.Clone();
+            onVotesUpdated?.Invoke();
+        }
     }
 
     public class NetworkRuleBook : NetworkBehaviour
@@ -367,6 +379,12 @@ namespace RoR2
         private static GameObject pauseScreenInstance;
 
         public static bool PauseScreenIsOpen() => pauseScreenInstance;
+
+        // The game's pause input: Escape toggles the pause screen during a session.
+        internal static void Update()
+        {
+            if (Input.GetKeyDown(KeyCode.Escape) && NetworkClient.active) TogglePauseScreen();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void TogglePauseScreen()

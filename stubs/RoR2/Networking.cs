@@ -70,6 +70,7 @@ namespace RoR2.Networking
         {
             desiredHost.hostType = HostDescription.HostType.Self;
             var hostClient = base.StartHost();
+            NetworkServer.RegisterHandler(PreGameRuleVoteController.VotesMsgType, PreGameRuleVoteController.OnServerVotesMessage);
             SceneManager.LoadScene("lobby");
             return hostClient;
         }

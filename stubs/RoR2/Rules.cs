@@ -138,6 +138,7 @@ namespace RoR2
                 choice.tooltipNameToken = def.nameToken;
                 choice.tooltipBodyToken = def.descriptionToken;
                 choice.tooltipNameColor = def.color;
+                choice.sprite = def.GetIconSprite();
                 choice.serverTag = def.serverTag;
                 if (index == DifficultyIndex.Normal) rule.defaultChoiceIndex = choice.localIndex;
             }

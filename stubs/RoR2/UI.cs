@@ -123,6 +123,7 @@ namespace RoR2.UI
         {
             var root = new GameObject("SimpleDialogBox", typeof(RectTransform));
             root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            root.AddComponent<GraphicRaycaster>();
             var provider = root.AddComponent<MPEventSystemProvider>();
             provider.eventSystem = owner;
             provider.fallBackToMainEventSystem = true;
@@ -154,8 +155,24 @@ namespace RoR2.UI
     {
         public static readonly List<PauseScreenController> instancesList = new List<PauseScreenController>();
 
+        // The screen's canvas and its column of buttons: Resume closes it, quitting leaves the session.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void Awake() => instancesList.Add(this);
+        void Awake()
+        {
+            instancesList.Add(this);
+            gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            gameObject.AddComponent<GraphicRaycaster>();
+            var panel = HUD.Child(gameObject, "MainPanel");
+            AddButton(panel, "Resume", "PAUSE_RESUME", () => DestroyPauseScreen(true));
+            AddButton(panel, "Quit", "PAUSE_QUIT_TO_MENU", () => Console.instance.SubmitCmd(null, "disconnect", false));
+        }
+
+        static void AddButton(GameObject panel, string name, string token, UnityAction click)
+        {
+            var button = HUD.Child(panel, "GenericMenuButton (" + name + ")").AddComponent<HGButton>();
+            HUD.Label(button.gameObject, "Text").gameObject.AddComponent<LanguageTextMeshController>().token = token;
+            button.onClick.AddListener(click);
+        }
 
         void OnDestroy() => instancesList.Remove(this);
 

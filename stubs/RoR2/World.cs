@@ -75,6 +75,17 @@ namespace RoR2
             networkUIPromptController = GetComponent<NetworkUIPromptController>();
         }
 
+        // The host drops a command cube (an item drop under the Artifact of Command) at the position, offering these pickups.
+        public static PickupPickerController CreateCommandCube(Vector3 position, params PickupIndex[] pickups)
+        {
+            var cube = Instantiate(GameContent.commandCubePrefab);
+            cube.transform.position = position;
+            var picker = cube.GetComponent<PickupPickerController>();
+            picker.options = Array.ConvertAll(pickups, p => new Option { available = true, pickup = new UniquePickup(p) });
+            NetworkServer.Spawn(cube);
+            return picker;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnEnable()
         {
@@ -160,6 +171,9 @@ namespace RoR2
         // Spawns turn elite-only from this many participating players on; 0 never.
         public int eliteOnlyPlayerCount;
         public float monsterCredit;
+        // What the director brings in (its spawn card's master); each spawn is reported to onSpawnedServer.
+        public GameObject spawnMasterPrefab;
+        public event Action<GameObject> onSpawnedServer;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         void Awake()
@@ -173,6 +187,18 @@ namespace RoR2
         void FixedUpdate()
         {
             if (NetworkServer.active && Run.instance) monsterCredit += creditMultiplier * Run.instance.difficultyCoefficient * Time.fixedDeltaTime;
+        }
+
+        // The server spawns one monster of the director's kind with its feet at the position.
+        public CharacterMaster Spawn(Vector3 position)
+        {
+            if (!NetworkServer.active || !spawnMasterPrefab) return null;
+            var masterObject = Instantiate(spawnMasterPrefab);
+            NetworkServer.Spawn(masterObject);
+            var master = masterObject.GetComponent<CharacterMaster>();
+            master.SpawnBody(position, Quaternion.identity);
+            onSpawnedServer?.Invoke(masterObject);
+            return master;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -67,6 +67,8 @@ namespace UnityEngine
             Register("UI/Default", (int)RenderQueue.Transparent, ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color),
                 ("_StencilComp", ShaderPropertyType.Float), ("_Stencil", ShaderPropertyType.Float), ("_ColorMask", ShaderPropertyType.Float));
             Register("Sprites/Default", (int)RenderQueue.Transparent, ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color));
+            Register("Skybox/Procedural", (int)RenderQueue.Background, ("_SunSize", ShaderPropertyType.Range), ("_AtmosphereThickness", ShaderPropertyType.Range),
+                ("_SkyTint", ShaderPropertyType.Color), ("_GroundColor", ShaderPropertyType.Color), ("_Exposure", ShaderPropertyType.Range));
         }
 
         public static Shader Register(string name, int renderQueue, params (string name, ShaderPropertyType type)[] properties)

@@ -22,14 +22,29 @@ public sealed class TestGame : IDisposable
     public readonly Plugin Plugin;
     public readonly LocalUser User;
 
-    public TestGame(string profileName = "Player")
+    // with: the name of another plug-in's stand-in (stubs/Mods, e.g. "QuickRestart") that the loader loads before the plug-in.
+    public TestGame(string profileName = "Player", string with = null)
     {
         Application.logMessageReceived += Collect;
         bool running = RoR2Application.instance;
-        Plugin = (Plugin)Host.Start(ConfigPath, profileName, typeof(Plugin).Assembly)[0];
+        if (running) ForgetEarlierNightmare();
+        Plugin = (Plugin)Host.Start(ConfigPath, profileName, typeof(Plugin).Assembly, with == null ? [] : [with])[0];
         User = LocalUserManager.readOnlyLocalUsersList[^1];
         // A game already running from an earlier test goes back to a fresh title, as if the plug-in had been there from the start.
         if (running) SceneManager.LoadScene("title");
+    }
+
+    // The game loads the plug-in once, but each test loads it again: the difficulty and the handlers that HubNightmare.Register
+    // added at an earlier load are dropped, so the rule catalog's Albtraum choice is the one the new load registers.
+    static void ForgetEarlierNightmare()
+    {
+        DifficultyCatalog.difficultyDefs = DifficultyCatalog.difficultyDefs[..(int)DifficultyIndex.Count];
+        foreach (var (type, field) in new[] { (typeof(R2API.RecalculateStatsAPI), "handlers"), (typeof(Stage), "onStageStartGlobal"), (typeof(RoR2Application), "onUpdate"), (typeof(Run), "onRunStartGlobal"), (typeof(Run), "onRunDestroyGlobal") })
+        {
+            var handlers = type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var kept = ((Delegate)handlers.GetValue(null))?.GetInvocationList().Where(d => !d.Method.DeclaringType.FullName.StartsWith(typeof(HubNightmare).FullName));
+            handlers.SetValue(null, Delegate.Combine(kept?.ToArray() ?? []));
+        }
     }
 
     public void Step(int frames = 1) => EngineLoop.Step(frames);
@@ -165,12 +180,13 @@ public sealed class TestGame : IDisposable
         return true;
     }
 
-    // The session ends and the player leaves the platform lobby; the loader's object with the plug-in goes, the player signs out.
+    // The session ends and the player leaves the platform lobby; the loader's object with the plug-ins goes (and their entries), the player signs out.
     public void Dispose()
     {
         if (RoR2.Console.instance) RoR2.Console.instance.SubmitCmd(null, "disconnect", false);
         PlatformSystems.lobbyManager.LeaveLobby();
         if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
+        BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
         LocalUserManager.RemoveUser(User);
         if (User.eventSystem) UnityEngine.Object.Destroy(User.eventSystem.gameObject);
         Step(2);
