@@ -60,7 +60,7 @@ public class NightmareTests
 
         var teleporter = UnityEngine.Object.FindObjectsOfType<TeleporterInteraction>().Single();
         Assert.True(game.StepUntil(() => !player.currentVehicle, 300));
-        WalkInRun(game, teleporter.transform.position + new Vector3(0f, 0f, -2f));
+        game.WalkTo(teleporter.transform.position + new Vector3(0f, 0f, -2f));
         game.Interact();
         var boss = Assert.Single(teleporter.bossMasterObjects).GetComponent<CharacterMaster>();
         Assert.Equal(30, boss.inventory.GetItemCount(RoR2Content.Items.BoostHp.itemIndex));
@@ -96,26 +96,6 @@ public class NightmareTests
         Assert.True(game.StepUntil(() => Stage.instance && game.User.cachedBody && game.User.cachedBody.maxHealth > 0f, 600));
         ((Dictionary<string, string>)typeof(HubVotes).GetField("saved", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         return (game.User.cachedBody.maxHealth, game.User.cachedBody.regen);
-    }
-
-    // Until TestGame.WalkTo works in a run: holds the move input toward the point, relative to the run's camera.
-    static void WalkInRun(TestGame game, Vector3 point)
-    {
-        var input = game.User.inputPlayer;
-        for (int i = 0; i < 1200; i++)
-        {
-            var body = game.User.cachedBody;
-            Vector3 to = Vector3.ProjectOnPlane(point - body.footPosition, Vector3.up);
-            if (to.magnitude < .05f) break;
-            Quaternion view = game.User.currentNetworkUser.cameraRigController.currentCameraState.rotation;
-            Vector3 forward = Vector3.ProjectOnPlane(view * Vector3.forward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
-            Vector3 move = to / Mathf.Max(to.magnitude, body.moveSpeed * Time.fixedDeltaTime);
-            input.SetAxis(0, Vector3.Dot(move, right));
-            input.SetAxis(1, Vector3.Dot(move, forward));
-            game.Step();
-        }
-        input.SetAxis(0, 0f);
-        input.SetAxis(1, 0f);
     }
 
     // The text shown in the one object of that name.

@@ -69,7 +69,7 @@ public class OtherModsTests : IDisposable
         Assert.Contains("RestartPosition = 1\n", config);
         Assert.Contains("CharacterPosition = 2\n", config);
         Chainloader.PluginInfos["com.IkalaGaming.QuickRestart"].Instance.Config.Bind("Graphics", "ConfirmationDialogEnabled", false).Value = true;
-        ArriveInPod(game);
+        PodTests.ArriveInPod(game);
         game.Escape();
         game.Step(15);
         var panel = PauseScreenController.instancesList.Single().transform.Find("MainPanel");
@@ -91,7 +91,7 @@ public class OtherModsTests : IDisposable
         game.Step(30);
         Assert.True(game.Plugin.Camera.hud);
         Assert.Null(Stats(game.Plugin.Camera.hud));
-        var body = ArriveInPod(game);
+        var body = PodTests.ArriveInPod(game);
         var rig = game.User.currentNetworkUser.cameraRigController;
         Assert.True(game.StepUntil(() => rig.hud && Stats(rig.hud), 60));
         Assert.Equal($"Damage: {body.damage:0.#}\nSpeed: {body.moveSpeed:0.#}\nArmor: {body.armor:0.#}", Stats(rig.hud).text);
@@ -104,7 +104,7 @@ public class OtherModsTests : IDisposable
     {
         using var game = new TestGame(with: "FirstPerson").ToLobby();
         Chainloader.PluginInfos["com.sample.firstperson"].Instance.Config.Bind("Camera", "FirstPersonEnabled", true).Value = false;
-        var body = ArriveInPod(game);
+        var body = PodTests.ArriveInPod(game);
         var rig = game.User.currentNetworkUser.cameraRigController;
         var pod = body.currentVehicle.transform;
         Assert.Equal(pod.position + pod.rotation * rig.followOffset, rig.sceneCam.transform.position);
@@ -122,7 +122,7 @@ public class OtherModsTests : IDisposable
         game.Click("item-Hoof");
         game.Click("ZUR QUEUE HINZUFÜGEN");
         game.Click("BESTÄTIGEN");
-        var body = ArriveInPod(game);
+        var body = PodTests.ArriveInPod(game);
         Assert.True(game.StepUntil(() => !body.currentVehicle, 600));
         var hoof = ItemCatalog.allItemDefs.First(d => d.name == "Hoof").itemIndex;
         var cube = PickupPickerController.CreateCommandCube(body.corePosition + new Vector3(0f, 0f, 2f), PickupCatalog.FindPickupIndex(hoof));
@@ -152,14 +152,4 @@ public class OtherModsTests : IDisposable
     }
 
     static TMP_Text Stats(HUD hud) => hud.mainContainer.transform.Find("StatsDisplay")?.GetComponent<TMP_Text>();
-
-    // The player stands on the launch platform; the run starts and the body arrives riding the survivor pod, its camera set.
-    static CharacterBody ArriveInPod(TestGame game)
-    {
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
-        Assert.True(game.StepUntil(() => game.User.cachedBody is { } body && body.currentVehicle && body.currentVehicle.isSurvivorPod
-            && game.User.currentNetworkUser.cameraRigController is { } rig && rig.target == body.gameObject, 300));
-        game.Step();
-        return game.User.cachedBody;
-    }
 }

@@ -84,7 +84,8 @@ public sealed class TestGame : IDisposable
                 if (to.magnitude < .05f) return;
                 Assert.True(i < frames, $"the body at {(body ? body.footPosition : "none")} did not reach {point}");
                 if (!body) { Step(); continue; }
-                Quaternion view = Plugin.Camera.currentCameraState.rotation;
+                // In a run the hub's camera is gone and the run's own rig views the body.
+                Quaternion view = (Plugin.Camera ? Plugin.Camera : User.currentNetworkUser.cameraRigController).currentCameraState.rotation;
                 Vector3 forward = Vector3.ProjectOnPlane(view * Vector3.forward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
                 // The last step is slowed so it ends on the point.
                 Vector3 move = to / Mathf.Max(to.magnitude, body.moveSpeed * Time.fixedDeltaTime);
