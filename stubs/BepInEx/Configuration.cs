@@ -40,10 +40,6 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
 
         public string GetSerializedValue() => ConfigFile.Serialize(BoxedValue, SettingType);
-        public void SetSerializedValue(string value)
-        {
-            if (ConfigFile.TryDeserialize(value, SettingType, out object parsed)) BoxedValue = parsed;
-        }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase

@@ -100,8 +100,6 @@ namespace RoR2
             }
         }
 
-        public string GetConVarString(string name) => convars.TryGetValue(name.ToLowerInvariant(), out var value) ? value : null;
-
         private void RunCmd(string name, string argument)
         {
             var network = Networking.NetworkManagerSystem.singleton;

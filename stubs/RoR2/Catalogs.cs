@@ -163,7 +163,6 @@ namespace RoR2
         static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
         static readonly List<SkinDef[]> bodySkins = new List<SkinDef[]>();
         public static IEnumerable<GameObject> allBodyPrefabs => bodyPrefabs;
-        public static int bodyCount => bodyPrefabs.Count;
 
         public static BodyIndex Register(GameObject bodyPrefab, params SkinDef[] skins)
         {
@@ -212,8 +211,6 @@ namespace RoR2
             survivorDefs.Add(survivorDef);
             return survivorDef.survivorIndex;
         }
-
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => (uint)survivorIndex < (uint)survivorDefs.Count ? survivorDefs[(int)survivorIndex] : null;
 
         public static SurvivorDef FindSurvivorDef(string cachedName) => survivorDefs.Find(d => d.cachedName == cachedName);
 

@@ -113,7 +113,6 @@ namespace Rewired
             readonly Dictionary<ControllerType, Controller> lastActive = new Dictionary<ControllerType, Controller>();
             public Keyboard Keyboard { get; } = new Keyboard();
             public Mouse Mouse { get; } = new Mouse();
-            public IList<Joystick> Joysticks => joysticks.AsReadOnly();
             public MapHelper maps { get; } = new MapHelper();
 
             internal ControllerHelper()

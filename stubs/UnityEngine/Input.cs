@@ -6,21 +6,18 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>(), upFrame = new Dictionary<KeyCode, int>();
+        static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
 
         public static Vector3 mousePosition { get; internal set; }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        // A change made between frames shows as Down/Up in the next frame; one made inside a frame, in that frame.
+        // A press made between frames shows as Down in the next frame; one made inside a frame, in that frame.
         internal static void Set(KeyCode key, bool down)
         {
             int frame = Time.frameCount + (EngineLoop.InFrame ? 0 : 1);
-            if (down ? held.Add(key) : held.Remove(key)) (down ? downFrame : upFrame)[key] = frame;
+            if (!down) held.Remove(key);
+            else if (held.Add(key)) downFrame[key] = frame;
         }
     }
 

@@ -70,11 +70,6 @@ namespace UnityEngine.Networking
         public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
-        public GameObject ReadGameObject()
-        {
-            NetworkInstanceId netId = ReadNetworkId();
-            return netId.IsEmpty() ? null : NetworkServer.active ? NetworkServer.FindLocalObject(netId) : ClientScene.FindLocalObject(netId);
-        }
         public string ReadString()
         {
             ushort count = reader.ReadUInt16();

@@ -647,7 +647,6 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = EngineLoop.FrameTime;
         public static float time => (float)(inFixed ? fixedClock : scaled);
-        public static float deltaTime => inFixed ? fixedDeltaTime : frameDelta;
         public static float unscaledTime => (float)unscaled;
         public static float unscaledDeltaTime => frameCount > 0 ? EngineLoop.FrameTime : 0f;
         public static float realtimeSinceStartup => (float)unscaled;

@@ -124,13 +124,10 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : Color.white;
         public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => floats.TryGetValue(Shader.PropertyToID(name), out var f) ? f : 0f;
         public void SetInt(string name, int value) => ints[Shader.PropertyToID(name)] = value;
-        public int GetInt(string name) => ints.TryGetValue(Shader.PropertyToID(name), out var i) ? i : 0;
         public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(Shader.PropertyToID(name), out var t) ? t : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class Mesh : Object
