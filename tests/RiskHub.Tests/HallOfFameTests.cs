@@ -20,7 +20,7 @@ public class HallOfFameTests
         game.Escape();
 
         // The player launches the run from the platform, clears the first stage and dies on the second.
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Run.instance && game.User.cachedBody, 300), "no run started");
         game.Step(600);
         Object.FindObjectOfType<SceneExitController>().Begin();

@@ -22,7 +22,7 @@ public class LaunchTests
         var lobby = PreGameController.instance;
         var votes = lobby.GetComponent<VoteController>();
 
-        StandOnPlatform(game);
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => banner.text == "STARTPLATTFORM  ·  1 / 1 BEREIT", 60));
         Assert.All(rims, rim => Assert.Equal(new Color(.2f, 1f, .35f), rim.sharedMaterial.color));
         Assert.Equal(0, votes.GetVote(0).voteChoiceIndex);
@@ -73,6 +73,4 @@ public class LaunchTests
         Assert.Equal(1f, platform.Blackout);
         Assert.Empty(game.Errors);
     }
-
-    static void StandOnPlatform(TestGame game) => game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
 }

@@ -92,7 +92,7 @@ public class NightmareTests
     // The plug-in keeps the host's votes for the whole process: this test's are forgotten, so later lobbies start without them.
     static (float, float) Launch(TestGame game)
     {
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Stage.instance && game.User.cachedBody && game.User.cachedBody.maxHealth > 0f, 600));
         ((Dictionary<string, string>)typeof(HubVotes).GetField("saved", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         return (game.User.cachedBody.maxHealth, game.User.cachedBody.regen);

@@ -48,7 +48,7 @@ public class PartyScaleTests
     // 4 participating players; the solo run's difficulty coefficient must already be that.
     static void LaunchScalesLikeFourPlayers(TestGame game)
     {
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Run.instance, 600));
         // The plug-in keeps the host's votes for the whole process: this test's are forgotten, so later lobbies start without them.
         ((Dictionary<string, string>)typeof(HubVotes).GetField("saved", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();

@@ -102,7 +102,7 @@ public class PauseTests
     // The player walks onto the launch platform alone: the run starts and its first stage is there.
     static Run Launch(TestGame game)
     {
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Run.instance && Stage.instance && game.User.cachedBody, 300), "no run started");
         return Run.instance;
     }

@@ -62,7 +62,7 @@ public class PodTests
     // The player stands on the launch platform; the run starts and the body arrives riding the survivor pod, its camera set.
     internal static CharacterBody ArriveInPod(TestGame game)
     {
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => game.User.cachedBody is { } body && body.currentVehicle && body.currentVehicle.isSurvivorPod
             && game.User.currentNetworkUser.cameraRigController is { } rig && rig.target == body.gameObject, 300));
         game.Step();

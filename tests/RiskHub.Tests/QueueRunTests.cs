@@ -171,7 +171,7 @@ public class QueueRunTests
     // The player stands on the launch platform; the run starts and his body leaves its pod in the first stage.
     static CharacterBody Launch(TestGame game)
     {
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Run.instance && game.User.cachedBody is { } body && !body.currentVehicle, 600), "the body did not arrive");
         return game.User.cachedBody;
     }

@@ -97,6 +97,9 @@ public sealed class TestGame : IDisposable
         finally { input.SetAxis(0, 0f); input.SetAxis(1, 0f); }
     }
 
+    // Walks onto the launch platform's edge, which readies the player.
+    public void StandOnPlatform() => WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+
     // Walks to 1.5 units in front of the station's screen, or onto the station's point where that is nearer to another station.
     // A straight way over the launch platform, which would ready the player, goes around it along the spawn's row (z = -15).
     public Station WalkTo(StationKind kind)

@@ -90,7 +90,7 @@ public class TestItemsTests
         Click(game, "give-equipment-Fruit");
         Click(game, "AUSRÜSTEN");
         game.Escape();
-        game.WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
+        game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Run.instance, 300), "no run started");
         Assert.Equal(0, inventory.GetItemCount(ItemCatalog.FindItemIndex("Hoof")));
         Assert.Equal(EquipmentIndex.None, inventory.currentEquipmentIndex);
