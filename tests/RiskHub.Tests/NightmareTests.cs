@@ -94,7 +94,7 @@ public class NightmareTests
     {
         game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Stage.instance && game.User.cachedBody && game.User.cachedBody.maxHealth > 0f, 600));
-        ((Dictionary<string, string>)typeof(HubVotes).GetField("saved", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        game.ForgetSavedVotes();
         return (game.User.cachedBody.maxHealth, game.User.cachedBody.regen);
     }
 

@@ -51,7 +51,7 @@ public class PartyScaleTests
         game.StandOnPlatform();
         Assert.True(game.StepUntil(() => Run.instance, 600));
         // The plug-in keeps the host's votes for the whole process: this test's are forgotten, so later lobbies start without them.
-        ((Dictionary<string, string>)typeof(HubVotes).GetField("saved", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        game.ForgetSavedVotes();
         var run = Run.instance;
         Assert.True(game.StepUntil(() => run.fixedTime >= 60f, 4000));
         float solo = run.difficultyCoefficient;

@@ -97,6 +97,9 @@ public sealed class TestGame : IDisposable
         finally { input.SetAxis(0, 0f); input.SetAxis(1, 0f); }
     }
 
+    // The plug-in keeps the host's votes for the whole process: a test's votes are forgotten, so later lobbies start without them.
+    public void ForgetSavedVotes() => ((Dictionary<string, string>)typeof(HubVotes).GetField("saved", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+
     // Walks onto the launch platform's edge, which readies the player.
     public void StandOnPlatform() => WalkTo(Plugin.Origin + HubWorld.PlatformCenter + new Vector3(0f, 0f, 4.7f));
 
