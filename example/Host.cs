@@ -21,7 +21,8 @@ public static class Host
         Language.currentLanguageName = "de";
         // The game starts once per process; a later start (the next test) finds it running.
         if (!RoR2Application.instance) GameFlow.Start();
-        GameFlow.SignIn(profileName);
+        // The game keeps its profiles in a folder of its own beside the config folder.
+        GameFlow.SignIn(profileName, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(configPath)), "UserProfiles"));
         if (with.Length > 0) Loader.LoadPlugins(Loader.ModFolder, with);
         return plugin != null ? Loader.LoadPlugins(plugin) : Loader.LoadPlugins(Loader.PluginFolder);
     }

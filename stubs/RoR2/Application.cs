@@ -30,6 +30,8 @@ namespace RoR2
         private void Update()
         {
             PauseManager.Update();
+            // A profile that asked for a save is written on the next frame.
+            foreach (var user in LocalUserManager.readOnlyLocalUsersList) if (user.userProfile.saveRequestPending) user.userProfile.Save();
             onUpdate?.Invoke();
         }
     }

@@ -320,6 +320,8 @@ namespace RoR2
             if ((damageInfo.damageType & DamageType.NonLethal) != 0) amount = Mathf.Min(amount, health - 1f);
             amount = Mathf.Max(0f, amount);
             health -= amount;
+            // The game reports a hit that deals damage to its clients' damage indicators.
+            if (amount > 0f) PostProcessing.DamageIndicator.ClientDamageNotified(gameObject);
             var report = new DamageReport(damageInfo, this, amount);
             Stats.StatManager.OnDamageDealt(report);
             if (health > 0f) return;

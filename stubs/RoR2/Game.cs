@@ -31,7 +31,6 @@ namespace RoR2
         public ulong seed;
         public Guid runGuid;
         public Xoroshiro128Plus runRNG;
-        public Xoroshiro128Plus nextStageRng;
         public ItemMask availableItems = new ItemMask();
         public ItemMask expansionLockedItems = new ItemMask();
         public EquipmentMask availableEquipment = new EquipmentMask();
@@ -84,7 +83,6 @@ namespace RoR2
         {
             seed = new Xoroshiro128Plus(++runsStarted).nextUlong;
             runRNG = new Xoroshiro128Plus(seed);
-            nextStageRng = new Xoroshiro128Plus(runRNG.nextUlong);
             var guid = new byte[16];
             BitConverter.GetBytes(seed).CopyTo(guid, 0);
             BitConverter.GetBytes(runRNG.nextUlong).CopyTo(guid, 8);
@@ -485,11 +483,6 @@ namespace RoR2
         public int currentDigitIndex;
 
         public ArtifactCompoundDef currentDigitDef => currentDigitIndex < digitDefs.Length ? digitDefs[currentDigitIndex] : null;
-
-        public void CycleDigitServer()
-        {
-            if (digitDefs.Length > 0) currentDigitIndex = (currentDigitIndex + 1) % digitDefs.Length;
-        }
     }
 
     public class PortalDialerController : NetworkBehaviour
@@ -506,27 +499,6 @@ namespace RoR2
         public ArtifactDef openedArtifact { get; private set; }
 
         public void OpenArtifactPortalServer(ArtifactDef artifactDef) => openedArtifact = artifactDef;
-
-        // The dialed code is the buttons' digits in button order; its SHA-256 picks the action.
-        public bool PerformActionServer()
-        {
-            var code = new byte[buttons.Length];
-            for (int i = 0; i < buttons.Length; i++)
-            {
-                var digit = buttons[i] ? buttons[i].currentDigitDef : null;
-                code[i] = (byte)(digit ? digit.value : 0);
-            }
-            byte[] digest;
-            using (var sha = System.Security.Cryptography.SHA256.Create()) digest = sha.ComputeHash(code);
-            var hash = Sha256Hash.FromBytes(digest, 0);
-            foreach (var dialed in actions)
-            {
-                if (!dialed.hashAsset || !dialed.hashAsset.value.Equals(hash)) continue;
-                dialed.action?.Invoke();
-                return true;
-            }
-            return false;
-        }
     }
 
     public class MusicTrackDef : ScriptableObject

@@ -24,11 +24,15 @@ namespace RoR2
             SceneManager.LoadScene("splash");
         }
 
-        // A person signs in with a profile of that name; each local user has an input player and an event system.
-        public static LocalUser SignIn(string profileName)
+        // A person signs in with a profile of that name, kept as a file of that name in the game's profile folder and read back
+        // once the content has loaded; each local user has an input player and an event system.
+        public static LocalUser SignIn(string profileName, string profileFolder)
         {
             int index = LocalUserManager.readOnlyLocalUsersList.Count;
-            var user = LocalUserManager.AddUser(new UserProfile { fileName = profileName, name = profileName }, new Rewired.Player(index, "PlayerMain" + index));
+            var profile = new UserProfile { fileName = profileName, name = profileName, filePath = System.IO.Path.Combine(profileFolder, profileName) };
+            if (System.IO.File.Exists(profile.filePath))
+                if (RoR2Application.loadFinished) profile.Read(); else RoR2Application.onLoad += profile.Read;
+            var user = LocalUserManager.AddUser(profile, new Rewired.Player(index, "PlayerMain" + index));
             var events = new GameObject("MPEventSystem Player" + index);
             Object.DontDestroyOnLoad(events);
             user.eventSystem = events.AddComponent<MPEventSystem>();

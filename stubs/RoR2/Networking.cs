@@ -54,7 +54,6 @@ namespace RoR2.Networking
 
         public static new NetworkManagerSystem singleton => NetworkManager.singleton as NetworkManagerSystem;
         public HostDescription desiredHost;
-        public BaseKickReason lastKickReason { get; private set; }
 
         // The console's "host 1", "connect" and "disconnect" only change the wanted host; here the session follows it.
         private void Update()
@@ -149,11 +148,10 @@ namespace RoR2.Networking
             if (singleton) singleton.HandleKick(reason);
         }
 
-        // On the kicked client: remember why, and stop wanting a host.
+        // On the kicked client: stop wanting a host.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandleKick(BaseKickReason reason)
         {
-            lastKickReason = reason;
             desiredHost = default;
         }
     }

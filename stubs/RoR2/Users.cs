@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using RoR2.Stats;
 using UnityEngine;
@@ -170,6 +171,8 @@ namespace RoR2
         public bool saveRequestPending;
         private readonly Loadout loadout = new Loadout();
         private SurvivorDef survivorPreference;
+        // The game's file for this profile (GameFlow.SignIn); a profile without one is not saved.
+        internal string filePath;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool HasUnlockable(UnlockableDef unlockableDef)
@@ -226,6 +229,41 @@ namespace RoR2
         public void SetLoadout(Loadout newLoadout) => newLoadout.Copy(loadout);
 
         public void RequestEventualSave() => saveRequestPending = true;
+
+        // A line each: the survivor preference, unlockables, achievements and each body's loadout ("body <name> <skin> <skills>").
+        internal void Save()
+        {
+            saveRequestPending = false;
+            if (filePath == null) return;
+            var lines = new List<string>();
+            if (survivorPreference) lines.Add("survivor " + survivorPreference.cachedName);
+            for (int i = 0; i < statSheet.GetUnlockableCount(); i++) lines.Add("unlockable " + UnlockableCatalog.GetUnlockableDef(statSheet.GetUnlockableIndex(i)).cachedName);
+            foreach (var achievement in achievementsList) lines.Add("achievement " + achievement);
+            foreach (var body in loadout.bodyLoadoutManager.Bodies())
+                lines.Add($"body {BodyCatalog.GetBodyPrefab(body).name} {loadout.bodyLoadoutManager.GetSkinIndex(body)} {string.Join(" ", loadout.bodyLoadoutManager.GetSkillVariants(body))}".TrimEnd());
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            File.WriteAllLines(filePath, lines);
+        }
+
+        internal void Read()
+        {
+            foreach (var line in File.ReadAllLines(filePath))
+            {
+                string[] words = line.Split(' ');
+                switch (words[0])
+                {
+                    case "survivor": survivorPreference = SurvivorCatalog.FindSurvivorDef(words[1]); break;
+                    case "unlockable": var unlockable = UnlockableCatalog.GetUnlockableDef(words[1]); if (unlockable) statSheet.AddUnlockable(unlockable.index); break;
+                    case "achievement": if (!HasAchievement(words[1])) achievementsList.Add(words[1]); break;
+                    case "body":
+                        var body = BodyCatalog.FindBodyIndex(words[1]);
+                        if (body == BodyIndex.None) break;
+                        loadout.bodyLoadoutManager.SetSkinIndex(body, uint.Parse(words[2]));
+                        for (int slot = 3; slot < words.Length; slot++) loadout.bodyLoadoutManager.SetSkillVariant(body, slot - 3, uint.Parse(words[slot]));
+                        break;
+                }
+            }
+        }
     }
 
     public class Loadout
@@ -280,6 +318,8 @@ namespace RoR2
                 while (body.skills.Count <= skillSlot) body.skills.Add(0u);
                 body.skills[skillSlot] = skillVariant;
             }
+
+            internal IEnumerable<uint> GetSkillVariants(BodyIndex bodyIndex) => bodies.TryGetValue(bodyIndex, out var body) ? body.skills : new List<uint>();
 
             public uint GetSkinIndex(BodyIndex bodyIndex) => bodies.TryGetValue(bodyIndex, out var body) ? body.skin : 0u;
 

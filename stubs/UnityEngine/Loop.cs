@@ -41,8 +41,6 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.Set(key, true);
         public static void ReleaseKey(KeyCode key) => Input.Set(key, false);
-        public static void PressMouse(int button) => Input.Set(KeyCode.Mouse0 + button, true);
-        public static void ReleaseMouse(int button) => Input.Set(KeyCode.Mouse0 + button, false);
         public static void MoveMouse(Vector2 position) => Input.mousePosition = position;
 
         // A prefab-like GameObject outside any scene: its components get no messages and FindObjectsOfType skips it; Instantiate puts live clones into the scene.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using RoR2;
 using RoR2.UI;
@@ -31,8 +32,6 @@ public class LoadoutTests
         game.Click("FÄHIGKEITEN");
         game.Click("skill-0-1");
         Assert.Equal("HuntressFlurry", Text(screen, "DetailTitle"));
-        // The game has written the profile since the lobby opened.
-        game.User.userProfile.saveRequestPending = false;
         game.Click("BESTÄTIGEN");
 
         var huntress = SurvivorCatalog.FindSurvivorDef("Huntress");
@@ -88,6 +87,45 @@ public class LoadoutTests
         Assert.Equal("CommandoBody(Clone)", game.User.cachedBody.name);
         Assert.Equal("Roll", game.User.cachedBody.skillLocator.utility.skillDef.skillName);
         Assert.Empty(game.Errors);
+    }
+
+    // A survivor with its skill and its ★ queue default, chosen in one session, are there at the lobby of the next session of
+    // the same profile with the same game folder, without any station being opened.
+    [Fact]
+    public void SurvivorSkillAndQueueDefaultAreKeptForTheNextSession()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "RiskHubTests", System.Guid.NewGuid().ToString("N"));
+        try
+        {
+            using (var game = new TestGame(folder: folder).ToLobby())
+            {
+                game.Open(StationKind.Survivor);
+                game.Click("survivor-Huntress");
+                game.Click("FÄHIGKEITEN");
+                game.Click("skill-0-1");
+                game.Click("BESTÄTIGEN");
+                game.Step();
+                game.Open(StationKind.Queue);
+                game.Click("item-Hoof");
+                game.Click("ZUR QUEUE HINZUFÜGEN");
+                game.Click("LOADOUTS");
+                game.Click("SPEICHERN");
+                game.Click("★ STANDARD FÜR HUNTRESS");
+                game.Click("BESTÄTIGEN");
+                game.Step();
+            }
+            // The plug-in keeps the queue for the process; a new start of the game begins without it.
+            HubQueue.SetQueue(null, string.Empty, true);
+            using (var game = new TestGame(folder: folder).ToLobby())
+            {
+                Assert.True(game.StepUntil(() => HubQueue.Current.Count == 1, 60), "Huntress's default was not loaded");
+                Assert.Equal("ItemIndex.Hoof", HubQueue.Current[0].Pickup);
+                Assert.Equal("HuntressBody(Clone)", game.User.cachedBody.name);
+                Assert.Equal("HuntressFlurry", game.User.cachedBody.skillLocator.primary.skillDef.skillName);
+                Assert.Empty(game.Errors);
+            }
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     static HGButton Button(Transform screen, string name) => screen.GetComponentsInChildren<HGButton>().FirstOrDefault(b => b.name == name);

@@ -16,15 +16,21 @@ namespace RiskHub.Tests;
 
 public sealed class TestGame : IDisposable
 {
-    public readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "RiskHubTests", Guid.NewGuid().ToString("N"));
+    // The game's folder: the config and, beside it, the game's saved profiles.
+    public readonly string Folder, ConfigPath;
+    readonly bool ownFolder;
     // Debug output of the run; Errors holds the errors and exceptions (those inside Unity messages are logged, not thrown).
     public readonly List<string> Log = new(), Errors = new();
     public readonly Plugin Plugin;
     public readonly LocalUser User;
 
     // with: the name of another plug-in's stand-in (stubs/Mods, e.g. "QuickRestart") that the loader loads before the plug-in.
-    public TestGame(string profileName = "Player", string with = null)
+    // folder: a game folder kept from an earlier session (the caller deletes it); otherwise a fresh one, deleted at the end.
+    public TestGame(string profileName = "Player", string with = null, string folder = null)
     {
+        ownFolder = folder == null;
+        Folder = folder ?? Path.Combine(Path.GetTempPath(), "RiskHubTests", Guid.NewGuid().ToString("N"));
+        ConfigPath = Path.Combine(Folder, "config");
         Application.logMessageReceived += Collect;
         bool running = RoR2Application.instance;
         if (running) ForgetEarlierNightmare();
@@ -198,7 +204,7 @@ public sealed class TestGame : IDisposable
         if (User.eventSystem) UnityEngine.Object.Destroy(User.eventSystem.gameObject);
         Step(2);
         Application.logMessageReceived -= Collect;
-        Directory.Delete(ConfigPath, true);
+        if (ownFolder) Directory.Delete(Folder, true);
     }
 
     void Collect(string condition, string stackTrace, LogType type)
