@@ -480,9 +480,6 @@ namespace RoR2
     public class PortalDialerButtonController : NetworkBehaviour
     {
         public ArtifactCompoundDef[] digitDefs = new ArtifactCompoundDef[0];
-        public int currentDigitIndex;
-
-        public ArtifactCompoundDef currentDigitDef => currentDigitIndex < digitDefs.Length ? digitDefs[currentDigitIndex] : null;
     }
 
     public class PortalDialerController : NetworkBehaviour

@@ -171,7 +171,7 @@ namespace RoR2
         public bool saveRequestPending;
         private readonly Loadout loadout = new Loadout();
         private SurvivorDef survivorPreference;
-        // The game's file for this profile (GameFlow.SignIn); a profile without one is not saved.
+        // The game's file for this profile (GameFlow.SignIn).
         internal string filePath;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -234,7 +234,6 @@ namespace RoR2
         internal void Save()
         {
             saveRequestPending = false;
-            if (filePath == null) return;
             var lines = new List<string>();
             if (survivorPreference) lines.Add("survivor " + survivorPreference.cachedName);
             for (int i = 0; i < statSheet.GetUnlockableCount(); i++) lines.Add("unlockable " + UnlockableCatalog.GetUnlockableDef(statSheet.GetUnlockableIndex(i)).cachedName);
@@ -254,7 +253,7 @@ namespace RoR2
                 {
                     case "survivor": survivorPreference = SurvivorCatalog.FindSurvivorDef(words[1]); break;
                     case "unlockable": var unlockable = UnlockableCatalog.GetUnlockableDef(words[1]); if (unlockable) statSheet.AddUnlockable(unlockable.index); break;
-                    case "achievement": if (!HasAchievement(words[1])) achievementsList.Add(words[1]); break;
+                    case "achievement": achievementsList.Add(words[1]); break;
                     case "body":
                         var body = BodyCatalog.FindBodyIndex(words[1]);
                         if (body == BodyIndex.None) break;
@@ -319,7 +318,7 @@ namespace RoR2
                 body.skills[skillSlot] = skillVariant;
             }
 
-            internal IEnumerable<uint> GetSkillVariants(BodyIndex bodyIndex) => bodies.TryGetValue(bodyIndex, out var body) ? body.skills : new List<uint>();
+            internal IEnumerable<uint> GetSkillVariants(BodyIndex bodyIndex) => bodies[bodyIndex].skills;
 
             public uint GetSkinIndex(BodyIndex bodyIndex) => bodies.TryGetValue(bodyIndex, out var body) ? body.skin : 0u;
 
