@@ -311,7 +311,10 @@ namespace RoR2
         public void TakeDamageProcess(DamageInfo damageInfo)
         {
             CharacterBody owner = body;
-            if (!alive || damageInfo == null || (owner && owner.HasBuff(RoR2Content.Buffs.HiddenInvincibility))) return;
+            if (!alive || damageInfo == null) return;
+            // The game reports a damaging hit to its clients' damage indicators, also one that invincibility rejects.
+            if (damageInfo.damage > 0f) PostProcessing.DamageIndicator.ClientDamageNotified(gameObject);
+            if (owner && owner.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) return;
             float amount = damageInfo.damage;
             if (owner && (damageInfo.damageType & DamageType.BypassArmor) == 0)
                 amount *= owner.armor >= 0f ? 100f / (100f + owner.armor) : 2f - 100f / (100f - owner.armor);
@@ -320,8 +323,6 @@ namespace RoR2
             if ((damageInfo.damageType & DamageType.NonLethal) != 0) amount = Mathf.Min(amount, health - 1f);
             amount = Mathf.Max(0f, amount);
             health -= amount;
-            // The game reports a hit that deals damage to its clients' damage indicators.
-            if (amount > 0f) PostProcessing.DamageIndicator.ClientDamageNotified(gameObject);
             var report = new DamageReport(damageInfo, this, amount);
             Stats.StatManager.OnDamageDealt(report);
             if (health > 0f) return;
