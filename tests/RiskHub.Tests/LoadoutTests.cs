@@ -94,7 +94,7 @@ public class LoadoutTests
     [Fact]
     public void SurvivorSkillAndQueueDefaultAreKeptForTheNextSession()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "RiskHubTests", System.Guid.NewGuid().ToString("N"));
+        string folder = TestGame.NewFolder();
         try
         {
             using (var game = new TestGame(folder: folder).ToLobby())

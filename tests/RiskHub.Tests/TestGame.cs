@@ -16,8 +16,8 @@ namespace RiskHub.Tests;
 
 public sealed class TestGame : IDisposable
 {
-    // The game's folder: the config and, beside it, the game's saved profiles.
-    public readonly string Folder, ConfigPath;
+    // The config folder, inside a game folder that also holds the game's saved profiles.
+    public readonly string ConfigPath;
     readonly bool ownFolder;
     // Debug output of the run; Errors holds the errors and exceptions (those inside Unity messages are logged, not thrown).
     public readonly List<string> Log = new(), Errors = new();
@@ -29,8 +29,7 @@ public sealed class TestGame : IDisposable
     public TestGame(string profileName = "Player", string with = null, string folder = null)
     {
         ownFolder = folder == null;
-        Folder = folder ?? Path.Combine(Path.GetTempPath(), "RiskHubTests", Guid.NewGuid().ToString("N"));
-        ConfigPath = Path.Combine(Folder, "config");
+        ConfigPath = Path.Combine(folder ?? NewFolder(), "config");
         Application.logMessageReceived += Collect;
         bool running = RoR2Application.instance;
         if (running) ForgetEarlierNightmare();
@@ -52,6 +51,9 @@ public sealed class TestGame : IDisposable
             handlers.SetValue(null, Delegate.Combine(kept?.ToArray() ?? []));
         }
     }
+
+    // A fresh game folder of its own.
+    public static string NewFolder() => Path.Combine(Path.GetTempPath(), "RiskHubTests", Guid.NewGuid().ToString("N"));
 
     public void Step(int frames = 1) => EngineLoop.Step(frames);
 
@@ -204,7 +206,7 @@ public sealed class TestGame : IDisposable
         if (User.eventSystem) UnityEngine.Object.Destroy(User.eventSystem.gameObject);
         Step(2);
         Application.logMessageReceived -= Collect;
-        if (ownFolder) Directory.Delete(Folder, true);
+        if (ownFolder) Directory.Delete(Path.GetDirectoryName(ConfigPath), true);
     }
 
     void Collect(string condition, string stackTrace, LogType type)
