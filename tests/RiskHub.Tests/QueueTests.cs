@@ -134,7 +134,7 @@ public class QueueTests
     [Fact]
     public void LegacyPresetsAreImportedOnceAtTheFirstStart()
     {
-        string temp = Path.Combine(Path.GetTempPath(), "RiskHubTests", Guid.NewGuid().ToString("N"));
+        string temp = TestGame.NewFolder();
         string config = Path.Combine(temp, "RiskHubExample", "config");
         Directory.CreateDirectory(config);
         string old = "{\"Id\":\"old1\",\"Name\":\"Alt\",\"Document\":{\"Queue\":[{\"Pickup\":\"ItemIndex.Syringe\",\"Count\":3},{\"Pickup\":\"ItemIndex.Missile\",\"Count\":2},{\"Pickup\":\"ItemIndex.Hoof\",\"Count\":1}],\"RepeatedTiers\":[\"White\"]}}";
