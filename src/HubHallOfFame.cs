@@ -354,8 +354,9 @@ namespace RiskHub
                 for (int r = 0; r < ranking.Count; r++)
                 {
                     HubRunRecord run = ranking[r];
+                    TimeSpan time = TimeSpan.FromSeconds(Math.Min(run.Seconds, 31536000f));
                     records += (r + 1) + ". " + Clean(run.Survivor) + "\n" + Clean(run.Difficulty) + " · " + run.Stages + " Stufen\n" +
-                        TimeSpan.FromSeconds(Math.Min(run.Seconds, 31536000f)).ToString(@"hh\:mm\:ss") + " · " + (run.Won ? "SIEG" : "BEENDET") + "\n\n";
+                        ((int)time.TotalHours).ToString("00") + time.ToString(@"\:mm\:ss") + " · " + (run.Won ? "SIEG" : "BEENDET") + "\n\n";
                 }
                 if (records.Length == 0) records = "Noch kein Run gespeichert.";
                 HubUI.Text(boardContent, "Runs" + i, records, x + 10f, y + 62f, width - 20f, 238f, count <= 2 ? 26 : 20, HubUI.White);

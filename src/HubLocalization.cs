@@ -45,7 +45,7 @@ static string last,lastOut;
 /// The pattern is anchored at both ends, and ".+" needs at least one character before " benutzen".
 /// The dot does not cross a newline.
 /// </summary>
-static readonly Regex use=new Regex(@"^(.+) benutzen$",RegexOptions.CultureInvariant);
+static readonly Regex use=new Regex(@"^(.+) benutzen\z",RegexOptions.CultureInvariant);
 /// <summary>
 /// Each key must be non-empty because Build reads its first and last character. Different keys may
 /// share a value, e.g. "SONSTIGE" and "ANDERE" both give "OTHER".

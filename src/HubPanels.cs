@@ -416,6 +416,7 @@ namespace RiskHub
         private void OnDestroy()
         {
             Close();
+            Watch(null);
             foreach (HubMonitor monitor in monitors.Values) if (monitor.Canvas) Destroy(monitor.Canvas.gameObject);
             monitors.Clear();
         }
@@ -1246,11 +1247,11 @@ namespace RiskHub
                     delegate { if (!edit) return; trainingAmount = amount; Render(active); }, trainingAmount == amount);
             }
             // The cap of 12 matches the status line and footer text.
-            HubUI.Button(root, "spawn", "GEGNER SPAWNEN", 24f, 570f, 430f, 60f, delegate { if (!host) return; training.Spawn(trainingChoice, trainingAmount); Render(active); }, false, host && training.Count < 12);
-            HubUI.Button(root, "despawn", "ALLE ENTFERNEN", 480f, 570f, 410f, 60f, delegate { if (!host) return; training.Clear(); Render(active); }, false, host);
+            HubUI.Button(root, "spawn", "GEGNER SPAWNEN", 24f, 570f, 430f, 60f, delegate { if (!host) return; training.Spawn(trainingChoice, trainingAmount); Render(active); }, false, host && training && training.Count < 12);
+            HubUI.Button(root, "despawn", "ALLE ENTFERNEN", 480f, 570f, 410f, 60f, delegate { if (!host || !training) return; training.Clear(); Render(active); }, false, host);
             HubUI.Button(root, "immortal", hub.room.TrainingImmortal ? "UNSTERBLICH: AN" : "UNSTERBLICH: AUS", 930f, 570f, 470f, 60f, delegate { if (!host) return; hub.room.SetTrainingImmortal(!hub.room.TrainingImmortal); Render(active); }, hub.room.TrainingImmortal, host);
             HubUI.Button(root, "cooldowns", "ABKLINGZEITEN ZURÜCKSETZEN", 24f, 662f, 650f, 64f, delegate { if (edit) ResetTrainingCooldowns(); }, false, edit);
-            HubUI.Button(root, "reset", "TRAINING ZURÜCKSETZEN", 700f, 662f, 700f, 64f, delegate { if (!host) return; training.Reset(); ResetTrainingCooldowns(); Render(active); }, false, host);
+            HubUI.Button(root, "reset", "TRAINING ZURÜCKSETZEN", 700f, 662f, 700f, 64f, delegate { if (!host || !training) return; training.Reset(); ResetTrainingCooldowns(); Render(active); }, false, host);
             HubUI.Text(root, "TrainingFooter", "RESET: 1 BEETLE · MAXIMAL 12 ZIELE · BESIEGTE ZIELE ERSCHEINEN NACH 5 SEKUNDEN ERNEUT", 24f, 752f, 1380f, 36f, 19f, HubUI.Muted);
         }
 
@@ -1871,7 +1872,8 @@ namespace RiskHub
 
         private void OnInventoryChanged()
         {
-            if (giverTab == 2 && giverItems)
+            // A station closed while its list still powers off has no open monitor to redraw.
+            if (giverTab == 2 && giverItems && active != null)
                 Rerender();
         }
 

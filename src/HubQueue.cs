@@ -33,6 +33,8 @@ namespace RiskHub
         // Consumption per tier: reset by a new run or a new queue only.
         static readonly Dictionary<ItemTier, int> consumed = new Dictionary<ItemTier, int>();
         static QueueStoreData store;
+        // A store file that exists but can't be read is left as it is, not saved over.
+        static bool unreadable;
         static FieldInfo optionsField;
 
         /// <summary>
@@ -799,12 +801,13 @@ namespace RiskHub
         // one file, loaded once at start-up
         static void Load()
         {
+            unreadable = false;
             try
             {
                 if (System.IO.File.Exists(StorePath))
                     store = UnityEngine.JsonUtility.FromJson<QueueStoreData>(System.IO.File.ReadAllText(StorePath));
             }
-            catch (Exception e) { UnityEngine.Debug.LogWarning("[Risk Hub] Queue-Datei unlesbar: " + e.Message); }
+            catch (Exception e) { unreadable = true; UnityEngine.Debug.LogWarning("[Risk Hub] Queue-Datei unlesbar: " + e.Message); }
             if (store == null)
                 store = new QueueStoreData();
             if (store.Presets == null)
@@ -823,6 +826,8 @@ namespace RiskHub
 
         static void Save()
         {
+            if (unreadable)
+                return;
             try { System.IO.File.WriteAllText(StorePath, UnityEngine.JsonUtility.ToJson(store, true)); }
             catch (Exception e) { UnityEngine.Debug.LogWarning("[Risk Hub] Queue-Datei nicht gespeichert: " + e.Message); }
         }

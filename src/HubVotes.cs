@@ -133,9 +133,9 @@ namespace RiskHub
             try
             {
                 PreGameRuleVoteController controller = LocalController();
-                // Nothing is recorded while no lobby exists or before Tick has handled this
-                // controller.
-                if (!controller || controller != restoredFor || !PreGameController.instance)
+                // Nothing is recorded while no lobby exists, before Tick has handled this
+                // controller, or on a client, which never loads the host's saved votes.
+                if (!controller || controller != restoredFor || !PreGameController.instance || !NetworkServer.active)
                 {
                     return;
                 }

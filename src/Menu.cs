@@ -185,7 +185,7 @@ public sealed class HubMainMenu : MonoBehaviour
     }
     private void Restore()
     {
-        if (button) { button.onClick = originalClick; button.hoverToken = originalHover; }
+        if (button) { button.onClick = originalClick; button.hoverToken = originalHover; button.interactable = true; }
         RestoreLabel();
         // Destroyed objects test false and are skipped. Clearing lets the next Apply record fresh
         // states.

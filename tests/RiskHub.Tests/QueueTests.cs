@@ -154,6 +154,26 @@ public class QueueTests
         finally { Directory.Delete(temp, true); }
     }
 
+    // A store file that can't be read is kept as it is, also when the player saves a loadout.
+    [Fact]
+    public void AnUnreadableStoreIsNotSavedOver()
+    {
+        string folder = TestGame.NewFolder(), path = Path.Combine(folder, "config", "RiskHub.CommandQueue.json"), broken = "{\"Presets\":[{\"Name\":\"Lauf\"";
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, broken);
+        try
+        {
+            using (var game = new TestGame(folder: folder).ToLobby())
+            {
+                game.Open(StationKind.Queue);
+                game.Click("LOADOUTS");
+                game.Click("SPEICHERN");
+            }
+            Assert.Equal(broken, File.ReadAllText(path));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
     // The player picks the survivor at the loadout station.
     static void Choose(TestGame game, string survivor)
     {

@@ -50,6 +50,11 @@ public class TestItemsTests
         Assert.Equal(EquipmentIndex.None, inventory.currentEquipmentIndex);
         Assert.False(game.User.cachedBody.equipmentSlot.enabled);
         Assert.Null(Text(screen, "inv-eq-head"));
+        // An item picked up while the closed station still powers off.
+        game.Escape();
+        GenericPickupController.CreatePickup(new UniquePickup(PickupCatalog.FindPickupIndex("ItemIndex.Feather")), game.User.cachedBody.corePosition);
+        game.Step(2);
+        Assert.Equal(1, inventory.GetItemCount(ItemCatalog.FindItemIndex("Feather")));
         Assert.Empty(game.Errors);
     }
 
