@@ -1,6 +1,7 @@
 // The start: loads the plug-in like the loader does and runs the stand-in game for the given number of frames (1/60 s
 // each): splash, intro, title, where the player clicks single player, and the lobby. Prints what the plug-in logs, the
-// Debug output (exceptions inside Unity messages included) and, at the end, the state of the game.
+// Debug output (exceptions inside Unity messages included) and, at the end, the state of the game (a run: one begun from
+// the lobby, not the support run the plug-in keeps in the lobby).
 using System;
 using System.IO;
 using RiskHub.Example;
@@ -31,5 +32,5 @@ var user = LocalUserManager.readOnlyLocalUsersList[0];
 var master = user.currentNetworkUser ? user.currentNetworkUser.master : null;
 var body = user.cachedBody;
 System.Console.WriteLine($"ran {frames} frames ({Time.time:0.00} s): scene {SceneManager.GetActiveScene().name}, " +
-    (NetworkServer.active ? "host" : "no host") + (PreGameController.instance ? ", lobby open" : "") + (Run.instance ? ", run" : "") +
+    (NetworkServer.active ? "host" : "no host") + (PreGameController.instance ? ", lobby open" : "") + (Run.instance && !PreGameController.instance ? ", run" : "") +
     $", {user.userProfile.name}: " + (master ? master.name : "no master") + (body ? $", {body.name} at {body.footPosition}" : ", no body"));

@@ -118,9 +118,9 @@ namespace RiskHub {
                 }
             }
             if (!RunArtifactManager.instance) owned.AddComponent<RunArtifactManager>();
-            // Run is looked up, not added; without one, context stays null and the match setup
-            // below is skipped.
-            Run run = owned.GetComponent<Run>();
+            // The support Run is added disabled, so it gets no FixedUpdate and Tick advances its
+            // clock; the match setup below gives the hub Run.instance, difficulty and seeds.
+            Run run = owned.AddComponent<Run>();
             if (run) run.enabled = false;
             owned.SetActive(true);
             context = run;

@@ -21,7 +21,7 @@ public class HallOfFameTests
 
         // The player launches the run from the platform, clears the first stage and dies on the second.
         game.StandOnPlatform();
-        Assert.True(game.StepUntil(() => Run.instance && game.User.cachedBody, 300), "no run started");
+        Assert.True(game.StepUntil(() => HubServices.MissionActive && game.User.cachedBody, 300), "no run started");
         game.Step(600);
         Object.FindObjectOfType<SceneExitController>().Begin();
         Assert.True(game.StepUntil(() => SceneManager.GetActiveScene().name == "stage2" && game.User.cachedBody, 60));

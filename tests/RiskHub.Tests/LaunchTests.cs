@@ -32,7 +32,7 @@ public class LaunchTests
         Assert.Equal("ALLE BEREIT — START", banner.text);
         float launchedAt = Time.unscaledTime;
         var fade = new List<(float time, float blackout)>();
-        Assert.True(game.StepUntil(() => { fade.Add((Time.unscaledTime - launchedAt, platform.Blackout)); return Run.instance; }, 120));
+        Assert.True(game.StepUntil(() => { fade.Add((Time.unscaledTime - launchedAt, platform.Blackout)); return HubServices.MissionActive; }, 120));
         var (startedAt, blackoutAtStart) = fade[^1];
         Assert.InRange(startedAt, 1.4f, 1.42f);
         Assert.Equal(1f, blackoutAtStart);
@@ -62,14 +62,14 @@ public class LaunchTests
 
         // The game asks for the run straight from the lobby: the hub starts its launch instead and holds the run back.
         lobby.StartRun();
-        Assert.False(Run.instance);
+        Assert.False(HubServices.MissionActive);
         Assert.True(platform.Launching);
         Assert.Equal(PreGameController.PregameState.Launching, lobby.pregameState);
         game.Step(60);
         Assert.InRange(platform.Blackout, .4f, .6f);
         lobby.StartRun();
-        Assert.False(Run.instance);
-        Assert.True(game.StepUntil(() => Run.instance, 30));
+        Assert.False(HubServices.MissionActive);
+        Assert.True(game.StepUntil(() => HubServices.MissionActive, 30));
         Assert.Equal(1f, platform.Blackout);
         Assert.Empty(game.Errors);
     }

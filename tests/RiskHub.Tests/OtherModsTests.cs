@@ -79,18 +79,19 @@ public class OtherModsTests : IDisposable
         game.Step();
         Assert.Equal("Character Select?", SimpleDialogBox.instancesList.Single().headerLabel.text);
         game.Click("Yes");
-        Assert.True(game.StepUntil(() => !Run.instance && game.Plugin.room, 300));
+        Assert.True(game.StepUntil(() => !HubServices.MissionActive && game.Plugin.room, 300));
         Assert.Empty(game.Errors);
     }
 
-    // The stats display draws nothing on the hub's HUD; in the run it shows on the run's HUD once that is there.
+    // The stats display shows on the hub's HUD, which the hub's support run lists; in the run it shows on the run's HUD once
+    // that is there.
     [Fact]
     public void StatsDisplayWaitsForTheRunsHud()
     {
         using var game = new TestGame(with: "LookingGlass").ToLobby();
         game.Step(30);
         Assert.True(game.Plugin.Camera.hud);
-        Assert.Null(Stats(game.Plugin.Camera.hud));
+        Assert.Equal($"Damage: {game.User.cachedBody.damage:0.#}\nSpeed: {game.User.cachedBody.moveSpeed:0.#}\nArmor: {game.User.cachedBody.armor:0.#}", Stats(game.Plugin.Camera.hud).text);
         var body = PodTests.ArriveInPod(game);
         var rig = game.User.currentNetworkUser.cameraRigController;
         Assert.True(game.StepUntil(() => rig.hud && Stats(rig.hud), 60));

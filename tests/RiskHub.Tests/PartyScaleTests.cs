@@ -49,7 +49,7 @@ public class PartyScaleTests
     static void LaunchScalesLikeFourPlayers(TestGame game)
     {
         game.StandOnPlatform();
-        Assert.True(game.StepUntil(() => Run.instance, 600));
+        Assert.True(game.StepUntil(() => HubServices.MissionActive, 600));
         // The plug-in keeps the host's votes for the whole process: this test's are forgotten, so later lobbies start without them.
         game.ForgetSavedVotes();
         var run = Run.instance;

@@ -38,7 +38,7 @@ public class PauseTests
         Assert.Equal("lobby", SceneManager.GetActiveScene().name);
 
         // Back in the lobby the launch starts again on its own; the black stays over the new run's first stage.
-        Assert.True(game.StepUntil(() => Run.instance && Stage.instance, 300), "no new run");
+        Assert.True(game.StepUntil(() => HubServices.MissionActive && Stage.instance, 300), "no new run");
         Assert.NotSame(first, Run.instance);
         Assert.Equal("stage1", SceneManager.GetActiveScene().name);
         Assert.False(curtain.transform.Find("Label").gameObject.activeSelf);
@@ -59,7 +59,7 @@ public class PauseTests
         OpenPause(game);
         game.Click("Zum Hub");
         Assert.True(game.StepUntil(() => game.Plugin.room && game.User.cachedBody, 300), "no hub");
-        Assert.False(Run.instance);
+        Assert.False(HubServices.MissionActive);
         Assert.False(PauseManager.PauseScreenIsOpen());
         Assert.Empty(Object.FindObjectsOfType<HubRestartCurtain>());
         game.Step(60);
@@ -103,7 +103,7 @@ public class PauseTests
     static Run Launch(TestGame game)
     {
         game.StandOnPlatform();
-        Assert.True(game.StepUntil(() => Run.instance && Stage.instance && game.User.cachedBody, 300), "no run started");
+        Assert.True(game.StepUntil(() => HubServices.MissionActive && Stage.instance && game.User.cachedBody, 300), "no run started");
         return Run.instance;
     }
 

@@ -27,6 +27,7 @@ public class PracticeTests
         Assert.Equal("RiskHubCombatServices", TeamManager.instance.name);
         Assert.Same(TeamManager.instance.gameObject, GlobalEventManager.instance.gameObject);
         Assert.Same(TeamManager.instance.gameObject, RunArtifactManager.instance.gameObject);
+        Assert.Same(TeamManager.instance.gameObject, Run.instance.gameObject);
         Assert.Equal(38f, GlobalEventManager.instance.safeFallSpeed);
 
         var beetle = Beetle();

@@ -172,7 +172,7 @@ public class QueueRunTests
     static CharacterBody Launch(TestGame game)
     {
         game.StandOnPlatform();
-        Assert.True(game.StepUntil(() => Run.instance && game.User.cachedBody is { } body && !body.currentVehicle, 600), "the body did not arrive");
+        Assert.True(game.StepUntil(() => HubServices.MissionActive && game.User.cachedBody is { } body && !body.currentVehicle, 600), "the body did not arrive");
         return game.User.cachedBody;
     }
 

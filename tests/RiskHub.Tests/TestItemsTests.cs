@@ -96,7 +96,7 @@ public class TestItemsTests
         Click(game, "AUSRÜSTEN");
         game.Escape();
         game.StandOnPlatform();
-        Assert.True(game.StepUntil(() => Run.instance, 300), "no run started");
+        Assert.True(game.StepUntil(() => HubServices.MissionActive, 300), "no run started");
         Assert.Equal(0, inventory.GetItemCount(ItemCatalog.FindItemIndex("Hoof")));
         Assert.Equal(EquipmentIndex.None, inventory.currentEquipmentIndex);
         Assert.Empty(game.Errors);
