@@ -91,11 +91,12 @@ public class OtherModsTests : IDisposable
         using var game = new TestGame(with: "LookingGlass").ToLobby();
         game.Step(30);
         Assert.True(game.Plugin.Camera.hud);
-        Assert.Equal($"Damage: {game.User.cachedBody.damage:0.#}\nSpeed: {game.User.cachedBody.moveSpeed:0.#}\nArmor: {game.User.cachedBody.armor:0.#}", Stats(game.Plugin.Camera.hud).text);
+        static string Shown(CharacterBody body) => $"Damage: {body.damage:0.#}\nSpeed: {body.moveSpeed:0.#}\nArmor: {body.armor:0.#}";
+        Assert.Equal(Shown(game.User.cachedBody), Stats(game.Plugin.Camera.hud).text);
         var body = PodTests.ArriveInPod(game);
         var rig = game.User.currentNetworkUser.cameraRigController;
         Assert.True(game.StepUntil(() => rig.hud && Stats(rig.hud), 60));
-        Assert.Equal($"Damage: {body.damage:0.#}\nSpeed: {body.moveSpeed:0.#}\nArmor: {body.armor:0.#}", Stats(rig.hud).text);
+        Assert.Equal(Shown(body), Stats(rig.hud).text);
         Assert.Empty(game.Errors);
     }
 
