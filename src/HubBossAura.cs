@@ -102,8 +102,8 @@ namespace RiskHub
             shape.normalOffset = 0.02f * boxSize;
             shape.useMeshColors = false;
 
-            var col = ps.colorOverLifetime;
-            col.enabled = true;
+            var colorOverLifetime = ps.colorOverLifetime;
+            colorOverLifetime.enabled = true;
             var grad = new Gradient();
             // Alpha fades in to 0.9 in the first 15% of a particle's life and back to 0 at its
             // end.
@@ -120,12 +120,12 @@ namespace RiskHub
                     new GradientAlphaKey(0.9f, 0.15f),
                     new GradientAlphaKey(0f, 1f),
                 });
-            col.color = grad;
+            colorOverLifetime.color = grad;
 
-            var size2 = ps.sizeOverLifetime;
-            size2.enabled = true;
+            var sizeOverLifetime = ps.sizeOverLifetime;
+            sizeOverLifetime.enabled = true;
             // Particles shrink to 20% of their start size over their life.
-            size2.size = new ParticleSystem.MinMaxCurve(
+            sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(
                 1f, AnimationCurve.EaseInOut(0f, 1f, 1f, 0.2f));
 
             var noise = ps.noise;

@@ -214,8 +214,8 @@ namespace RiskHub
                 if (signature != lobbySignature)
                 {
                     lobbySignature = signature;
-                    HubMonitor platform;
-                    if (monitors.TryGetValue(StationKind.Players, out platform)) Render(platform);
+                    HubMonitor lobbyBoard;
+                    if (monitors.TryGetValue(StationKind.Players, out lobbyBoard)) Render(lobbyBoard);
                 }
             }
             // A change in artifact code readiness re-renders only an open run station that shows
@@ -636,21 +636,21 @@ namespace RiskHub
         /// </summary>
         private void DrawDetails(Transform root)
         {
-            float text = CurrentStation == StationKind.Run ? 32 : 112;
+            float textTop = CurrentStation == StationKind.Run ? 32 : 112;
             if (detailIcon || detailTexture)
             {
-                HubUI.Icon(root, "detail-icon", detailIcon, detailTexture, 888f, text, 94f);
-                HubUI.Text(root, "DetailTitle", detailTitle, 1002f, text + 4f, 384f, 110f, 30f, HubUI.Gold);
-                text = CurrentStation == StationKind.Run ? 150 : 230;
+                HubUI.Icon(root, "detail-icon", detailIcon, detailTexture, 888f, textTop, 94f);
+                HubUI.Text(root, "DetailTitle", detailTitle, 1002f, textTop + 4f, 384f, 110f, 30f, HubUI.Gold);
+                textTop = CurrentStation == StationKind.Run ? 150 : 230;
             }
             else
             {
-                HubUI.Text(root, "DetailTitle", detailTitle, 884f, text, 500f, 96f, 30f, HubUI.Gold);
-                text = CurrentStation == StationKind.Run ? 138 : 218;
+                HubUI.Text(root, "DetailTitle", detailTitle, 884f, textTop, 500f, 96f, 30f, HubUI.Gold);
+                textTop = CurrentStation == StationKind.Run ? 138 : 218;
             }
             // The body height leaves room for the add button at y 648 on the queue screen and for
             // the artifact codes on the run screen.
-            HubUI.Paragraph(root, "DetailDescription", detailBody, 880f, text, 512f, selectedItem && CurrentStation == StationKind.Queue ? 620f - text : artifactDetail && CurrentStation == StationKind.Run ? 420f - text : 684f - text, 23f);
+            HubUI.Paragraph(root, "DetailDescription", detailBody, 880f, textTop, 512f, selectedItem && CurrentStation == StationKind.Queue ? 620f - textTop : artifactDetail && CurrentStation == StationKind.Run ? 420f - textTop : 684f - textTop, 23f);
             if (artifactDetail && CurrentStation == StationKind.Run) ArtifactCodes.Draw(root, artifactDetail);
             if (selectedItem && CurrentStation == StationKind.Queue)
             {
@@ -961,10 +961,10 @@ namespace RiskHub
             HGButton button = HubUI.Icon(parent, "rule-toggle-" + rule.globalIndex, icon, null, x, y, size, delegate
             {
                 if (!edit) return;
-                bool double_ = DoubleClick("toggle" + rule.globalIndex);
-                if (double_ && (available || target == off)) rules[rule.globalIndex] = target;
+                bool doubled = DoubleClick("toggle" + rule.globalIndex);
+                if (doubled && (available || target == off)) rules[rule.globalIndex] = target;
                 RuleDetail(captured, available);
-                if (!double_) detailBody += "\n\n<color=#d5bd80>Doppelklick zum " + (enabled ? "Ausschalten" : "Einschalten") + "</color>";
+                if (!doubled) detailBody += "\n\n<color=#d5bd80>Doppelklick zum " + (enabled ? "Ausschalten" : "Einschalten") + "</color>";
                 Render(active);
             }, enabled, false);
             if (!enabled)
@@ -1161,14 +1161,14 @@ namespace RiskHub
                 RuleDef rule = expansionSources[index];
                 RuleChoiceDef state = LobbyChoice(rule);
                 RuleChoiceDef on = rule.choices.Find(delegate(RuleChoiceDef c) { return c.localName == "On"; });
-                bool active = state.localName == "On";
+                bool expansionOn = state.localName == "On";
                 float x = detailLeft + index * expansionSlot;
                 Sprite icon = on != null ? HubUI.Resolve(on.sprite, on.spriteReference) : null;
                 HGButton button = HubUI.Icon(root, "Expansion" + rule.globalIndex, icon, null, x + (expansionSlot - expansionSize) * 0.5f, 674f, expansionSize);
                 // Inactive expansions are dimmed to 40% while keeping their alpha.
-                if (!active)
+                if (!expansionOn)
                     foreach (Graphic graphic in button.GetComponentsInChildren<Graphic>()) graphic.color *= new Color(0.4f, 0.4f, 0.4f, 1f);
-                HubUI.Text(root, "ExpansionName" + rule.globalIndex, T(rule.displayToken), x, 752f, expansionSlot - 4f, 52f, 16f, active ? HubUI.White : HubUI.Muted, TextAlignmentOptions.Center);
+                HubUI.Text(root, "ExpansionName" + rule.globalIndex, T(rule.displayToken), x, 752f, expansionSlot - 4f, 52f, 16f, expansionOn ? HubUI.White : HubUI.Muted, TextAlignmentOptions.Center);
             }
         }
 

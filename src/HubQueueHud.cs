@@ -31,7 +31,7 @@ namespace RiskHub
         private string selectedPreset = string.Empty;
         private string lastPresetClick = string.Empty;
         private float lastPresetAt;
-        private const float W = 340f;
+        private const float BoardWidth = 340f;
         private static readonly string[] TierNames = { "WEISS", "GRÜN", "ROT", "BOSS", "MOND", "LEERE", "ANDERE" };
         private static readonly List<HubQueueHud> instances = new List<HubQueueHud>();
 
@@ -180,8 +180,8 @@ namespace RiskHub
             Image frame = null;
             if (hud.itemInventoryDisplay)
                 for (var t = hud.itemInventoryDisplay.transform; t && t != hud.transform && !frame; t = t.parent)
-                    foreach (var img0 in t.GetComponents<Image>())
-                        if (img0.sprite) { frame = img0; break; }
+                    foreach (var candidate in t.GetComponents<Image>())
+                        if (candidate.sprite) { frame = candidate; break; }
             // Without a sprite to borrow, the board keeps the plain tinted background.
             if (!frame) return;
             var over = HubUI.Fill(rt, "HudFrame", 0, 0, 0, 0, frame.color);
@@ -207,7 +207,7 @@ namespace RiskHub
                 // A 340px column on the left, from 17% to 86% of the screen height.
                 board.anchorMin = new Vector2(0, 0.17f); board.anchorMax = new Vector2(0, 0.86f);
                 board.pivot = new Vector2(0, 1);
-                // 18 to 358 px from the left edge gives the 340 px width W.
+                // 18 to 358 px from the left edge gives the 340 px BoardWidth.
                 board.offsetMin = new Vector2(18f, 0); board.offsetMax = new Vector2(358f, 0);
                 board.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
             }
@@ -225,10 +225,10 @@ namespace RiskHub
             Clear(board);
             boardGlows.Clear();
             Glass(board, 0.5f);
-            HubUI.Text(board, "Title", "COMMAND QUEUE", 14, 10, W - 28, 30, 22, HubUI.Gold, TextAlignmentOptions.TopLeft);
+            HubUI.Text(board, "Title", "COMMAND QUEUE", 14, 10, BoardWidth - 28, 30, 22, HubUI.Gold, TextAlignmentOptions.TopLeft);
             var active = HubQueue.Preset(HubQueue.ActivePreset);
             string state = HubQueue.Current.Count == 0 ? "Keine Queue" : (!HubQueue.HasAnyNext() ? "Queue abgeschlossen" : (active != null ? active.Name : "Eigene Queue"));
-            HubUI.Text(board, "State", state, 14, 38, W - 28, 22, 16, HubUI.Muted, TextAlignmentOptions.TopLeft);
+            HubUI.Text(board, "State", state, 14, 38, BoardWidth - 28, 22, 16, HubUI.Muted, TextAlignmentOptions.TopLeft);
 
             // Coordinates come from the real board height.
             float bottom = h - 12f;
@@ -237,13 +237,13 @@ namespace RiskHub
             float busyRow = presetLabel - 44f;
             float autoRow = busyRow - 36f;
             float editRow = autoRow - 38f;
-            float icons = 66f;
-            float iconArea = Mathf.Max(40, editRow - 12f - icons);
-            var area = HubUI.Scroll(board, "QueueIcons", 10, icons, W - 20, iconArea, iconArea);
+            float iconsTop = 66f;
+            float iconArea = Mathf.Max(40, editRow - 12f - iconsTop);
+            var area = HubUI.Scroll(board, "QueueIcons", 10, iconsTop, BoardWidth - 20, iconArea, iconArea);
             var slots = Slots();
             float x = 0, y = 4; ItemTier? lane = null;
-            const float lineWidth = W - 46f;
-            int a = 0;
+            const float lineWidth = BoardWidth - 46f;
+            int cellIndex = 0;
             foreach (var slot in slots)
             {
                 // A new tier starts a new line unless the current line is still empty.
@@ -252,7 +252,7 @@ namespace RiskHub
                 // With 34 px steps and a 294 px line, eight cells fit: the ninth would start at x
                 // = 272, and 272 + 30 > 294.
                 if (x + 30 > lineWidth) { x = 0; y += 38; }
-                var rt = HubUI.Rect(area, "Q" + (a++), 4 + x, y, 30, 30);
+                var rt = HubUI.Rect(area, "Q" + (cellIndex++), 4 + x, y, 30, 30);
                 var cell = rt.gameObject.AddComponent<Image>();
                 cell.color = new Color(0, 0, 0, 0);
                 cell.raycastTarget = true;
@@ -273,27 +273,27 @@ namespace RiskHub
             // Content height is never less than the visible area, so short lists don't scroll.
             area.sizeDelta = new Vector2(area.sizeDelta.x, Mathf.Max(iconArea, y + 30 + 8));
             // Left blank when the queue is empty, since the state line already says so.
-            if (slots.Count == 0) HubUI.Text(area, "Done", HubQueue.Current.Count > 0 ? "QUEUE ABGESCHLOSSEN" : string.Empty, 6, 6, W - 50, 22, 15, HubUI.Muted, TextAlignmentOptions.TopLeft);
-            Small(HubUI.Button(board, "Edit", pickerOpen ? "PICKER SCHLIESSEN" : "ITEMS BEARBEITEN", 14, editRow, W - 28, 32,
+            if (slots.Count == 0) HubUI.Text(area, "Done", HubQueue.Current.Count > 0 ? "QUEUE ABGESCHLOSSEN" : string.Empty, 6, 6, BoardWidth - 50, 22, 15, HubUI.Muted, TextAlignmentOptions.TopLeft);
+            Small(HubUI.Button(board, "Edit", pickerOpen ? "PICKER SCHLIESSEN" : "ITEMS BEARBEITEN", 14, editRow, BoardWidth - 28, 32,
                 () => { pickerOpen = !pickerOpen; boardVersion = -1; pickerVersion = -1; }, pickerOpen, true), 15);
-            Small(HubUI.Button(board, "Auto", HubQueue.AutoPickup ? "AUTO-AUFSAMMELN: AN" : "AUTO-AUFSAMMELN: AUS", 14, autoRow, W - 28, 30,
+            Small(HubUI.Button(board, "Auto", HubQueue.AutoPickup ? "AUTO-AUFSAMMELN: AN" : "AUTO-AUFSAMMELN: AUS", 14, autoRow, BoardWidth - 28, 30,
                 () => { HubQueue.AutoPickup = !HubQueue.AutoPickup; }, HubQueue.AutoPickup, true), 14);
             // The two buttons are each (340 − 34) / 2 = 153 px wide; the second starts at 20 + 153
             // = 173, leaving a 6 px gap.
-            Small(HubUI.Button(board, "Restart", "NEU STARTEN", 14, busyRow, (W - 34f) / 2f, 30,
+            Small(HubUI.Button(board, "Restart", "NEU STARTEN", 14, busyRow, (BoardWidth - 34f) / 2f, 30,
                 () => HubQueue.ResetProgress(), false, HubQueue.Current.Count > 0), 14);
-            Small(HubUI.Button(board, "Clear", "LEEREN", 20f + (W - 34f) / 2f, busyRow, (W - 34f) / 2f, 30,
+            Small(HubUI.Button(board, "Clear", "LEEREN", 20f + (BoardWidth - 34f) / 2f, busyRow, (BoardWidth - 34f) / 2f, 30,
                 () => HubQueue.SetQueue(null, string.Empty, false), false, HubQueue.Current.Count > 0), 14);
 
-            HubUI.Text(board, "LoadoutsLabel", "LOADOUTS", 14, presetLabel, W - 28, 24, 17, HubUI.Muted, TextAlignmentOptions.TopLeft);
+            HubUI.Text(board, "LoadoutsLabel", "LOADOUTS", 14, presetLabel, BoardWidth - 28, 24, 17, HubUI.Muted, TextAlignmentOptions.TopLeft);
             // A selection whose preset no longer exists falls back to the active preset.
             if (HubQueue.Preset(selectedPreset) == null) selectedPreset = HubQueue.ActivePreset;
-            var presetArea = HubUI.Scroll(board, "Presets", 10, presetTop, W - 20, 134, presets * 42f + 8);
+            var presetArea = HubUI.Scroll(board, "Presets", 10, presetTop, BoardWidth - 20, 134, presets * 42f + 8);
             int pi = 0; foreach (var preset in HubQueue.Presets)
             {
                 // Copied per iteration so each button's handler keeps its own id.
                 string id = preset.Id;
-                var b = HubUI.Button(presetArea, "preset-" + pi, (HubQueue.ActivePreset == id ? "● " : string.Empty) + preset.Name, 4, pi * 42f + 4, W - 46, 36,
+                var b = HubUI.Button(presetArea, "preset-" + pi, (HubQueue.ActivePreset == id ? "● " : string.Empty) + preset.Name, 4, pi * 42f + 4, BoardWidth - 46, 36,
                     () =>
                     {
                         float now = Time.unscaledTime;
@@ -310,7 +310,7 @@ namespace RiskHub
                 Small(b, 16);
                 pi++;
             }
-            if (presets == 0) HubUI.Text(presetArea, "none", "Noch keine Loadouts gespeichert.\nSpeichern geht am Command-Queue-Monitor im Hub.", 8, 8, W - 50, 80, 14, HubUI.Muted, TextAlignmentOptions.TopLeft);
+            if (presets == 0) HubUI.Text(presetArea, "none", "Noch keine Loadouts gespeichert.\nSpeichern geht am Command-Queue-Monitor im Hub.", 8, 8, BoardWidth - 50, 80, 14, HubUI.Muted, TextAlignmentOptions.TopLeft);
             // Children created by HubUI are moved onto the UI layer along with the board.
             SetLayer(board);
         }

@@ -339,7 +339,7 @@ namespace RiskHub
     /// <summary>The queued icons themselves: vanilla ItemIcon prefab clones appended to the vanilla item row.
     /// Postfixes on the vanilla layout passes place the clones after the real icons and raise the preferred
     /// height so they fit.</summary>
-    public sealed partial class HubQueueGhosts : MonoBehaviour
+    public sealed class HubQueueGhosts : MonoBehaviour
     {
         public ItemInventoryDisplay Display;
         /// <summary>
@@ -356,7 +356,7 @@ namespace RiskHub
         /// <summary>Copies the owned icon's image rect onto the ghost's image and onto its glow holder.</summary>
         private static void MatchImage(ItemIcon owned, ItemIcon ghost)
         {
-            RawImage oi = F<RawImage>(owned, "image"), gi = F<RawImage>(ghost, "image");
+            RawImage oi = FieldValue<RawImage>(owned, "image"), gi = FieldValue<RawImage>(ghost, "image");
             if (!oi || !gi)
             {
                 return;
@@ -487,17 +487,17 @@ namespace RiskHub
             System.Collections.IList real = iconsField.GetValue(Display) as System.Collections.IList;
             if (real != null && real.Count > 0)
             {
-                ItemIcon first0 = real[0] as ItemIcon;
-                if (first0)
+                ItemIcon firstIcon = real[0] as ItemIcon;
+                if (firstIcon)
                 {
-                    float s0 = first0.transform.localScale.x;
+                    float firstScale = firstIcon.transform.localScale.x;
                     // Scales near zero are ignored. Example: computed cellSize 40 at scale 1 with
                     // real icons at 0.8 gives cellSize 32, and a 320-wide display then has 10
                     // columns. The Max keeps columns at least 1 for the modulo below.
-                    if (s0 > 0.01f && UnityEngine.Mathf.Abs(s0 - iconScale) > 0.001f)
+                    if (firstScale > 0.01f && UnityEngine.Mathf.Abs(firstScale - iconScale) > 0.001f)
                     {
-                        cellSize *= s0 / iconScale;
-                        iconScale = s0;
+                        cellSize *= firstScale / iconScale;
+                        iconScale = firstScale;
                         columns = UnityEngine.Mathf.Max(1, (int)(((UnityEngine.RectTransform)Display.transform).rect.width / cellSize));
                     }
                 }
@@ -556,7 +556,7 @@ namespace RiskHub
             Clear();
         }
 
-        private static T F<T>(object o, string name) where T : class
+        private static T FieldValue<T>(object o, string name) where T : class
         {
             System.Reflection.FieldInfo f = HarmonyLib.AccessTools.Field(o.GetType(), name);
             return f != null ? f.GetValue(o) as T : null;
@@ -605,9 +605,9 @@ namespace RiskHub
                             {
                                 s.interactable = false;
                             }
-                            RawImage glow = F<RawImage>(icon, "glowImage");
-                            RawImage image = F<RawImage>(icon, "image");
-                            TMPro.TextMeshProUGUI stack = F<TMPro.TextMeshProUGUI>(icon, "stackText");
+                            RawImage glow = FieldValue<RawImage>(icon, "glowImage");
+                            RawImage image = FieldValue<RawImage>(icon, "image");
+                            TMPro.TextMeshProUGUI stack = FieldValue<TMPro.TextMeshProUGUI>(icon, "stackText");
                             if (glow)
                             {
                                 // The vanilla glow is turned off; the queue glow takes its place.

@@ -222,16 +222,16 @@ public sealed class HubTestItems : MonoBehaviour
         }
         // Minions are collected first and destroyed afterwards, so the master list is not changed
         // while it is being walked.
-        var testers = new List<CharacterMaster>();
+        var minions = new List<CharacterMaster>();
         foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList)
         {
             if (master && master.minionOwnership && master.minionOwnership.ownerMaster &&
                 master.minionOwnership.ownerMaster.GetComponent<HubAvatar>())
             {
-                testers.Add(master);
+                minions.Add(master);
             }
         }
-        foreach (CharacterMaster master in testers)
+        foreach (CharacterMaster master in minions)
         {
             // The body is destroyed before its master.
             master.DestroyBody();

@@ -75,7 +75,6 @@ namespace RiskHub
         private NetworkClient client;
         private int remoteCount,remoteAlive;
         private float remoteRespawn;
-        private static NetworkMessageDelegate dc;
         public int Count=>NetworkServer.active?targets.Count:remoteCount;
         public int AliveCount{get{if(!NetworkServer.active)return remoteAlive;int n=0;foreach(var t in targets){CharacterBody b=t.Master?t.Master.GetBody():null;if(b&&b.healthComponent&&b.healthComponent.alive)n++;}return n;}}
         public CharacterMaster First=>targets.Count>0?targets[0].Master:null;
@@ -262,14 +261,14 @@ namespace RiskHub
                     // its default return value. A body of one IL byte or less is only a return, so
                     // patching it gains nothing.
                     if(method.IsStatic||method.IsAbstract||method.IsGenericMethod||method.ReturnType!=typeof(void)||method.GetMethodBody()==null||method.GetMethodBody().GetILAsByteArray().Length<=1)continue;
-                    string lower=method.Name;
+                    string name=method.Name;
                     // Lifecycle hooks are left alone, so achievements still install, reset and
                     // track run starts while the hub is active.
-                    if(lower=="OnInstall"||lower=="OnUninstall"||lower=="OnBodyRequirementMet"||lower=="OnBodyRequirementBroken"||lower=="OnBodyStart"||lower=="Reset"||lower=="Clear"||lower=="OnRunStart"||lower=="OnRunStartGlobal")continue;
+                    if(name=="OnInstall"||name=="OnUninstall"||name=="OnBodyRequirementMet"||name=="OnBodyRequirementBroken"||name=="OnBodyStart"||name=="Reset"||name=="Clear"||name=="OnRunStart"||name=="OnRunStartGlobal")continue;
                     // Only callbacks tied to combat, damage, skills or items are suppressed.
-                    bool combat=lower=="Update"||lower=="FixedUpdate"||lower=="OnUpdate"||lower=="OnFixedUpdate";
+                    bool combat=name=="Update"||name=="FixedUpdate"||name=="OnUpdate"||name=="OnFixedUpdate";
                     foreach(ParameterInfo parameter in method.GetParameters()){Type parameterType=parameter.ParameterType;if(parameterType==typeof(DamageReport)||parameterType==typeof(DamageInfo)||parameterType==typeof(GenericSkill))combat=true;}
-                    if(lower.IndexOf("Inventory",StringComparison.OrdinalIgnoreCase)>=0||lower.IndexOf("Pickup",StringComparison.OrdinalIgnoreCase)>=0||lower.IndexOf("Item",StringComparison.OrdinalIgnoreCase)>=0||lower.IndexOf("Equipment",StringComparison.OrdinalIgnoreCase)>=0||lower.IndexOf("Collected",StringComparison.OrdinalIgnoreCase)>=0)combat=true;
+                    if(name.IndexOf("Inventory",StringComparison.OrdinalIgnoreCase)>=0||name.IndexOf("Pickup",StringComparison.OrdinalIgnoreCase)>=0||name.IndexOf("Item",StringComparison.OrdinalIgnoreCase)>=0||name.IndexOf("Equipment",StringComparison.OrdinalIgnoreCase)>=0||name.IndexOf("Collected",StringComparison.OrdinalIgnoreCase)>=0)combat=true;
                     foreach(ParameterInfo parameter in method.GetParameters()){Type parameterType=parameter.ParameterType;if(parameterType==typeof(Inventory)||parameterType==typeof(ItemIndex)||parameterType==typeof(PickupIndex)||parameterType==typeof(ItemDef))combat=true;}
                     if(combat)methods.Add(method);
                 }

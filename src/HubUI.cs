@@ -236,14 +236,14 @@ public static class HubUI
   public static Canvas WorldCanvas(Transform parent, string name, Vector3 position, Quaternion rotation, float width, float height)
   {
     // The canvas is built at design size and scaled, so its world size equals width × height.
-    var canvas = new GameObject(name, typeof(RectTransform)) { layer = LayerIndex.world.intVal }.GetComponent<RectTransform>();
-    canvas.SetParent(parent, false); canvas.localPosition = position; canvas.localRotation = rotation;
-    canvas.sizeDelta = new Vector2(W, H);
-    canvas.localScale = new Vector3(width / W, height / H, 1);
-    var c = canvas.gameObject.AddComponent<Canvas>();
-    c.renderMode = RenderMode.WorldSpace; c.sortingOrder = 20;
+    var rect = new GameObject(name, typeof(RectTransform)) { layer = LayerIndex.world.intVal }.GetComponent<RectTransform>();
+    rect.SetParent(parent, false); rect.localPosition = position; rect.localRotation = rotation;
+    rect.sizeDelta = new Vector2(W, H);
+    rect.localScale = new Vector3(width / W, height / H, 1);
+    var canvas = rect.gameObject.AddComponent<Canvas>();
+    canvas.renderMode = RenderMode.WorldSpace; canvas.sortingOrder = 20;
     canvas.gameObject.AddComponent<UnityEngine.UI.CanvasScaler>().dynamicPixelsPerUnit = 1;
-    return c;
+    return canvas;
   }
   public static void Clear(Transform parent)
   {

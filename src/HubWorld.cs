@@ -95,11 +95,11 @@ namespace RiskHub
             }
             Box("LaunchArchHeader",new Vector3(0,5f,-27.3f),new Vector3(18.5f,1.2f,.6f),dark);
             Box("ArchLight",new Vector3(0,5.65f,-27.3f),new Vector3(18.5f,.06f,.6f),light);
-            Canvas pb=HubUI.WorldCanvas(root.transform,"LaunchPlatformBanner",new Vector3(0,5.0f,-26.95f)+HubLayout.PlatformOffset,Quaternion.Euler(0,180,0),16,1);
-            pb.GetComponent<RectTransform>().sizeDelta=new Vector2(1440,100);
+            Canvas banner=HubUI.WorldCanvas(root.transform,"LaunchPlatformBanner",new Vector3(0,5.0f,-26.95f)+HubLayout.PlatformOffset,Quaternion.Euler(0,180,0),16,1);
+            banner.GetComponent<RectTransform>().sizeDelta=new Vector2(1440,100);
             // Scaling by 16/1440 makes the 1440-unit canvas span 16 world units.
-            pb.transform.localScale=Vector3.one*(16f/1440f);
-            platformStatus=HubUI.Text(pb.transform,"PlatformStatus","STARTPLATTFORM — ZUM START SAMMELN",0,0,1440,100,42,HubUI.White);
+            banner.transform.localScale=Vector3.one*(16f/1440f);
+            platformStatus=HubUI.Text(banner.transform,"PlatformStatus","STARTPLATTFORM — ZUM START SAMMELN",0,0,1440,100,42,HubUI.White);
             buildingPlatform=false;
 
             BuildLobbyBoard();
@@ -148,11 +148,11 @@ namespace RiskHub
             // One thin floor line at the entrance. One glowing header carries the entrance name.
             foreach(float x in new[]{-27.6f})Box("TrainingEntryGuide",new Vector3(x,.08f,-2f),new Vector3(7.8f,.04f,.12f),light);
             Box("TrainingEntryHeader",new Vector3(-27.6f,4.2f,-2f),new Vector3(7.8f,.6f,.3f),dark);
-            Canvas tm=HubUI.WorldCanvas(root.transform,"TrainingEntrySign",new Vector3(-27.6f,4.2f,-2.2f),Quaternion.identity,7,.5f);
-            tm.GetComponent<RectTransform>().sizeDelta=new Vector2(1400,100);
+            Canvas sign=HubUI.WorldCanvas(root.transform,"TrainingEntrySign",new Vector3(-27.6f,4.2f,-2.2f),Quaternion.identity,7,.5f);
+            sign.GetComponent<RectTransform>().sizeDelta=new Vector2(1400,100);
             // Scaling by 7/1400 makes the 1400-unit canvas span the 7.8-wide header.
-            tm.transform.localScale=Vector3.one*(7f/1400f);
-            HubUI.Text(tm.transform,"TrainingEntryText","TRAINING  -  EINGANG",0,0,1400,100,64,HubUI.White);
+            sign.transform.localScale=Vector3.one*(7f/1400f);
+            HubUI.Text(sign.transform,"TrainingEntryText","TRAINING  -  EINGANG",0,0,1400,100,64,HubUI.White);
         }
 
         public static bool OnPlatform(Vector3 foot)

@@ -156,15 +156,15 @@ public sealed class HubMainMenu : MonoBehaviour
         button.interactable = false;
         // Erst warten, bis HubMenuReturn die alte Lobby abgebaut hat.
         while (HubMenuReturn.ReturnPending) yield return null;
-        var lm = PlatformSystems.lobbyManager;
-        if (lm != null && Application.internetReachability != NetworkReachability.NotReachable)
+        var lobbyManager = PlatformSystems.lobbyManager;
+        if (lobbyManager != null && Application.internetReachability != NetworkReachability.NotReachable)
         {
             // Waits at most 10 s of unscaled time. With no lobby manager, no network or no lobby
             // by then, the original single-player click runs.
-            if (!lm.isInLobby) lm.CreateLobby();
+            if (!lobbyManager.isInLobby) lobbyManager.CreateLobby();
             float until = Time.unscaledTime + 10f;
-            while (!lm.isInLobby && Time.unscaledTime < until) yield return null;
-            if (lm.isInLobby)
+            while (!lobbyManager.isInLobby && Time.unscaledTime < until) yield return null;
+            if (lobbyManager.isInLobby)
             {
                 // busy is cleared but the button stays disabled until ResetAfterReturn or OnEnable
                 // unlocks it after the session.

@@ -375,18 +375,18 @@ public sealed class Plugin : BaseUnityPlugin
                 user.masterObject = null;
                 if (master) NetworkServer.Destroy(master.gameObject);
             }
-            var prefab = Instantiate(RoR2.LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/CommandoMaster"));
-            prefab.name = "RiskHubTemporaryMaster";
-            var avatar = prefab.AddComponent<HubAvatar>();
+            var masterObject = Instantiate(RoR2.LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/CommandoMaster"));
+            masterObject.name = "RiskHubTemporaryMaster";
+            var avatar = masterObject.AddComponent<HubAvatar>();
             avatar.User = user;
-            avatar.Master = prefab.GetComponent<CharacterMaster>();
+            avatar.Master = masterObject.GetComponent<CharacterMaster>();
             avatars[user] = avatar;
-            NetworkServer.Spawn(prefab);
+            NetworkServer.Spawn(masterObject);
             // Respawning is set around the link so that loadout or preference events raised by it
             // start no respawn of their own. The explicit Respawn below then spawns the body
             // exactly once.
             avatar.Respawning = true;
-            prefab.GetComponent<PlayerCharacterMasterController>().LinkToNetworkUserServer(user);
+            masterObject.GetComponent<PlayerCharacterMasterController>().LinkToNetworkUserServer(user);
             avatar.Respawning = false;
             Respawn(avatar);
             if (conn != null)
@@ -537,13 +537,13 @@ public sealed class Plugin : BaseUnityPlugin
         if (Time.unscaledTime < lobbyDiscoveryAt) return;
         lobbyDiscoveries++;
         lobbyDiscoveryAt = Time.unscaledTime + (lobbyDiscoveries < 4 ? .5f : 2f);
-        var vote = Get(lobby, "lobbyBackground") as GameObject;
-        if (vote)
+        var background = Get(lobby, "lobbyBackground") as GameObject;
+        if (background)
         {
             // The original active state is stored only the first time an object is seen, so
             // Teardown restores the pre-hub state.
-            if (!oldUi.ContainsKey(vote)) oldUi[vote] = vote.activeSelf;
-            vote.SetActive(false);
+            if (!oldUi.ContainsKey(background)) oldUi[background] = background.activeSelf;
+            background.SetActive(false);
         }
         foreach (var controller in FindObjectsOfType<CharacterSelectController>(true))
         {
