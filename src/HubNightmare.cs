@@ -298,8 +298,7 @@ namespace RiskHub
             if (!Active || !masterObject) return;
             var master = masterObject.GetComponent<CharacterMaster>();
             if (!master || !master.inventory) return;
-            int extra = Mathf.RoundToInt(30f);
-            master.inventory.GiveItem(RoR2Content.Items.BoostHp, extra);
+            master.inventory.GiveItem(RoR2Content.Items.BoostHp, 30);
         }
 
         static void ZoneEnabled(HoldoutZoneController __instance)

@@ -721,12 +721,11 @@ namespace RiskHub
             foreach (SurvivorDef def in SurvivorCatalog.orderedSurvivorDefs)
             {
                 if (!def || def.hidden) continue;
-                SurvivorDef captured = def;
                 CharacterBody body = def.bodyPrefab ? def.bodyPrefab.GetComponent<CharacterBody>() : null;
                 float x = (index % 6) * 128f;
                 float y = (index / 6) * 124f;
                 HubUI.Icon(root, "survivor-" + def.cachedName, null, body ? body.portraitIcon : null, x, y, 110f,
-                    delegate { if (edit) PreviewSurvivor(captured); }, def == chosen, !SurvivorUnlocked(def));
+                    delegate { if (edit) PreviewSurvivor(def); }, def == chosen, !SurvivorUnlocked(def));
                 ++index;
             }
             // Rows are rounded up. For example, 7 survivors make 2 rows, 248 px. The name label is
@@ -922,7 +921,6 @@ namespace RiskHub
                     if (option.extraData is int && (int)option.extraData == 1) continue;
                 }
                 if (option.excludeByDefault && !option.availableInSinglePlayer && !option.availableInMultiPlayer) continue;
-                RuleChoiceDef captured = option;
                 // Unavailable choices are shown, but clicking them only explains why; PreviewRule
                 // never stores them.
                 bool available = PreGameController.instance.resolvedRuleChoiceMask[option.globalIndex];
@@ -931,10 +929,10 @@ namespace RiskHub
                 Sprite lobbyIcon = HubUI.Resolve(option.sprite, option.spriteReference);
                 if (lobbyIcon)
                     HubUI.Icon(parent, "rule-choice-" + option.globalIndex, lobbyIcon, null, x, y0, 80f,
-                        delegate { if (edit) PreviewRule(captured, available); }, Choice(option.ruleDef) == option, !available);
+                        delegate { if (edit) PreviewRule(option, available); }, Choice(option.ruleDef) == option, !available);
                 else
                     HubUI.Button(parent, "rule-choice-" + option.globalIndex, RuleCaption(option), x, y0, 80f, 64f,
-                        delegate { if (edit) PreviewRule(captured, available); }, Choice(option.ruleDef) == option, true);
+                        delegate { if (edit) PreviewRule(option, available); }, Choice(option.ruleDef) == option, true);
                 HubUI.Text(parent, "choice-caption", RuleCaption(option), x, y0 + 82f, 90f, 28f, 16f, HubUI.Muted, TextAlignmentOptions.Center);
                 ++index;
             }
@@ -955,7 +953,6 @@ namespace RiskHub
             if (on == null || off == null) return;
             bool enabled = Choice(rule) == on;
             bool available = PreGameController.instance.resolvedRuleChoiceMask[on.globalIndex];
-            RuleChoiceDef captured = on;
             RuleChoiceDef target = enabled ? off : on;
             Sprite icon = HubUI.Resolve(on.sprite, on.spriteReference);
             HGButton button = HubUI.Icon(parent, "rule-toggle-" + rule.globalIndex, icon, null, x, y, size, delegate
@@ -963,7 +960,7 @@ namespace RiskHub
                 if (!edit) return;
                 bool doubled = DoubleClick("toggle" + rule.globalIndex);
                 if (doubled && (available || target == off)) rules[rule.globalIndex] = target;
-                RuleDetail(captured, available);
+                RuleDetail(on, available);
                 if (!doubled) detailBody += "\n\n<color=#d5bd80>Doppelklick zum " + (enabled ? "Ausschalten" : "Einschalten") + "</color>";
                 Render(active);
             }, enabled, false);
@@ -1107,7 +1104,7 @@ namespace RiskHub
             }
             // Rows are 124 px apart (112 + 12 gap), with the last gap dropped. For example, 5
             // players give 608, and the height is never below the 548 viewport.
-            list.sizeDelta = new Vector2(650f, Mathf.Max(548, count * (int)rowHeight - 12));
+            list.sizeDelta = new Vector2(650f, Mathf.Max(548, count * rowHeight - 12));
             list.gameObject.AddComponent<HubLobbyScroll>().Initialize(list, viewport);
             // Green only when at least one player is present and all are ready.
             HubUI.Text(root, "LobbyReadyCount", ready + " / " + count + " BEREIT", 44f, 716f, 650f, 42f, 29f, ready == count && count > 0 ? new Color(0.4f, 1f, 0.55f) : HubUI.White);
@@ -1179,15 +1176,14 @@ namespace RiskHub
             foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
             {
                 if (!user) continue;
-                NetworkUser captured = user;
                 SurvivorDef survivor = user.GetSurvivorPreference();
                 CharacterBody body = survivor ? survivor.bodyPrefab.GetComponent<CharacterBody>() : null;
                 // Kick is offered only on the server, and never for the local user or for users on
                 // the local user's connection.
                 bool hostKick = NetworkServer.active && user != hub.User.currentNetworkUser && user.connectionToClient != hub.User.currentNetworkUser.connectionToClient;
                 HubUI.Icon(list, "crew-icon", null, body ? body.portraitIcon : null, 0f, y, 74f);
-                HubUI.Button(list, "crew-" + user.netId, user.userName + (user == hub.User.currentNetworkUser ? "  (DU)" : string.Empty), 90f, y, hostKick ? 586 : 668, 74f, delegate { if (!edit) return; crewSelection = captured; kick = false; detailTitle = captured.userName; detailBody = "Charakter: " + (survivor ? T(survivor.displayNameToken) : "—") + "\n\n" + (captured == hub.User.currentNetworkUser ? "Dein Spieler." : "Lobby-Mitglied."); detailTexture = body ? body.portraitIcon : null; detailIcon = null; Render(active); }, user == crewSelection);
-                if (hostKick) HubUI.Button(list, "kick-" + user.netId, "X", 694f, y + 9f, 58f, 56f, delegate { if (!edit) return; hub.Kick(captured); crewSelection = null; kick = false; detailTitle = captured.userName; detailBody = "Wird entfernt."; detailTexture = null; detailIcon = null; Render(active); }, kick && user == crewSelection);
+                HubUI.Button(list, "crew-" + user.netId, user.userName + (user == hub.User.currentNetworkUser ? "  (DU)" : string.Empty), 90f, y, hostKick ? 586 : 668, 74f, delegate { if (!edit) return; crewSelection = user; kick = false; detailTitle = user.userName; detailBody = "Charakter: " + (survivor ? T(survivor.displayNameToken) : "—") + "\n\n" + (user == hub.User.currentNetworkUser ? "Dein Spieler." : "Lobby-Mitglied."); detailTexture = body ? body.portraitIcon : null; detailIcon = null; Render(active); }, user == crewSelection);
+                if (hostKick) HubUI.Button(list, "kick-" + user.netId, "X", 694f, y + 9f, 58f, 56f, delegate { if (!edit) return; hub.Kick(user); crewSelection = null; kick = false; detailTitle = user.userName; detailBody = "Wird entfernt."; detailTexture = null; detailIcon = null; Render(active); }, kick && user == crewSelection);
                 y += 94f;
             }
         }
@@ -1424,10 +1420,9 @@ namespace RiskHub
             foreach (ItemDef def in ItemCatalog.allItemDefs)
             {
                 if (!HubQueue.CanAdd(def) || !TierMatches(def) || T(def.nameToken).IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                ItemDef captured = def;
                 int column = shown % 8;
                 int row = shown / 8;
-                HGButton icon = HubUI.Icon(queueItems, "item-" + def.name, HubUI.ItemIcon(def), null, 4f + column * 96f, 6f + row * 96f, 78f, delegate { if (!IsOpen || CurrentStation != StationKind.Queue) return; ItemDetail(captured); });
+                HGButton icon = HubUI.Icon(queueItems, "item-" + def.name, HubUI.ItemIcon(def), null, 4f + column * 96f, 6f + row * 96f, 78f, delegate { if (!IsOpen || CurrentStation != StationKind.Queue) return; ItemDetail(def); });
                 ItemTierDef itemTier = ItemTierCatalog.GetItemTierDef(def.tier);
                 if (itemTier) icon.GetComponent<Outline>().effectColor = ColorCatalog.GetColor(itemTier.colorIndex);
                 shown++;
@@ -1472,11 +1467,10 @@ namespace RiskHub
             int row = 0;
             foreach (QueuePresetData preset in presets)
             {
-                QueuePresetData captured = preset;
                 string capturedId = preset.Id;
                 List<string> defaultFor = HubQueue.SurvivorsUsing(capturedId);
                 HubUI.Button(list, "preset-" + capturedId, preset.Name + (defaultFor.Count > 0 ? "   <size=70%><color=#d5bd80>★ " + string.Join(", ", defaultFor.ToArray()) + "</color></size>" : string.Empty), 8f, row++ * 68f + 4f, 746f, 54f,
-                    delegate { presetSelection = capturedId; deleteArmed = string.Empty; presetName = captured.Name; PresetDetail(captured); Render(active); }, presetSelection == capturedId);
+                    delegate { presetSelection = capturedId; deleteArmed = string.Empty; presetName = preset.Name; PresetDetail(preset); Render(active); }, presetSelection == capturedId);
             }
             if (presets.Count == 0) HubUI.Text(list, "none", "Noch keine Loadouts. Stelle unter DEINE QUEUE etwas zusammen und speichere es hier.", 12f, 12f, 720f, 60f, 20f, HubUI.Muted);
 
@@ -1647,10 +1641,9 @@ namespace RiskHub
             {
                 foreach (int amount in new[] { 1, 5, 10, 100 })
                 {
-                    int value = amount;
                     // The x position comes from the amount's place in the list. For example, +1
                     // sits at 884 and +100 at 884 + 3 × 127 = 1265.
-                    HubUI.Button(root, "give-" + value, "+" + value, 884f + Array.IndexOf(new[] { 1, 5, 10, 100 }, value) * 127f, 558f, 118f, 48f, delegate { HubTestItems.Request(0, (int)giverItem.itemIndex, value); }, false, true);
+                    HubUI.Button(root, "give-" + amount, "+" + amount, 884f + Array.IndexOf(new[] { 1, 5, 10, 100 }, amount) * 127f, 558f, 118f, 48f, delegate { HubTestItems.Request(0, (int)giverItem.itemIndex, amount); }, false, true);
                 }
             }
             else if (giverEquipment)
@@ -1921,8 +1914,7 @@ namespace RiskHub
                 HubUI.Text(giverItems, "inv-eq-head", "AUSRÜSTUNG", 8f, y, 760f, 30f, 21f, EquipmentGroupColor(EquipmentGroup(current)));
                 HubUI.Fill(giverItems, "inv-eq-rule", 8f, y + 30f, 764f, 2f, new Color(0.6f, 0.6f, 0.6f, 0.45f));
                 y += 40f;
-                EquipmentDef chosenEq = current;
-                HubUI.Icon(giverItems, "inv-equipment", EquipmentIcon(current), null, 4f, y, 78f, delegate { giverEquipment = chosenEq; giverItem = null; Rerender(); }, giverEquipment == current, false);
+                HubUI.Icon(giverItems, "inv-equipment", EquipmentIcon(current), null, 4f, y, 78f, delegate { giverEquipment = current; giverItem = null; Rerender(); }, giverEquipment == current, false);
                 y += 104f;
                 shown++;
             }
@@ -1932,9 +1924,8 @@ namespace RiskHub
             y += 40f;
             foreach (ItemDef def in owned)
             {
-                ItemDef chosen = def;
                 int count = inv.GetItemCount(def.itemIndex);
-                HubUI.Icon(giverItems, "inv-item-" + def.name, HubUI.ItemIcon(def), null, 4f + col * step, y, 78f, delegate { giverItem = chosen; giverEquipment = null; Rerender(); }, giverItem == def, false);
+                HubUI.Icon(giverItems, "inv-item-" + def.name, HubUI.ItemIcon(def), null, 4f + col * step, y, 78f, delegate { giverItem = def; giverEquipment = null; Rerender(); }, giverItem == def, false);
                 HubUI.Text(giverItems, "inv-count-" + def.name, "×" + count, 4f + col * step, y + 52f, 74f, 26f, 19f, HubUI.White, TextAlignmentOptions.BottomRight);
                 shown++;
                 if (++col == 8)
@@ -1986,9 +1977,8 @@ namespace RiskHub
                     if ((Language.GetString(item.nameToken) + " " + item.name).IndexOf(giverSearch, StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
                     if (g != lastGroup) { header(g, ItemGroups[g], ItemGroupColor(g)); lastGroup = g; }
-                    ItemDef chosen = item;
                     HubUI.Icon(giverItems, "give-item-" + item.name, HubUI.ItemIcon(item), null, 4f + col * step, y, 78f,
-                        delegate { giverItem = chosen; giverEquipment = null; Rerender(); }, false, false);
+                        delegate { giverItem = item; giverEquipment = null; Rerender(); }, false, false);
                     shown++;
                     if (++col == 8) { col = 0; y += step; }
                 }
@@ -2002,9 +1992,8 @@ namespace RiskHub
                     if ((Language.GetString(equipment.nameToken) + " " + equipment.name).IndexOf(giverSearch, StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
                     if (g != lastGroup) { header(g, EquipmentGroups[g], EquipmentGroupColor(g)); lastGroup = g; }
-                    EquipmentDef chosen = equipment;
                     HubUI.Icon(giverItems, "give-equipment-" + equipment.name, EquipmentIcon(equipment), null, 4f + col * step, y, 78f,
-                        delegate { giverEquipment = chosen; giverItem = null; Rerender(); }, false, false);
+                        delegate { giverEquipment = equipment; giverItem = null; Rerender(); }, false, false);
                     shown++;
                     if (++col == 8) { col = 0; y += step; }
                 }

@@ -397,7 +397,7 @@ namespace RiskHub
                 bool loop;
                 int count = HubQueue.QueuedLeft(item, out loop);
                 float col = left + (i % columns) * icon, row = top + (i / columns) * icon;
-                var cell = HubUI.Fill(picker, "cell-" + ((UnityEngine.Object)item).name, col + 2, row + 2, icon - 4, icon - 4,
+                var cell = HubUI.Fill(picker, "cell-" + item.name, col + 2, row + 2, icon - 4, icon - 4,
                     count > 0 ? new Color(HubQueue.TierColor(item.tier).r * 0.3f, HubQueue.TierColor(item.tier).g * 0.3f, HubQueue.TierColor(item.tier).b * 0.3f, 0.75f) : new Color(0, 0, 0, 0.25f));
                 cell.raycastTarget = true;
                 if (count > 0) HubUI.Border(cell.gameObject, loop ? new Color(0.40f, 0.88f, 1f) : HubQueue.TierColor(item.tier));
@@ -407,8 +407,6 @@ namespace RiskHub
                 ic.preserveAspect = true;
                 if (count > 0)
                     HubUI.Text(cell.transform, "Count", "×" + count, 0, icon - 22, icon - 8, 18, 15, loop ? new Color(0.40f, 0.88f, 1f) : Color.white, TextAlignmentOptions.BottomRight);
-                // Captured per iteration so each cell's handler acts on its own item.
-                var captured = item;
                 var hit = cell.gameObject.AddComponent<QueueCell>();
                 hit.Click = button =>
                 {
@@ -418,9 +416,9 @@ namespace RiskHub
                     bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
                     // Loop beats remove, and remove beats add; SHIFT changes the amount for add
                     // and remove but not for loop.
-                    if (button == PointerEventData.InputButton.Middle || alt) HubQueue.ToggleLoop(captured);
-                    else if (button == PointerEventData.InputButton.Right || ctrl) HubQueue.RemoveItem(captured, shift ? 5 : 1);
-                    else HubQueue.AddItem(captured, shift ? 5 : 1);
+                    if (button == PointerEventData.InputButton.Middle || alt) HubQueue.ToggleLoop(item);
+                    else if (button == PointerEventData.InputButton.Right || ctrl) HubQueue.RemoveItem(item, shift ? 5 : 1);
+                    else HubQueue.AddItem(item, shift ? 5 : 1);
                 };
                 var tip = cell.gameObject.AddComponent<TooltipProvider>();
                 tip.titleToken = item.nameToken; tip.bodyToken = item.pickupToken;

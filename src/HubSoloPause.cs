@@ -65,7 +65,7 @@ public sealed class HubSoloPause : MonoBehaviour
         }
         // A pending invitation ends once a second participant or lobby member exists.
         if (NetworkUser.readOnlyInstancesList.Count > 1 ||
-            (LobbyManager)PlatformSystems.lobbyManager is { } lobby &&
+            PlatformSystems.lobbyManager is { } lobby &&
             lobby.isInLobby && lobby.GetLobbyMemberCount() > 1)
         {
             InvitePending = false;

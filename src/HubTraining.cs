@@ -133,7 +133,7 @@ namespace RiskHub
         {
             // Values are clamped so that Alive is at most Count and Count is at most Limit. The
             // remaining respawn seconds become a local deadline.
-            remoteOccupied = state.Occupied;remoteCount=Mathf.Min((int)state.Count,Limit);remoteAlive=Mathf.Min((int)state.Alive,remoteCount);remoteRespawn=Time.time+state.Respawn;world.TrainingImmortal=state.Immortal;
+            remoteOccupied = state.Occupied;remoteCount=Mathf.Min(state.Count,Limit);remoteAlive=Mathf.Min(state.Alive,remoteCount);remoteRespawn=Time.time+state.Respawn;world.TrainingImmortal=state.Immortal;
         }
         private void Update()
         {

@@ -152,14 +152,14 @@ public static class HubUI
   {
     // A drawn lock symbol: muted shade, lock body and shackle.
     float cx = size * .5f - 13, cy = size * .5f - 7;
-    var shade = Fill(parent, "LockShade", 0, 0, size, size, new Color(0, 0, 0, .46f));
+    Fill(parent, "LockShade", 0, 0, size, size, new Color(0, 0, 0, .46f));
     Fill(parent, "LockBody", cx, cy, 26, 23, White);
     for (int i = 0; i < 8; i++) // one arc-shaped shackle above the body
     {
       // Eight dots span 0 to π in seven steps, forming a half ellipse with radii 10 and 13.
       // Subtracting the sine places the arc above the body, and the −3 centres each 6×6 dot.
       float a = i * Mathf.PI / 7f;
-      var seg = Fill(parent, "LockShackle", size * .5f + Mathf.Cos(a) * 10 - 3, cy - Mathf.Sin(a) * 13 - 3, 6, 6, White);
+      Fill(parent, "LockShackle", size * .5f + Mathf.Cos(a) * 10 - 3, cy - Mathf.Sin(a) * 13 - 3, 6, 6, White);
     }
     // The keyhole is painted in the background colour so it reads as a cut-out.
     Fill(parent, "Keyhole", size * .5f - 2, cy + 7, 4, 9, Back);

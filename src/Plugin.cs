@@ -548,7 +548,6 @@ public sealed class Plugin : BaseUnityPlugin
         foreach (var controller in FindObjectsOfType<CharacterSelectController>(true))
         {
             if (!controller.gameObject.scene.IsValid()) continue;
-            var canvas = controller.GetComponentInParent<Canvas>();
             // The plugin's own GameObject is never deactivated.
             if (controller.gameObject != gameObject)
             {
