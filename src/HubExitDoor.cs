@@ -33,9 +33,9 @@ namespace RiskHub
             // the size passed to WorldCanvas.
             Canvas sign = HubUI.WorldCanvas(anchor.transform, "ExitSign", new Vector3(0f, 3.85f, 0.08f),
                 Quaternion.Euler(0f, 180f, 0f), 2.4f, 0.4f);
-            sign.GetComponent<RectTransform>().sizeDelta = new Vector2(1440f, 240f);
+            sign.GetComponent<RectTransform>().sizeDelta = new Vector2(HubUI.W, 240f);
             sign.transform.localScale = Vector3.one / 600f;
-            HubUI.Text(sign.transform, "Label", "HAUPTMENÜ", 0f, 0f, 1440f, 240f, 150,
+            HubUI.Text(sign.transform, "Label", "HAUPTMENÜ", 0f, 0f, HubUI.W, 240f, 150,
                 HubUI.White, TMPro.TextAlignmentOptions.Center);
         }
 

@@ -192,7 +192,7 @@ namespace RiskHub
             screen.name = "RiskHubHallOfFameFrame";
             screen.transform.SetParent(room, false);
             screen.transform.localPosition = new Vector3(5.55f, 5.1f, -15f);
-            screen.transform.localScale = new Vector3(.2f, 7.2f, 18f);
+            screen.transform.localScale = new Vector3(.2f, 7.2f, HubWorld.Height);
             screen.layer = LayerIndex.world.intVal;
             // The material is copied so blackening this frame leaves the shared cube material
             // untouched. HubOwnedMaterial destroys the copy with the object.
@@ -200,7 +200,7 @@ namespace RiskHub
             screen.GetComponent<Renderer>().sharedMaterial = material;
             screen.AddComponent<HubOwnedMaterial>().Value = material;
             board = HubUI.WorldCanvas(room, "RiskHubHallOfFame", new Vector3(5.4f, 5.1f, -15f), Quaternion.Euler(0f, 90f, 0f), 17.7f, 6.9f);
-            Panel = HubUI.Rect(board.transform, "ScreenContent", 0f, 0f, 1440f, 810f);
+            Panel = HubUI.Rect(board.transform, "ScreenContent", 0f, 0f, HubUI.W, HubUI.H);
             boardContent = null;
             Power = board.gameObject.AddComponent<HubMonitorPower>();
             Power.Initialize(board, Panel);
@@ -314,7 +314,7 @@ namespace RiskHub
         {
             if (!Panel) return;
             ClearDisplay();
-            HubUI.Fill(Panel, "Background", 0f, 0f, 1440f, 810f, HubUI.Back);
+            HubUI.Fill(Panel, "Background", 0f, 0f, HubUI.W, HubUI.H, HubUI.Back);
             HubUI.Text(Panel, "Title", "HALL OF FAME", 32f, 12f, 1376f, 72f, 48f, HubUI.Gold);
             HubUI.Text(Panel, "Ranking", "PERSÖNLICHE TOP 3  ·  STUFEN → SIEG → ZEIT", 32f, 90f, 1376f, 40f, 23f, HubUI.Muted);
             boardContent = HubUI.Rect(Panel, "Records", 28f, 160f, 1384f, 620f);

@@ -144,7 +144,7 @@ namespace RiskHub
                 CanvasGroup group = canvas.gameObject.AddComponent<CanvasGroup>();
                 group.blocksRaycasts = false;
                 // All render code lays out in this 1440 × 810 reference space.
-                RectTransform content = board ? board.Panel : HubUI.Rect(canvas.transform, "ScreenContent", 0f, 0f, 1440f, 810f);
+                RectTransform content = board ? board.Panel : HubUI.Rect(canvas.transform, "ScreenContent", 0f, 0f, HubUI.W, HubUI.H);
                 HubMonitor monitor = new HubMonitor { Station = station, Canvas = canvas, Raycaster = ray, Group = group, Content = content };
                 monitor.Power = board ? board.Power : canvas.gameObject.AddComponent<HubMonitorPower>();
                 // Only a power component created here is initialized here. The board's own power
@@ -547,8 +547,8 @@ namespace RiskHub
                 if (scroll.name == "Rules") rulesScroll = scroll.verticalNormalizedPosition;
             HubUI.Clear(monitor.Content);
             RectTransform root = monitor.Content;
-            HubUI.Fill(root, "Background", 0f, 0f, 1440f, 810f, HubUI.Back);
-            HubUI.Fill(root, "TopLine", 0f, 0f, 1440f, 3f, HubUI.Gold);
+            HubUI.Fill(root, "Background", 0f, 0f, HubUI.W, HubUI.H, HubUI.Back);
+            HubUI.Fill(root, "TopLine", 0f, 0f, HubUI.W, 3f, HubUI.Gold);
             StationKind kind = monitor.Station.Kind;
             // Only the open monitor takes edits. Idle copies of the same station render read-only.
             bool interactive = IsOpen && monitor == active;
@@ -1242,8 +1242,8 @@ namespace RiskHub
                 HubUI.Button(root, "amount-" + amount, amount.ToString(), 180 + i * 140, 502f, 122f, 48f,
                     delegate { if (!edit) return; trainingAmount = amount; Render(active); }, trainingAmount == amount);
             }
-            // The cap of 12 matches the status line and footer text.
-            HubUI.Button(root, "spawn", "GEGNER SPAWNEN", 24f, 570f, 430f, 60f, delegate { if (!host) return; training.Spawn(trainingChoice, trainingAmount); Render(active); }, false, host && training && training.Count < 12);
+            // The cap is HubTraining.Limit, as in the status line and footer text.
+            HubUI.Button(root, "spawn", "GEGNER SPAWNEN", 24f, 570f, 430f, 60f, delegate { if (!host) return; training.Spawn(trainingChoice, trainingAmount); Render(active); }, false, host && training && training.Count < HubTraining.Limit);
             HubUI.Button(root, "despawn", "ALLE ENTFERNEN", 480f, 570f, 410f, 60f, delegate { if (!host || !training) return; training.Clear(); Render(active); }, false, host);
             HubUI.Button(root, "immortal", hub.room.TrainingImmortal ? "UNSTERBLICH: AN" : "UNSTERBLICH: AUS", 930f, 570f, 470f, 60f, delegate { if (!host) return; hub.room.SetTrainingImmortal(!hub.room.TrainingImmortal); Render(active); }, hub.room.TrainingImmortal, host);
             HubUI.Button(root, "cooldowns", "ABKLINGZEITEN ZURÜCKSETZEN", 24f, 662f, 650f, 64f, delegate { if (edit) ResetTrainingCooldowns(); }, false, edit);
@@ -1256,7 +1256,7 @@ namespace RiskHub
             HubTraining training = hub.room.Training;
             if (!training) return "TRAINING WIRD VORBEREITET";
             if (!training.Occupied) return "TRAININGSRAUM INAKTIV · ZUM TRAINIEREN BETRETEN";
-            return training.AliveCount + " / " + training.Count + " ZIELE  (MAX. " + 12 + ")  ·  " + (hub.room.TrainingImmortal ? "UNSTERBLICH" : "VERWUNDBAR") + (training.RespawnRemaining > 0f ? "  ·  RESPAWN IN " + Mathf.CeilToInt(training.RespawnRemaining) + " s" : String.Empty);
+            return training.AliveCount + " / " + training.Count + " ZIELE  (MAX. " + HubTraining.Limit + ")  ·  " + (hub.room.TrainingImmortal ? "UNSTERBLICH" : "VERWUNDBAR") + (training.RespawnRemaining > 0f ? "  ·  RESPAWN IN " + Mathf.CeilToInt(training.RespawnRemaining) + " s" : String.Empty);
         }
 
 

@@ -63,7 +63,7 @@ namespace RiskHub
             int real = run.participatingPlayerCount;
             if (Plugin.Active) return real;
             int value = Math.Max(real, Chosen(run));
-            if (HubNightmare.Active) value = Math.Max(value, 4);
+            if (HubNightmare.Active) value = Math.Max(value, HubNightmare.MinPlayers);
             return value;
         }
 

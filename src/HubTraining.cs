@@ -88,7 +88,7 @@ namespace RiskHub
         /// The box is relative to Origin: about 37.1 by 31.4 units, centred near (-13.15, 13.95),
         /// with heights from -0.5 to 18.
         /// </summary>
-        public static bool InTraining(Vector3 foot){Vector3 p=foot-Plugin.Origin;return p.x>-31.7f && p.x<5.4f && p.z>-1.75f && p.z<29.65f && p.y>-.5f && p.y<18;}
+        public static bool InTraining(Vector3 foot){Vector3 p=foot-Plugin.Origin;return p.x>-31.7f && p.x<5.4f && p.z>-1.75f && p.z<29.65f && p.y>-.5f && p.y<HubWorld.Height;}
         public static bool HasParticipants(){foreach(NetworkUser user in NetworkUser.readOnlyInstancesList){CharacterBody b=user&&user.master?user.master.GetBody():null;if(b&&b.healthComponent&&b.healthComponent.alive&&InTraining(b.footPosition))return true;}return false;}
         public bool Spawn(int choice,int count)
         {
@@ -111,7 +111,7 @@ namespace RiskHub
             master.transform.SetParent(null,false);UnityEngine.Object.Destroy(holder);NetworkServer.Spawn(master);
             // A zero Home means not placed yet, so the dummy goes to the centre of the training
             // box.
-            if(target.Home==Vector3.zero)target.Home=Plugin.Origin+new Vector3(-13,.06f,14);
+            if(target.Home==Vector3.zero)target.Home=Plugin.Origin+new Vector3(HubLayout.CenterX,.06f,HubLayout.TrainingCenterZ);
             // Spawns one unit above Home; HubDummy then pins the feet to Home.
             CharacterBody body=target.Master.Respawn(target.Home+Vector3.up,Quaternion.Euler(0,180,0),false);if(!body)return;
             if(body.equipmentSlot)body.equipmentSlot.enabled=false;
@@ -127,7 +127,7 @@ namespace RiskHub
             // 38 by 32 units. Radius 0.8 with 12 targets gives gap 3 on a 4x3 grid. Radius 3 gives
             // gap 7, which allows 6 columns, and the width limit (38-6-2)/5 cuts it to 6.
             float gap=Mathf.Clamp(radius*2+1,3,8);int columns=Mathf.Min(targets.Count,gap>5?6:4);if(columns==0)return;int rows=(targets.Count+columns-1)/columns;gap=Mathf.Min(gap,Mathf.Max(1,(38f-2*radius-2)/Mathf.Max(1,columns-1)),Mathf.Max(1,(32f-2*radius-2)/Mathf.Max(1,rows-1)));
-            for(int i=0;i<targets.Count;i++){Target t=targets[i];CharacterBody b=t.Master?t.Master.GetBody():null;float y=b&&b.isFlying?3f:.06f;t.Home=Plugin.Origin+new Vector3(-13f+(i%columns-(columns-1)*.5f)*gap,y,14f+(i/columns-(rows-1)*.5f)*gap);if(b){HubDummy dummy=b.GetComponent<HubDummy>();if(dummy)dummy.Home=t.Home;}}
+            for(int i=0;i<targets.Count;i++){Target t=targets[i];CharacterBody b=t.Master?t.Master.GetBody():null;float y=b&&b.isFlying?3f:.06f;t.Home=Plugin.Origin+new Vector3(HubLayout.CenterX+(i%columns-(columns-1)*.5f)*gap,y,HubLayout.TrainingCenterZ+(i/columns-(rows-1)*.5f)*gap);if(b){HubDummy dummy=b.GetComponent<HubDummy>();if(dummy)dummy.Home=t.Home;}}
         }
         public void ReceiveState(HubTrainingState state)
         {

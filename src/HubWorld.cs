@@ -56,12 +56,12 @@ namespace RiskHub
             screenOff=Material(Color.black,false);
             metal=Material(new Color(.10f,.15f,.20f),false);dark=Material(new Color(.025f,.045f,.065f),false);
             light=Material(new Color(.10f,.80f,1f),true);glass=Material(new Color(.03f,.09f,.14f),false);platformGlow=Material(new Color(.10f,.80f,1f),true);
-            Box("Deck",new Vector3(-13f,-.5f,0),new Vector3(38f,1f,60),metal);Box("Ceiling",new Vector3(-13f,18.25f,0),new Vector3(38f,.5f,60),dark);
-            Box("PortWall",new Vector3(-32f,9,0),new Vector3(.5f,Height,60),metal);Box("StarboardWall",new Vector3(6f,9,0),new Vector3(.5f,Height,60),metal);
-            Box("AftWall",new Vector3(-13f,9,-30f),new Vector3(38f,Height,.5f),metal);Box("ForwardWall",new Vector3(-13f,9,30f),new Vector3(38f,Height,.5f),metal);
+            Box("Deck",new Vector3(HubLayout.CenterX,-.5f,0),new Vector3(HubLayout.Width,1f,60),metal);Box("Ceiling",new Vector3(HubLayout.CenterX,18.25f,0),new Vector3(HubLayout.Width,.5f,60),dark);
+            Box("PortWall",new Vector3(HubLayout.Left,9,0),new Vector3(.5f,Height,60),metal);Box("StarboardWall",new Vector3(HubLayout.Right,9,0),new Vector3(.5f,Height,60),metal);
+            Box("AftWall",new Vector3(HubLayout.CenterX,9,-HalfDepth),new Vector3(HubLayout.Width,Height,.5f),metal);Box("ForwardWall",new Vector3(HubLayout.CenterX,9,HalfDepth),new Vector3(HubLayout.Width,Height,.5f),metal);
             // Six seams and beams are placed, at x = -30, -24, …, 0.
             for(int x=-30;x<6;x+=6){Box("DeckSeam",new Vector3(x,.012f,0),new Vector3(.025f,.01f,59),dark);Box("CeilingBeam",new Vector3(x,17.7f,0),new Vector3(.18f,.5f,60),metal);}
-            for(int z=-24;z<=24;z+=6)Box("DeckSeam",new Vector3(-13f,.013f,z),new Vector3(37f,.01f,.025f),dark);
+            for(int z=-24;z<=24;z+=6)Box("DeckSeam",new Vector3(HubLayout.CenterX,.013f,z),new Vector3(37f,.01f,.025f),dark);
             foreach(float x in new[]{-31.7f,5.7f}){Box("WallLight",new Vector3(x,1.1f,0),new Vector3(.03f,.05f,59),light);Box("WallLight",new Vector3(x,12,0),new Vector3(.03f,.06f,59),light);}
             foreach(float x in new[]{-24f,-14f})Box("WalkwayLight",new Vector3(x,.025f,-7f),new Vector3(.05f,.02f,32),light);
 
@@ -96,10 +96,10 @@ namespace RiskHub
             Box("LaunchArchHeader",new Vector3(0,5f,-27.3f),new Vector3(18.5f,1.2f,.6f),dark);
             Box("ArchLight",new Vector3(0,5.65f,-27.3f),new Vector3(18.5f,.06f,.6f),light);
             Canvas banner=HubUI.WorldCanvas(root.transform,"LaunchPlatformBanner",new Vector3(0,5.0f,-26.95f)+HubLayout.PlatformOffset,Quaternion.Euler(0,180,0),16,1);
-            banner.GetComponent<RectTransform>().sizeDelta=new Vector2(1440,100);
+            banner.GetComponent<RectTransform>().sizeDelta=new Vector2(HubUI.W,100);
             // Scaling by 16/1440 makes the 1440-unit canvas span 16 world units.
-            banner.transform.localScale=Vector3.one*(16f/1440f);
-            platformStatus=HubUI.Text(banner.transform,"PlatformStatus","STARTPLATTFORM — ZUM START SAMMELN",0,0,1440,100,42,HubUI.White);
+            banner.transform.localScale=Vector3.one*(16f/HubUI.W);
+            platformStatus=HubUI.Text(banner.transform,"PlatformStatus","STARTPLATTFORM — ZUM START SAMMELN",0,0,HubUI.W,100,42,HubUI.White);
             buildingPlatform=false;
 
             BuildLobbyBoard();
@@ -129,25 +129,25 @@ namespace RiskHub
             // static geometry.
             Material trainingFloor=new Material(UnityEngine.UI.Graphic.defaultGraphicMaterial);materials.Add(trainingFloor);trainingFloor.color=new Color(.52f,.54f,.56f,1f);trainingFloor.mainTexture=Texture2D.whiteTexture;trainingFloor.SetInt("unity_GUIZTestMode",(int)CompareFunction.LessEqual);trainingFloor.renderQueue=(int)RenderQueue.AlphaTest;trainingFloor.name="TrainingLightGrey";
             Material trainingWall=Material(new Color(.22f,.27f,.32f),false);
-            Box("TrainingFloor",new Vector3(-13f,.015f,14f),new Vector3(37.5f,.06f,31.5f),trainingFloor);
+            Box("TrainingFloor",new Vector3(HubLayout.CenterX,.015f,HubLayout.TrainingCenterZ),new Vector3(37.5f,.06f,31.5f),trainingFloor);
             // Closed enclosure: no wide open front face. A glass band occupies nearly the whole
             // upper wall, so the room remains airy while its perimeter no longer looks like an opening.
-            Box("TrainingBackWall",new Vector3(-13f,9,29.4f),new Vector3(37.5f,Height,.5f),trainingWall);
+            Box("TrainingBackWall",new Vector3(HubLayout.CenterX,9,29.4f),new Vector3(37.5f,Height,.5f),trainingWall);
             Box("TrainingRightWall",new Vector3(5.6f,9,13.75f),new Vector3(.3f,Height,31.5f),trainingWall);
             Box("TrainingLeftWall",new Vector3(-31.6f,9,13.75f),new Vector3(.3f,Height,31.5f),trainingWall);
             // cx = (-23.5 + 5.8) / 2 = -8.85 and sw = 29.3, so the partition spans from the entry
             // jamb to the right wall.
             float right=5.8f,left=-23.5f,cx=(left+right)*.5f,sw=right-left;
-            Box("TrainingPartitionBase",new Vector3(cx,.55f,-2f),new Vector3(sw,1.1f,.25f),metal);Box("TrainingPartitionHeader",new Vector3(cx,17.5f,-2f),new Vector3(sw,1f,.3f),metal);
-            foreach(float x in new[]{left,cx,right})Box("TrainingGlassFrame",new Vector3(x,9,-2f),new Vector3(.16f,16,.3f),metal);
-            Box("TrainingEntryUpperWall",new Vector3(-27.75f,11.25f,-2f),new Vector3(8.5f,13.5f,.3f),trainingWall);
-            foreach(float x in new[]{-31.7f,-23.5f})Box("TrainingEntryJamb",new Vector3(x,2.25f,-2f),new Vector3(.3f,4.5f,.3f),metal);
+            Box("TrainingPartitionBase",new Vector3(cx,.55f,HubLayout.TrainingFront),new Vector3(sw,1.1f,.25f),metal);Box("TrainingPartitionHeader",new Vector3(cx,17.5f,HubLayout.TrainingFront),new Vector3(sw,1f,.3f),metal);
+            foreach(float x in new[]{left,cx,right})Box("TrainingGlassFrame",new Vector3(x,9,HubLayout.TrainingFront),new Vector3(.16f,16,.3f),metal);
+            Box("TrainingEntryUpperWall",new Vector3(-27.75f,11.25f,HubLayout.TrainingFront),new Vector3(8.5f,13.5f,.3f),trainingWall);
+            foreach(float x in new[]{-31.7f,-23.5f})Box("TrainingEntryJamb",new Vector3(x,2.25f,HubLayout.TrainingFront),new Vector3(.3f,4.5f,.3f),metal);
             // 6% greenish glass.
             Material glassMat=new Material(UnityEngine.UI.Graphic.defaultGraphicMaterial);materials.Add(glassMat);glassMat.color=new Color(.42f,.7f,.55f,.06f);glassMat.mainTexture=Texture2D.whiteTexture;glassMat.name="TrainingGlassSoftGreen";glassMat.SetInt("unity_GUIZTestMode",(int)CompareFunction.LessEqual);glassMat.renderQueue=(int)RenderQueue.Transparent;
-            Box("TrainingGlass",new Vector3(cx,9.15f,-2f),new Vector3(sw,16.1f,.05f),glassMat);
+            Box("TrainingGlass",new Vector3(cx,9.15f,HubLayout.TrainingFront),new Vector3(sw,16.1f,.05f),glassMat);
             // One thin floor line at the entrance. One glowing header carries the entrance name.
-            foreach(float x in new[]{-27.6f})Box("TrainingEntryGuide",new Vector3(x,.08f,-2f),new Vector3(7.8f,.04f,.12f),light);
-            Box("TrainingEntryHeader",new Vector3(-27.6f,4.2f,-2f),new Vector3(7.8f,.6f,.3f),dark);
+            foreach(float x in new[]{-27.6f})Box("TrainingEntryGuide",new Vector3(x,.08f,HubLayout.TrainingFront),new Vector3(7.8f,.04f,.12f),light);
+            Box("TrainingEntryHeader",new Vector3(-27.6f,4.2f,HubLayout.TrainingFront),new Vector3(7.8f,.6f,.3f),dark);
             Canvas sign=HubUI.WorldCanvas(root.transform,"TrainingEntrySign",new Vector3(-27.6f,4.2f,-2.2f),Quaternion.identity,7,.5f);
             sign.GetComponent<RectTransform>().sizeDelta=new Vector2(1400,100);
             // Scaling by 7/1400 makes the 1400-unit canvas span the 7.8-wide header.
@@ -269,7 +269,7 @@ namespace RiskHub
             Part(s,"Nameplate",new Vector3(0,3.02f,.02f),new Vector3(2.92f,.22f,.16f),metal);
             Canvas name3d=HubUI.WorldCanvas(s,"TerminalName",new Vector3(0,3.02f,-.072f),Quaternion.identity,2.9f,.2f);
             // Scaling by 2.9/1440 fits the text to the 2.92-wide nameplate.
-            name3d.GetComponent<RectTransform>().sizeDelta=new Vector2(1440,100);name3d.transform.localScale=Vector3.one*(2.9f/1440f);
+            name3d.GetComponent<RectTransform>().sizeDelta=new Vector2(HubUI.W,100);name3d.transform.localScale=Vector3.one*(2.9f/HubUI.W);
             HubUI.Text(name3d.transform,"StationName",name,12,2,1416,96,48,HubUI.White);
             Part(s,"PoweredOffScreen",new Vector3(0,1.95f,-.155f),new Vector3(2.8f,1.575f,.002f),screenOff);
             Transform d=new GameObject("DisplaySurface").transform;d.SetParent(s,false);d.localPosition=new Vector3(0,1.95f,-.16f);

@@ -696,7 +696,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (conn == null || conn == User.currentNetworkUser.connectionToClient) return;
         try
         {
-            var signal = new Chat.SimpleChatMessage { baseToken = "RISKHUB_KICK_SIGNAL" };
+            var signal = new Chat.SimpleChatMessage { baseToken = HubKickedGuest.Token };
             signal.paramTokens = new[] { user.id.value.ToString() };
             Chat.SendBroadcastChat(signal);
         }
