@@ -137,7 +137,8 @@ namespace RiskHub
         }
         private void Update()
         {
-            // R2API 初始化靠前，NetworkManager 可能稍后才建立 client。监听最终的 client 实例。
+            // R2API initializes early and NetworkManager may create its client later, so the handler
+            // follows whichever client instance is current.
             NetworkManager manager=NetworkManager.singleton;
             if(manager && manager.client!=null && !ReferenceEquals(client,manager.client)){client=manager.client;client.RegisterHandler(HubTrainingState.MessageId,HubTrainingState.Receive);}
             // Scans run every 0.2 s, only on the host, and only for the current room.

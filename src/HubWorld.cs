@@ -109,7 +109,7 @@ namespace RiskHub
             // Only parts created before this call are merged. The exit door is built afterwards,
             // so its renderers stay separate.
             CombineStaticGeometry();
-                        HubExitDoor.Build(root.transform,metal,dark,light);
+            HubExitDoor.Build(root.transform,metal,dark,light);
         }
 
         // Lobby information board on the interior starboard wall behind the spawn.
